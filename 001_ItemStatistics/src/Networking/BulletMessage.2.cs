@@ -1,0 +1,28 @@
+using ItemStatistics.Components;
+using RoR2;
+using System;
+using UnityEngine.Networking;
+
+namespace ItemStatistics.Networking;
+public readonly struct BulletMessage {
+  internal readonly Index source_index;
+  internal readonly byte[] buffer;
+  private readonly uint buffer_length;
+
+  internal BulletMessage(NetworkWriter bullet_writer, BulletAttack attack) {
+    source_index = attack.source_inflictor.source_chain.source_index;
+    buffer = bullet_writer.m_Buffer.m_Buffer;
+    buffer_length = bullet_writer.m_Buffer.Position;
+  }
+  public BulletMessage(NetworkReader reader) {
+    source_index = Index.Deserialize(reader);
+    buffer = reader.ReadBytesAndSize();
+    buffer_length= (uint)buffer.Length;
+  }
+
+  internal static void Serialize(NetworkWriter writer, BulletMessage value) {
+    Index.Serialize(writer, value.source_index);
+    writer.WriteBytesAndSize(value.buffer, (int)value.buffer_length);
+  }
+  internal static BulletMessage Deserialize(NetworkReader reader) => new(reader);
+}

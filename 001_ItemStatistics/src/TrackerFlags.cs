@@ -1,0 +1,15 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using static ItemStatistics.TrackerFlags;
+
+namespace ItemStatistics;
+
+[Flags]
+public enum TrackerFlags : byte {
+  Block = 0x1,
+  Attempt = 0x2,
+  Damage = 0x4,
+  Success = 0x8,
+  Gold = 0x10,
+  Heal = 0x20,
+}
