@@ -40,7 +40,7 @@ namespace ItemStatistics
             var source_inflictor = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.SourceInflictor"));
 
             AddField(main.GetType("RoR2.CharacterMaster"), tracked_inventory, "trackedInventory")
-                .CustomAttributes.Add(new CustomAttribute(main.ImportReference(typeof(NonSerializedAttribute).GetConstructor(Array.Empty<Type>()))));
+                ?.CustomAttributes.Add(new CustomAttribute(main.ImportReference(typeof(NonSerializedAttribute).GetConstructor(Array.Empty<Type>()))));
 
             AddField(main.GetType("RoR2.DotController/DotStack"), proc_chain, "source_chain");
             AddField(main.GetType("RoR2.DotController/PendingDamage"), proc_chain_list, "pendingDotChainList");
@@ -61,6 +61,7 @@ namespace ItemStatistics
             AddField(main.GetType("EntityStates.FrozenState"), index, "freeze_source");
             AddField(main.GetType("EntityStates.FrozenState"), main.GetType("RoR2.CharacterMaster"), "freeze_master");
             AddField(main.GetType("RoR2.Orbs.VineOrb/SplitDebuffInformation"), proc_chain, "source_chain");
+            AddField(main.GetType("RoR2.Projectile.FireProjectileInfo"), main.TypeSystem.Int32, "lanrania_source_override");
         }
 
         private static FieldDefinition AddField(TypeDefinition target, TypeReference fieldType, string fieldName)
