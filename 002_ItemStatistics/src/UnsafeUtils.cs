@@ -3,6 +3,7 @@
  * without copies or repeat lookups. GetValueRefOrNullRef returns a reference into the entries
  * array, or a null reference that callers must test with IsNullRef before use.
  */
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -35,6 +36,9 @@ namespace ItemStatistics
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static ref U As<T, U>(in T value) => ref Unsafe.As<T, U>(ref Unsafe.AsRef(value));
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static Span<T> as_span<T>(this List<T> list, int start, int length) => new Span<T>(list._items, start, length);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static T[] get_array<T>(this List<T> list) => list._items;
