@@ -4,17 +4,27 @@
  */
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using Lanrania;
 using RoR2;
+using UnityEngine;
 
 namespace ItemStatistics
 {
     internal static class Config
     {
-        static ConfigFile configFile;
+        internal static ConfigFile configFile;
+
+        internal static ConfigEntry<ResetMode> resetOnStackChanged;
+        internal static ConfigEntry<KeyboardShortcut> resetSpamKey;
+        internal static ConfigEntry<KeyboardShortcut> resetAllKey;
 
         internal static void DoConfig(ConfigFile bepConfigFile)
         {
             configFile = bepConfigFile;
+            resetOnStackChanged = configFile.Bind(string.Empty, "Reset on Stack Changed", ResetMode.Never, "When item stack changes, should its stats automatically be reset? Can right click on item to force a reset. Warning: having this enabled will cause stats to be reset during Mithrix's item steal phase");
+            resetSpamKey = configFile.Bind(string.Empty, "Reset Spam Key", new KeyboardShortcut(KeyCode.LeftControl), "Hold this key down to easily reset icons you hover over");
+            resetAllKey = configFile.Bind(string.Empty, "Reset All Key", new KeyboardShortcut(KeyCode.F5, KeyCode.LeftControl), "Press this key to reset all trackers in your inventory");
+
             if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
             {
                 DoRiskOfOptions();
@@ -24,6 +34,10 @@ namespace ItemStatistics
         internal static void DoRiskOfOptions()
         {
             Lanrania.RiskofOptions.SetSpriteDefaultIcon();
+
+            RiskofOptions.AddOption(resetOnStackChanged);
+            RiskofOptions.AddOption(resetSpamKey);
+            RiskofOptions.AddOption(resetAllKey);
         }
 
         /// <summary>
@@ -34,6 +48,12 @@ namespace ItemStatistics
         {
             configFile.Reload();
             UnityEngine.Debug.Log($"{nameof(ItemStatistics)} config reloaded");
+        }
+
+        internal enum ResetMode
+        {
+            Never,
+            WhenNotInInventory
         }
     }
 }

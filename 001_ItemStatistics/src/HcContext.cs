@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 namespace ItemStatistics
 {
     /// <summary>
+    /// A list of indexes and mults used for healing calculations
     /// contexts can be nested and they are reused to avoid allocations, the last one created is the one returned in `current`.
     /// </summary>
     internal readonly struct HcContext : IDisposable
@@ -41,6 +42,7 @@ namespace ItemStatistics
             }
             else
             {
+                // reuse caches
                 this = contexts[depth - 1];
             }
         }

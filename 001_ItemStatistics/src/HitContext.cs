@@ -58,6 +58,7 @@ namespace ItemStatistics
         /// </summary>
         static HitContext()
         {
+            // that point where you're doing everything "just in case"
             Stage.onStageStartGlobal += SafetyCheck;
         }
 

@@ -16,25 +16,34 @@ namespace ItemStatistics
     public static class ItemStatisticsAPI
     {
         /// <summary>
+        /// Gives a prefab a tracker thing
         /// Anything spawned from the prefab carries a ProcComponent that credits the given index.
         /// The minion variant below does the same with a MinionComponent.
         /// </summary>
+        /// <param name="indexToCredit">Index that will be credited.</param>
         public static void AddTrackerToPrefab(GameObject prefab, Index indexToCredit)
         {
             prefab.AddComponent<ProcComponent>().index = indexToCredit;
         }
 
+        /// <summary>
+        /// Gives a prefab a minion's tracker thing
+        /// </summary>
+        /// <param name="indexToCredit">Index that will be credited with damage. Basically who owns the minion.</param>
         public static void AddMinionTrackerToPrefab(GameObject prefab, Index indexToCredit)
         {
             prefab.AddComponent<MinionComponent>().index = indexToCredit;
         }
 
         /// <summary>
-        /// Definitions whose flags are None are rejected and logged instead of registered.
+        /// Adds a tracking definition to an index. Used internally for items (<see cref="ItemIndex"/>), equipments (<see cref="EquipmentIndex"/>)
+        /// and vanilla <see cref="MiscIndex"/>.
+        /// <para>Can be used to register arbitrary indexes as long as they do not collide.</para>
+        /// Definitions whose flags are Undefined are rejected and logged instead of registered.
         /// </summary>
         public static void AddTrackedIndex(Index indexToAdd, TrackedDef trackedDef)
         {
-            if (trackedDef.flags != TrackedFlags.None)
+            if (trackedDef.flags != TrackerFlags.Undefined)
             {
                 ItemStatisticsPlugin.indexToDef.Add(indexToAdd, trackedDef);
             }
@@ -56,9 +65,13 @@ namespace ItemStatistics
         public static TrackedInventory GetTrackedInventory(CharacterMaster master, bool includeFromMinion) => Utils.GetTrackedInventory(master, includeFromMinion);
         public static bool TryGetTrackedInventory(CharacterMaster master, bool includeFromMinion, out TrackedInventory trackedInventory) => Utils.TryGetTrackedInventory(master, includeFromMinion, out trackedInventory);
 
+        /// <summary>
+        /// Creates a tracker to be used as inflictor for damage or heal calls.
+        /// </summary>
         public static GameObject CreateNewInflictor(Index index, ProcChain parentChain = default) => ProcComponent.CreateInflictor(index, parentChain);
 
         /// <summary>
+        /// Credit the next heal that occurs. This works properly even when accounting for other damage
         /// Sets one static field shared by every caller, so a later call replaces the earlier value
         /// before it is used.
         /// </summary>
@@ -70,8 +83,18 @@ namespace ItemStatistics
         /// <summary>
         /// These helpers add the amount, or a single count, to the given index on the supplied
         /// inventory.
+        /// Report damage
         /// </summary>
+        /// <param name="trackedInventory"><see cref="GetTrackedInventory(CharacterMaster, bool)"/></param>
+        /// <param name="index">who to report damage for</param>
+        /// <param name="damage">the damage amount that was reported</param>
         public static void CreditDamage(TrackedInventory trackedInventory, Index index, float damage) => trackedInventory.AddDamage(index, damage);
+        /// <summary>
+        /// Report gold
+        /// </summary>
+        /// <param name="trackedInventory"><see cref="GetTrackedInventory(CharacterMaster, bool)"/></param>
+        /// <param name="index">who to report gold for</param>
+        /// <param name="gold">the gold amount that was reported</param>
         public static void CreditGold(TrackedInventory trackedInventory, Index index, float gold) => trackedInventory.AddGold(index, gold);
         public static void CreditProcAttempt(TrackedInventory trackedInventory, Index index) => trackedInventory.AddAttempt(index);
         public static void CreditProcSuccess(TrackedInventory trackedInventory, Index index) => trackedInventory.AddSuccess(index);

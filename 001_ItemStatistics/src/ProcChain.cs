@@ -32,6 +32,10 @@ namespace ItemStatistics
 
 
 
+		/// <summary>
+		/// creates chain with one link
+		/// </summary>
+		/// <param name="index"></param>
 		public ProcChain(Index index) {
 			indexes = new Index[] { index };
 		}
@@ -39,7 +43,10 @@ namespace ItemStatistics
 		/// <summary>
 		/// Allocates one slot more than the parent and puts index first. For example, parent [B, A]
 		/// with index C gives [C, B, A], and an empty parent gives just [C].
+		/// creates chain with parents index at [1+]
 		/// </summary>
+		/// <param name="index"></param>
+		/// <param name="parent"></param>
 		public ProcChain(Index index, ProcChain parent) {
 			if (parent.indexes != null) {
 				indexes = new Index[1 + parent.indexes.Length];

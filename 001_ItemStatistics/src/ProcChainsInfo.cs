@@ -39,18 +39,34 @@ namespace ItemStatistics
 
     /// <summary>
     /// Controls the context of damagesources, one instance might hv multiple writers so it's all static.
+    /// For the attacking & victim
     /// </summary>
     public static class CurrentContext
     {
+        /// <summary>
+        /// Used to find the chain that started the flow of damage
+        /// </summary>
         public static ProcChain proc_chain;
         public static ContextData attacker;
         public static ContextData victim;
 
         public readonly struct ContextData
         {
+            /// <summary>
+            /// Can be null
+            /// </summary>
             public readonly Components.TrackedInventory tracked_inventory;
+            /// <summary>
+            /// Inventory involved in the hit, which may not be the one the tracked inventory belongs to. Can be null
+            /// </summary>
             public readonly Inventory inventory;
+            /// <summary>
+            /// A more efficient <see cref="bool"/> than <see cref="tracked_inventory"/> <c>==</c> <see langword="null"/>
+            /// </summary>
             public readonly bool has_tracked_inv;
+            /// <summary>
+            /// Will only be true if <see cref="tracked_inventory"/> and <see cref="inventory"/> are not <see langword="null"/>
+            /// </summary>
             public readonly bool is_not_minion;
 
             /// <summary>

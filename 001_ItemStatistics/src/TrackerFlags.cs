@@ -6,6 +6,7 @@ namespace ItemStatistics;
 
 [Flags]
 public enum TrackerFlags : byte {
+  Undefined = 0x0,
   Block = 0x1,
   Attempt = 0x2,
   Damage = 0x4,

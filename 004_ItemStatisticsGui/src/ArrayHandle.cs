@@ -4,12 +4,23 @@
  * only until Dispose frees the handle.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Unity.Collections.LowLevel.Unsafe;
 
 namespace ItemStatistics.Gui {
     using static UnsafeUtils;
+
+    unsafe internal static class ArrayHandle {
+        /// <summary>
+        /// Pins the list's backing array and covers its first Count elements.
+        /// </summary>
+        internal static ArrayHandle<T> from_list<T>(List<T> list) where T : unmanaged {
+            var gc = GCHandle.Alloc(list.get_array(), GCHandleType.Pinned);
+            return new((T*)gc.AddrOfPinnedObject(), list.Count, gc);
+        }
+    }
 
     // A GCHandle which explicitly stores a pointer to a pinned array of unmanaged data.
     [DebuggerTypeProxy(typeof(ArrayHandle<>.DebugView))]

@@ -1,5 +1,11 @@
-// Build step: Publicizer.exe <in.dll> <out.dll> writes a copy of in.dll whose fields, methods and
-// nested types are public; top-level types keep their visibility.
+// Build step: Publicizer.exe <mscorlib.dll> <out.dll> [public] writes the copy of Mono's mscorlib
+// that the parts compile against. Mono marks ReadOnlySpan's indexer read-only on its getter alone,
+// which the compiler refuses, so the copy marks the property and both return types the way the
+// compiler writes a read-only reference. With "public", fields, methods
+// and nested types are made public as well (002 reads Dictionary and List storage); top-level
+// types keep their visibility.
+using System.IO;
+using System.Linq;
 using Mono.Cecil;
 
 class Program
@@ -7,22 +13,31 @@ class Program
     static void Main(string[] args)
     {
         var assembly = AssemblyDefinition.ReadAssembly(args[0]);
-        foreach (var type in assembly.MainModule.GetTypes())
+        var module = assembly.MainModule;
+
+        var indexer = module.GetType("System.ReadOnlySpan`1").Properties.Single(a => a.Name == "Item");
+        indexer.CustomAttributes.Add(new CustomAttribute(module.GetType("System.Runtime.CompilerServices.IsReadOnlyAttribute").Methods.Single(a => a.IsConstructor && !a.IsStatic)));
+        indexer.PropertyType = indexer.GetMethod.ReturnType = new RequiredModifierType(module.GetType("System.Runtime.InteropServices.InAttribute"), indexer.PropertyType);
+
+        if (args.Length > 2 && args[2] == "public")
         {
-            if (type.IsNested)
+            foreach (var type in module.GetTypes())
             {
-                type.IsNestedPublic = true;
-            }
-            foreach (var field in type.Fields)
-            {
-                field.IsPublic = true;
-            }
-            foreach (var method in type.Methods)
-            {
-                method.IsPublic = true;
+                if (type.IsNested)
+                {
+                    type.IsNestedPublic = true;
+                }
+                foreach (var field in type.Fields)
+                {
+                    field.IsPublic = true;
+                }
+                foreach (var method in type.Methods)
+                {
+                    method.IsPublic = true;
+                }
             }
         }
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(args[1])));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args[1])));
         assembly.Write(args[1]);
     }
 }

@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace ItemStatistics.Components
 {
-    public class IconBehaviour : MonoBehaviour, IPointerDownHandler
+    public partial class IconBehaviour : MonoBehaviour, IPointerDownHandler
     {
         public IndexType type;
         
@@ -69,69 +69,6 @@ namespace ItemStatistics.Components
                     return;
                 }
             }
-        }
-
-        internal static bool FromItemIcon(GameObject gameObject, out TrackedInventory trackedInventory, out Index index)
-        {
-            var icon = gameObject.GetComponent<ItemIcon>();
-            var itemDisplay = gameObject.GetComponentInParent<ItemInventoryDisplay>();
-            if (icon && itemDisplay && itemDisplay.inventory)
-            {
-                trackedInventory = itemDisplay.inventory.GetComponent<TrackedInventory>();
-                if (trackedInventory)
-                {
-                    index = (Index)icon.itemIndex;
-                    return true;
-                }
-            }
-            trackedInventory = null;
-            index = default;
-            return false;
-        }
-
-        internal static bool FromEquipmentIcon(GameObject gameObject, out TrackedInventory trackedInventory, out Index index)
-        {
-            if (gameObject.TryGetComponent(out EquipmentIcon icon) && icon.targetInventory && icon.currentDisplayData.equipmentDef != null)
-            {
-                trackedInventory = icon.targetInventory.GetComponent<TrackedInventory>();
-                if (trackedInventory)
-                {
-                    index = (Index)icon.currentDisplayData.equipmentDef.equipmentIndex;
-                    return true;
-                }
-            }
-            trackedInventory = null;
-            index = default;
-            return false;
-        }
-
-        // internally uses ItemIndex slot
-        internal static bool FromSkillIcon(GameObject gameObject, out TrackedInventory trackedInventory, out Index index)
-        {
-            if (gameObject.TryGetComponent(out SkillIcon icon) && icon.playerCharacterMasterController)
-            {
-                trackedInventory = icon.playerCharacterMasterController.GetComponent<TrackedInventory>();
-                if (trackedInventory)
-                {
-                    index = (Index)icon.targetSkillSlot;
-                    return true;
-                }
-            }
-            trackedInventory = null;
-            index = default;
-            return false;
-        }
-
-        internal static bool FromPlayerTooltip(GameObject gameObject, out TrackedInventory trackedInventory)
-        {
-            if (gameObject.TryGetComponent(out PlayerTooltip playerTooltip))
-            {
-                if (playerTooltip.strip)
-                    return playerTooltip.strip.master.TryGetTrackedInventory(false, out trackedInventory);
-                return (trackedInventory = playerTooltip.tracked_inventory);
-            }
-            trackedInventory = null;
-            return false;
         }
     }
 }

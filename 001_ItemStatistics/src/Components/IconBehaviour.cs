@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace ItemStatistics.Components
 {
-	internal static class IconBehaviour
+	public partial class IconBehaviour
 	{
 		internal static bool FromItemIcon(GameObject gameObject, out TrackedInventory trackedInventory, out Index index)
 		{
@@ -48,6 +48,7 @@ namespace ItemStatistics.Components
 			index = default;
 			return false;
 		}
+		// internally uses ItemIndex slot
 		internal static bool FromSkillIcon(GameObject gameObject, out TrackedInventory trackedInventory, out Index index)
 		{
 			if (gameObject.TryGetComponent(out RoR2.UI.SkillIcon skillIcon) && skillIcon.playerCharacterMasterController)

@@ -21,6 +21,7 @@ namespace ItemStatistics.Components
 			// If the attacker is a current gold titan, every member of its team with a tracked
 			// inventory gets the damage under this index, and also as minion damage for the
 			// titan's body.
+			// if double mini mushroom or titan in e.g. mithrix fight
 			if (GoldTitanManager.currentTitans.Count > 0 && GoldTitanManager.currentTitans.Contains(damageReport.attackerMaster))
 			{
 				foreach (var teamComponent in TeamComponent.GetTeamMembers(damageReport.attackerTeamIndex))

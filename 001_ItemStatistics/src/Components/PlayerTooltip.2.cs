@@ -36,8 +36,6 @@ namespace ItemStatistics.Components
             var invisible_image = gameObject.AddComponent<Image>();
             // needed for raycast target
             invisible_image.color = Color.clear;
-            var icon_behaviour = gameObject.AddComponent<IconBehaviour>();
-            icon_behaviour.type = IndexType.Misc;
             // need to update titles every Rebuild()
             Lanrania.HookManager.Hook(typeof(ScoreboardController), nameof(ScoreboardController.Rebuild), (Action<Action<ScoreboardController>, ScoreboardController>)((orig, self) =>
             {

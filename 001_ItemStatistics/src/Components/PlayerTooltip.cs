@@ -42,6 +42,8 @@ namespace ItemStatistics.Components
 			// hovered.
 			var image = g.AddComponent<Image>();
 			image.color = Color.clear;
+			var icon_behaviour = g.AddComponent<IconBehaviour>();
+			icon_behaviour.type = IndexType.Misc;
 		}
 
 		[Hook(typeof(ScoreboardController), nameof(ScoreboardController.Rebuild))]

@@ -20,6 +20,7 @@ namespace ItemStatistics.Components
 			{
 				// An empty chain is built lazily from the index, so reading this property never
 				// returns an empty chain.
+				// assign chain on first access by default
 				if (_procChain.isEmpty)
 				{
 					_procChain = new ProcChain(index);
@@ -42,6 +43,7 @@ namespace ItemStatistics.Components
 
 		public static GameObject CreateInflictor(Index index, ProcChain parentChain = default(ProcChain))
 		{
+			// procced damage statistics require the damage source (inflictor here) is owned by a player master
 			var procInflictor = new GameObject("ProcInflictor", new Type[]
 			{
 				typeof(ProcComponent)
@@ -50,6 +52,7 @@ namespace ItemStatistics.Components
 			procComponent.index = index;
 			procComponent._procChain = new ProcChain(index, parentChain);
 
+			// arbitrary deletion to prevent memory leaks
 			UnityEngine.Object.Destroy(procInflictor, 10f);
 			return procInflictor;
 		}
@@ -62,6 +65,7 @@ namespace ItemStatistics.Components
 				hasHit = true;
 				if (Utils.TryGetTrackedInventory(damageReport.attackerMaster, index.type != IndexType.SkillSlot, out TrackedInventory tracker))
 				{
+					// success stat may not be tracked to minions for some reason on vanilla
 					tracker.TryAddSuccess(index);
 				}
 			}

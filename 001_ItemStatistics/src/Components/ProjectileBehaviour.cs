@@ -10,6 +10,7 @@ using UnityEngine.Networking;
 
 namespace ItemStatistics.Components
 {
+	// required minion ownership of projectiles (not modded for most)
 	public class ProjectileBehaviour : MonoBehaviour
 	{
 		public Projectile projectile;

@@ -35,30 +35,13 @@ namespace ItemStatistics.Components
 			GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
 			MinionOwnership.onMinionOwnerChangedGlobal += OnMinionOwnerChangedGlobal;
 
-			kCmdCmdResetIndex = 2044476181;
-			RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdResetIndex, InvokeCmdCmdResetIndex);
-			kCmdCmdDestroyIndex = -742629686;
-			RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdDestroyIndex, InvokeCmdCmdDestroyIndex);
-			kCmdCmdResetAllTrackers = -1515990785;
-			RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdResetAllTrackers, InvokeCmdCmdResetAllTrackers);
-			kCmdCmdTrimMinions = -283716567;
-			RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdTrimMinions, InvokeCmdCmdTrimMinions);
 
 			kTargetRpcTargetBatchUpdate = -2079331164;
 			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetBatchUpdate, InvokeRpcTargetBatchUpdate);
 			kTargetRpcTargetUpdateStats = 1641313623;
 			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetUpdateStats, InvokeRpcTargetUpdateStats);
-			kTargetRpcTargetResetIndex = 1838566562;
-			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetResetIndex, InvokeRpcTargetResetIndex);
-			kTargetRpcTargetDestroyIndex = -1053277929;
-			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetDestroyIndex, InvokeRpcTargetDestroyIndex);
 			kTargetRpcTargetCopy = -299042156;
 			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetCopy, InvokeRpcTargetCopy);
-			kTargetRpcTargetAddMinion = 1179775160;
-			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetAddMinion, InvokeRpcTargetAddMinion);
-			kTargetRpcTargetResetMinionList = 703934564;
-			RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetResetMinionList, InvokeRpcTargetResetMinionList);
-			NetworkCRC.RegisterBehaviour("TrackedInventory", 0);
 		}
 
 		private void Awake()
@@ -212,37 +195,6 @@ namespace ItemStatistics.Components
 			if (!index_to_tracker.ContainsKey(index))
 			{
 				CreateTracker(index);
-			}
-		}
-
-		public void ResetIndex(Index index)
-		{
-			if (NetworkServer.active)
-			{
-				ref Tracker tracker = ref TryGetTracker(index);
-				if (tracker.IsNotNullRef())
-				{
-					ServerResetIndex(index, ref tracker);
-				}
-			}
-			else if (hasAuthority)
-			{
-				CallCmdResetIndex(index);
-			}
-		}
-
-		public void DestroyIndex(Index index)
-		{
-			if (NetworkServer.active)
-			{
-				if (index_to_tracker.Remove(index))
-				{
-					CallTargetDestroyIndex(TrackModdedUsers.validTargets, index);
-				}
-			}
-			else if (hasAuthority)
-			{
-				CallCmdDestroyIndex(index);
 			}
 		}
 
@@ -553,19 +505,6 @@ namespace ItemStatistics.Components
 			return ret;
 		}
 
-		private void ServerResetIndex(Index index, ref Tracker tracker)
-		{
-			tracker.Reset(in totals);
-			if (TrackModdedUsers.hasTargets)
-			{
-				if (!updated_stats_this_tick)
-				{
-					ServerNetworkStats();
-				}
-				CallTargetResetIndex(TrackModdedUsers.validTargets, index);
-			}
-		}
-
 		private void ServerNetworkStats()
 		{
 			CallTargetUpdateStats(TrackModdedUsers.validTargets, totals, Totals.allDamageDealt);
@@ -605,18 +544,6 @@ namespace ItemStatistics.Components
 		}
 
 		[TargetRpc]
-		private void TargetResetIndex(NetworkConnection[] targets, Index index)
-		{
-			ForceGetTracker(index).Reset(in totals);
-		}
-
-		[TargetRpc]
-		private void TargetDestroyIndex(NetworkConnection[] targets, Index index)
-		{
-			index_to_tracker.Remove(index);
-		}
-
-		[TargetRpc]
 		private void TargetCopy(NetworkConnection[] targets, Index index, byte[] bytes)
 		{
 			ForceGetTracker(index) = MemoryMarshal.Read<Tracker>(bytes);
@@ -627,206 +554,10 @@ namespace ItemStatistics.Components
 		{
 			minions.Add(minion_body);
 		}
-		[TargetRpc]
-		private void TargetResetMinionList(NetworkConnection[] targets)
-		{
-			minions.Clear();
-		}
-
-		[Command]
-		private void CmdResetIndex(Index index)
-		{
-			ResetIndex(index);
-		}
-
-		[Command]
-		private void CmdDestroyIndex(Index index)
-		{
-			DestroyIndex(index);
-		}
-
-		[Command]
-		internal void CmdResetAllTrackers()
-		{
-			List<Index> not_met_reqs = new List<Index>();
-			DictionaryRefEntries<Index, Tracker> enumerator = index_to_tracker.GetRefEntries();
-			while (enumerator.MoveNext())
-			{
-				if (inventory.HasIndex(enumerator.current_key))
-				{
-					ServerResetIndex(enumerator.current_key, ref enumerator.current_value);
-				}
-				else
-				{
-					not_met_reqs.Add(enumerator.current_key);
-				}
-			}
-			foreach (Index index in not_met_reqs)
-			{
-				DestroyIndex(index);
-			}
-
-			CallCmdTrimMinions();
-		}
-
-		[Command]
-		internal void CmdTrimMinions()
-		{
-			BodyIndex[] old_minions = minions.ToArray();
-			minions.Clear();
-			CallTargetResetMinionList(TrackModdedUsers.validTargets);
-
-			MinionOwnership.MinionGroup owned = MinionOwnership.MinionGroup.FindGroup(netId);
-			if (owned != null)
-			{
-				for (int i = 0; i < owned.memberCount; i++)
-				{
-					if (owned.members[i].TryGetComponent(out CharacterMaster component) &&
-						component.bodyPrefab?.GetComponent<CharacterBody>()?.bodyIndex is BodyIndex body_index)
-					{
-						if (!minions.Contains(body_index))
-						{
-							minions.Add(body_index);
-							CallTargetAddMinion(TrackModdedUsers.validTargets, body_index);
-						}
-					}
-				}
-			}
-
-			foreach (BodyIndex body in old_minions) // can't do modify while iterator
-			{
-				if (!minions.Contains(body))
-				{
-					DestroyIndex(body);
-				}
-			}
-		}
 
 
 		private void UNetVersion()
 		{
-		}
-
-		protected static void InvokeCmdCmdResetIndex(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("Command CmdResetIndex called on client.");
-				return;
-			}
-			((TrackedInventory)obj).CmdResetIndex(Index.Deserialize(reader));
-		}
-
-		protected static void InvokeCmdCmdDestroyIndex(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("Command CmdDestroyIndex called on client.");
-				return;
-			}
-			((TrackedInventory)obj).CmdDestroyIndex(Index.Deserialize(reader));
-		}
-
-		protected static void InvokeCmdCmdResetAllTrackers(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("Command CmdResetAllTrackers called on client.");
-				return;
-			}
-			((TrackedInventory)obj).CmdResetAllTrackers();
-		}
-
-		protected static void InvokeCmdCmdTrimMinions(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("Command CmdTrimMinions called on client.");
-				return;
-			}
-			((TrackedInventory)obj).CmdTrimMinions();
-		}
-
-		public void CallCmdResetIndex(Index index)
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("Command function CmdResetIndex called on server.");
-				return;
-			}
-			if (base.isServer)
-			{
-				CmdResetIndex(index);
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)5);
-			networkWriter.WritePackedUInt32((uint)kCmdCmdResetIndex);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			Index.Serialize(networkWriter, index);
-			SendCommandInternal(networkWriter, 0, "CmdResetIndex");
-		}
-
-		public void CallCmdDestroyIndex(Index index)
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("Command function CmdDestroyIndex called on server.");
-				return;
-			}
-			if (base.isServer)
-			{
-				CmdDestroyIndex(index);
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)5);
-			networkWriter.WritePackedUInt32((uint)kCmdCmdDestroyIndex);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			Index.Serialize(networkWriter, index);
-			SendCommandInternal(networkWriter, 0, "CmdDestroyIndex");
-		}
-
-		public void CallCmdResetAllTrackers()
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("Command function CmdResetAllTrackers called on server.");
-				return;
-			}
-			if (base.isServer)
-			{
-				CmdResetAllTrackers();
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)5);
-			networkWriter.WritePackedUInt32((uint)kCmdCmdResetAllTrackers);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			SendCommandInternal(networkWriter, 0, "CmdResetAllTrackers");
-		}
-
-		public void CallCmdTrimMinions()
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("Command function CmdTrimMinions called on server.");
-				return;
-			}
-			if (base.isServer)
-			{
-				CmdTrimMinions();
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)5);
-			networkWriter.WritePackedUInt32((uint)kCmdCmdTrimMinions);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			SendCommandInternal(networkWriter, 0, "CmdTrimMinions");
 		}
 
 		protected static void InvokeRpcTargetBatchUpdate(NetworkBehaviour obj, NetworkReader reader)
@@ -849,26 +580,6 @@ namespace ItemStatistics.Components
 			((TrackedInventory)obj).TargetUpdateStats(null, GeneratedNetworkCode._ReadTotals_None(reader), reader.ReadSingle());
 		}
 
-		protected static void InvokeRpcTargetResetIndex(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("TargetRPC TargetResetIndex called on server.");
-				return;
-			}
-			((TrackedInventory)obj).TargetResetIndex(null, Index.Deserialize(reader));
-		}
-
-		protected static void InvokeRpcTargetDestroyIndex(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("TargetRPC TargetDestroyIndex called on server.");
-				return;
-			}
-			((TrackedInventory)obj).TargetDestroyIndex(null, Index.Deserialize(reader));
-		}
-
 		protected static void InvokeRpcTargetCopy(NetworkBehaviour obj, NetworkReader reader)
 		{
 			if (!NetworkClient.active)
@@ -878,26 +589,6 @@ namespace ItemStatistics.Components
 			}
 			((TrackedInventory)obj).TargetCopy(null, Index.Deserialize(reader), reader.ReadBytesAndSize());
 
-		}
-
-		protected static void InvokeRpcTargetAddMinion(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("TargetRPC TargetAddMinion called on server.");
-				return;
-			}
-			((TrackedInventory)obj).TargetAddMinion(null, (BodyIndex)reader.ReadPackedUInt32());
-		}
-
-		protected static void InvokeRpcTargetResetMinionList(NetworkBehaviour obj, NetworkReader reader)
-		{
-			if (!NetworkClient.active)
-			{
-				Debug.LogError("TargetRPC TargetResetMinionList called on server.");
-				return;
-			}
-			((TrackedInventory)obj).TargetResetMinionList(null);
 		}
 
 		public void CallTargetBatchUpdate(NetworkConnection[] targets, SerializationBuffer buffer)
@@ -957,62 +648,6 @@ namespace ItemStatistics.Components
 			}
 		}
 
-		public void CallTargetResetIndex(NetworkConnection[] targets, Index index)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("TargetRPC Function TargetResetIndex called on client.");
-				return;
-			}
-			if (targets.Length == 0)
-			{
-				return;
-			}
-			if (targets[0] is ULocalConnectionToServer)
-			{
-				Debug.LogError("TargetRPC Function TargetResetIndex called on connection to server");
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)2);
-			networkWriter.WritePackedUInt32((uint)kTargetRpcTargetResetIndex);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			Index.Serialize(networkWriter, index);
-			for (int i = 0; i < targets.Length; i++)
-			{
-				SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetResetIndex");
-			}
-		}
-
-		public void CallTargetDestroyIndex(NetworkConnection[] targets, Index index)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("TargetRPC Function TargetDestroyIndex called on client.");
-				return;
-			}
-			if (targets.Length == 0)
-			{
-				return;
-			}
-			if (targets[0] is ULocalConnectionToServer)
-			{
-				Debug.LogError("TargetRPC Function TargetDestroyIndex called on connection to server");
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)2);
-			networkWriter.WritePackedUInt32((uint)kTargetRpcTargetDestroyIndex);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			Index.Serialize(networkWriter, index);
-			for (int i = 0; i < targets.Length; i++)
-			{
-				SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetDestroyIndex");
-			}
-		}
-
 		public void CallTargetCopy(NetworkConnection[] targets, Index index, byte[] bytes)
 		{
 			if (!NetworkServer.active)
@@ -1042,83 +677,10 @@ namespace ItemStatistics.Components
 			}
 		}
 
-		public void CallTargetAddMinion(NetworkConnection[] targets, BodyIndex minion_body)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("TargetRPC Function TargetAddMinion called on client.");
-				return;
-			}
-			if (targets.Length == 0)
-			{
-				return;
-			}
-			if (targets[0] is ULocalConnectionToServer)
-			{
-				Debug.LogError("TargetRPC Function TargetAddMinion called on connection to server");
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)2);
-			networkWriter.WritePackedUInt32((uint)kTargetRpcTargetAddMinion);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			networkWriter.WritePackedUInt32((uint)minion_body);
-			for (int i = 0; i < targets.Length; i++)
-			{
-				SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetAddMinion");
-			}
-		}
-
-		public void CallTargetResetMinionList(NetworkConnection[] targets)
-		{
-			if (!NetworkServer.active)
-			{
-				Debug.LogError("TargetRPC Function TargetResetMinionList called on client.");
-				return;
-			}
-			if (targets.Length == 0)
-			{
-				return;
-			}
-			if (targets[0] is ULocalConnectionToServer)
-			{
-				Debug.LogError("TargetRPC Function TargetResetMinionList called on connection to server");
-				return;
-			}
-			NetworkWriter networkWriter = new NetworkWriter();
-			networkWriter.Write((short)0);
-			networkWriter.Write((short)2);
-			networkWriter.WritePackedUInt32((uint)kTargetRpcTargetResetMinionList);
-			networkWriter.Write(GetComponent<NetworkIdentity>().netId);
-			for (int i = 0; i < targets.Length; i++)
-			{
-				SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetResetMinionList");
-			}
-		}
-
-		public override bool OnSerialize(NetworkWriter writer, bool forceAll)
-		{
-			bool result = default;
-			return result;
-		}
-
-		public override void OnDeserialize(NetworkReader reader, bool initialState)
-		{
-		}
-
 		private static int kTargetRpcTargetBatchUpdate;
 		private static int kTargetRpcTargetUpdateStats;
-		private static int kTargetRpcTargetResetIndex;
-		private static int kTargetRpcTargetDestroyIndex;
 		private static int kTargetRpcTargetCopy;
-		private static int kTargetRpcTargetAddMinion;
-		private static int kTargetRpcTargetResetMinionList;
 
-		private static int kCmdCmdResetIndex;
-		private static int kCmdCmdDestroyIndex;
-		private static int kCmdCmdResetAllTrackers;
-		private static int kCmdCmdTrimMinions;
 		#endregion
 	}
 }

@@ -38,7 +38,7 @@ namespace ItemStatistics.Components
         /// adds each new body once and tells clients through TargetAddMinion, and the portion
         /// tooltip sorts this list by damage.
         /// </summary>
-        private readonly List<BodyIndex> minions = new(); 
+        internal readonly List<BodyIndex> minions = new(); 
         /// <summary>
         /// Per-master totals; their damage history is compared against the global totals to get
         /// this player's portion.
@@ -95,6 +95,25 @@ namespace ItemStatistics.Components
         {
             GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
             MinionOwnership.onMinionOwnerChangedGlobal += OnMinionOwnerChangedGlobal;
+
+            kCmdCmdResetIndex = 2044476181;
+            RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdResetIndex, InvokeCmdCmdResetIndex);
+            kCmdCmdDestroyIndex = -742629686;
+            RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdDestroyIndex, InvokeCmdCmdDestroyIndex);
+            kCmdCmdResetAllTrackers = -1515990785;
+            RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdResetAllTrackers, InvokeCmdCmdResetAllTrackers);
+            kCmdCmdTrimMinions = -283716567;
+            RegisterCommandDelegate(typeof(TrackedInventory), kCmdCmdTrimMinions, InvokeCmdCmdTrimMinions);
+
+            kTargetRpcTargetResetIndex = 1838566562;
+            RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetResetIndex, InvokeRpcTargetResetIndex);
+            kTargetRpcTargetDestroyIndex = -1053277929;
+            RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetDestroyIndex, InvokeRpcTargetDestroyIndex);
+            kTargetRpcTargetAddMinion = 1179775160;
+            RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetAddMinion, InvokeRpcTargetAddMinion);
+            kTargetRpcTargetResetMinionList = 703934564;
+            RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetResetMinionList, InvokeRpcTargetResetMinionList);
+            NetworkCRC.RegisterBehaviour("TrackedInventory", 0);
         }
 
         /// <summary>
@@ -356,36 +375,108 @@ namespace ItemStatistics.Components
             }
         }
 
+        public void ResetIndex(Index index)
+        {
+            if (NetworkServer.active)
+            {
+                ref Storage.Tracker tracker = ref TryGetTracker(index);
+                if (tracker.IsNotNullRef())
+                {
+                    ServerResetIndex(index, ref tracker);
+                }
+            }
+            else if (hasAuthority)
+            {
+                CallCmdResetIndex(index);
+            }
+        }
+
+        public void DestroyIndex(Index index)
+        {
+            if (NetworkServer.active)
+            {
+                if (index_to_tracker.Remove(index))
+                {
+                    CallTargetDestroyIndex(TrackModdedUsers.validTargets, index);
+                }
+            }
+            else if (hasAuthority)
+            {
+                CallCmdDestroyIndex(index);
+            }
+        }
+
         /// <summary>
         /// Only adds trackers: items dropped or equipment swapped out keep their trackers and data.
         /// Every catalog item is scanned, and only items with an effective count and a registered
         /// def get one.
+        /// When Reset on Stack Changed is not Never, items and equipment no longer held lose their
+        /// trackers instead (the gold titan item excepted).
         /// </summary>
         void OnInventoryChangedServer()
         {
+            bool track_always = Config.resetOnStackChanged.Value == Config.ResetMode.Never;
             var inventory = this.inventory;
 
             for (var item = (ItemIndex)0; item < (ItemIndex)ItemCatalog.itemCount; item++)
             {
                 Index index = item;
-                if (inventory.GetItemCountEffective(item) > 0 && ItemStatisticsPlugin.indexToDef.ContainsKey(index))
+                if (track_always)
                 {
-                    EnsureTracker(index);
+                    if (inventory.GetItemCountEffective(item) > 0 && ItemStatisticsPlugin.indexToDef.ContainsKey(index))
+                    {
+                        EnsureTracker(index);
+                    }
+                }
+                else
+                {
+                    if (ItemStatisticsPlugin.indexToDef.ContainsKey(index))
+                    {
+                        if (inventory.GetItemCountEffective(item) > 0)
+                        {
+                            EnsureTracker(index);
+                        }
+                        else if (item != RoR2Content.Items.TitanGoldDuringTP.itemIndex)
+                        {
+                            DestroyIndex(index);
+                        }
+                    }
                 }
             }
 
-            // Walks every slot of every equipment set, not just the active set.
-            for (uint i = 0; i < inventory.equipmentSlotCount; i++)
+            if (track_always)
             {
-                for (uint j = 0; j < inventory.equipmentSetCount; j++)
+                // Walks every slot of every equipment set, not just the active set.
+                for (uint i = 0; i < inventory.equipmentSlotCount; i++)
                 {
-                    var location = new EquipmentLocation { slot = i, set = j };
-                    if (inventory.GetEquipment(ref location).equipmentIndex is { } equipment and not EquipmentIndex.None)
+                    for (uint j = 0; j < inventory.equipmentSetCount; j++)
                     {
-                        Index index = equipment;
-                        if (ItemStatisticsPlugin.indexToDef.ContainsKey(index))
+                        var location = new EquipmentLocation { slot = i, set = j };
+                        if (inventory.GetEquipment(ref location).equipmentIndex is { } equipment and not EquipmentIndex.None)
+                        {
+                            Index index = equipment;
+                            if (ItemStatisticsPlugin.indexToDef.ContainsKey(index))
+                            {
+                                EnsureTracker(index);
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                foreach (EquipmentIndex equipment_index in EquipmentCatalog.allEquipment)
+                {
+                    Index index = equipment_index;
+                    if (ItemStatisticsPlugin.indexToDef.ContainsKey(index))
+                    {
+                        if (inventory.HasEquipment(equipment_index))
                         {
                             EnsureTracker(index);
+                        }
+                        else
+                        {
+                            DestroyIndex(index);
                         }
                     }
                 }
@@ -806,7 +897,399 @@ namespace ItemStatistics.Components
         /// </summary>
         static void LogInvalid(Index index, in Storage.Tracker tracker, TrackerFlags requiredFlag, [CallerMemberName] string caller = "")
         {
-            Lanrania.log.error($"Invalid call '{caller}' on {index}. Requires flag {requiredFlag}, but tracker is {(tracker.IsNullRef() ? "null" : tracker.flags)}");
+            Lanrania.log.error($"Invalid call '{caller}' on {index}. Requires flag {requiredFlag}, but tracker is {(UnsafeUtils.IsNullRef(in tracker) ? "null" : tracker.flags)}");
         }
+
+        private void ServerResetIndex(Index index, ref Storage.Tracker tracker)
+        {
+            tracker.Reset();
+            if (TrackModdedUsers.hasTargets)
+            {
+                CallTargetResetIndex(TrackModdedUsers.validTargets, index);
+            }
+        }
+
+        #region NETWORK GENERATED CODE!
+
+        [TargetRpc]
+        private void TargetResetIndex(NetworkConnection[] targets, Index index)
+        {
+            ForceGetTracker(index).Reset();
+        }
+
+        [TargetRpc]
+        private void TargetDestroyIndex(NetworkConnection[] targets, Index index)
+        {
+            index_to_tracker.Remove(index);
+        }
+
+        [TargetRpc]
+        private void TargetResetMinionList(NetworkConnection[] targets)
+        {
+            minions.Clear();
+        }
+
+        [Command]
+        private void CmdResetIndex(Index index)
+        {
+            ResetIndex(index);
+        }
+
+        [Command]
+        private void CmdDestroyIndex(Index index)
+        {
+            DestroyIndex(index);
+        }
+
+        [Command]
+        internal void CmdResetAllTrackers()
+        {
+            List<Index> not_met_reqs = new List<Index>();
+            DictionaryRefEntries<Index, Storage.Tracker> enumerator = index_to_tracker.GetRefEntries();
+            while (enumerator.MoveNext())
+            {
+                if (inventory.HasIndex(enumerator.current_key))
+                {
+                    ServerResetIndex(enumerator.current_key, ref enumerator.current_value);
+                }
+                else
+                {
+                    not_met_reqs.Add(enumerator.current_key);
+                }
+            }
+            foreach (Index index in not_met_reqs)
+            {
+                DestroyIndex(index);
+            }
+
+            CallCmdTrimMinions();
+        }
+
+        [Command]
+        internal void CmdTrimMinions()
+        {
+            BodyIndex[] old_minions = minions.ToArray();
+            minions.Clear();
+            CallTargetResetMinionList(TrackModdedUsers.validTargets);
+
+            MinionOwnership.MinionGroup owned = MinionOwnership.MinionGroup.FindGroup(netId);
+            if (owned != null)
+            {
+                for (int i = 0; i < owned.memberCount; i++)
+                {
+                    if (owned.members[i].TryGetComponent(out CharacterMaster component) &&
+                        component.bodyPrefab?.GetComponent<CharacterBody>()?.bodyIndex is BodyIndex body_index)
+                    {
+                        if (!minions.Contains(body_index))
+                        {
+                            minions.Add(body_index);
+                            CallTargetAddMinion(TrackModdedUsers.validTargets, body_index);
+                        }
+                    }
+                }
+            }
+
+            foreach (BodyIndex body in old_minions) // can't do modify while iterator
+            {
+                if (!minions.Contains(body))
+                {
+                    DestroyIndex(body);
+                }
+            }
+        }
+
+        protected static void InvokeCmdCmdResetIndex(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("Command CmdResetIndex called on client.");
+                return;
+            }
+            ((TrackedInventory)obj).CmdResetIndex(Index.Deserialize(reader));
+        }
+
+        protected static void InvokeCmdCmdDestroyIndex(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("Command CmdDestroyIndex called on client.");
+                return;
+            }
+            ((TrackedInventory)obj).CmdDestroyIndex(Index.Deserialize(reader));
+        }
+
+        protected static void InvokeCmdCmdResetAllTrackers(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("Command CmdResetAllTrackers called on client.");
+                return;
+            }
+            ((TrackedInventory)obj).CmdResetAllTrackers();
+        }
+
+        protected static void InvokeCmdCmdTrimMinions(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("Command CmdTrimMinions called on client.");
+                return;
+            }
+            ((TrackedInventory)obj).CmdTrimMinions();
+        }
+
+        public void CallCmdResetIndex(Index index)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("Command function CmdResetIndex called on server.");
+                return;
+            }
+            if (base.isServer)
+            {
+                CmdResetIndex(index);
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)5);
+            networkWriter.WritePackedUInt32((uint)kCmdCmdResetIndex);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            Index.Serialize(networkWriter, index);
+            SendCommandInternal(networkWriter, 0, "CmdResetIndex");
+        }
+
+        public void CallCmdDestroyIndex(Index index)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("Command function CmdDestroyIndex called on server.");
+                return;
+            }
+            if (base.isServer)
+            {
+                CmdDestroyIndex(index);
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)5);
+            networkWriter.WritePackedUInt32((uint)kCmdCmdDestroyIndex);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            Index.Serialize(networkWriter, index);
+            SendCommandInternal(networkWriter, 0, "CmdDestroyIndex");
+        }
+
+        public void CallCmdResetAllTrackers()
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("Command function CmdResetAllTrackers called on server.");
+                return;
+            }
+            if (base.isServer)
+            {
+                CmdResetAllTrackers();
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)5);
+            networkWriter.WritePackedUInt32((uint)kCmdCmdResetAllTrackers);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            SendCommandInternal(networkWriter, 0, "CmdResetAllTrackers");
+        }
+
+        public void CallCmdTrimMinions()
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("Command function CmdTrimMinions called on server.");
+                return;
+            }
+            if (base.isServer)
+            {
+                CmdTrimMinions();
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)5);
+            networkWriter.WritePackedUInt32((uint)kCmdCmdTrimMinions);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            SendCommandInternal(networkWriter, 0, "CmdTrimMinions");
+        }
+
+        protected static void InvokeRpcTargetResetIndex(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("TargetRPC TargetResetIndex called on server.");
+                return;
+            }
+            ((TrackedInventory)obj).TargetResetIndex(null, Index.Deserialize(reader));
+        }
+
+        protected static void InvokeRpcTargetDestroyIndex(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("TargetRPC TargetDestroyIndex called on server.");
+                return;
+            }
+            ((TrackedInventory)obj).TargetDestroyIndex(null, Index.Deserialize(reader));
+        }
+
+        protected static void InvokeRpcTargetAddMinion(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("TargetRPC TargetAddMinion called on server.");
+                return;
+            }
+            ((TrackedInventory)obj).TargetAddMinion(null, (BodyIndex)reader.ReadPackedUInt32());
+        }
+
+        protected static void InvokeRpcTargetResetMinionList(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("TargetRPC TargetResetMinionList called on server.");
+                return;
+            }
+            ((TrackedInventory)obj).TargetResetMinionList(null);
+        }
+
+        public void CallTargetResetIndex(NetworkConnection[] targets, Index index)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("TargetRPC Function TargetResetIndex called on client.");
+                return;
+            }
+            if (targets.Length == 0)
+            {
+                return;
+            }
+            if (targets[0] is ULocalConnectionToServer)
+            {
+                Debug.LogError("TargetRPC Function TargetResetIndex called on connection to server");
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)2);
+            networkWriter.WritePackedUInt32((uint)kTargetRpcTargetResetIndex);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            Index.Serialize(networkWriter, index);
+            for (int i = 0; i < targets.Length; i++)
+            {
+                SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetResetIndex");
+            }
+        }
+
+        public void CallTargetDestroyIndex(NetworkConnection[] targets, Index index)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("TargetRPC Function TargetDestroyIndex called on client.");
+                return;
+            }
+            if (targets.Length == 0)
+            {
+                return;
+            }
+            if (targets[0] is ULocalConnectionToServer)
+            {
+                Debug.LogError("TargetRPC Function TargetDestroyIndex called on connection to server");
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)2);
+            networkWriter.WritePackedUInt32((uint)kTargetRpcTargetDestroyIndex);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            Index.Serialize(networkWriter, index);
+            for (int i = 0; i < targets.Length; i++)
+            {
+                SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetDestroyIndex");
+            }
+        }
+
+        public void CallTargetAddMinion(NetworkConnection[] targets, BodyIndex minion_body)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("TargetRPC Function TargetAddMinion called on client.");
+                return;
+            }
+            if (targets.Length == 0)
+            {
+                return;
+            }
+            if (targets[0] is ULocalConnectionToServer)
+            {
+                Debug.LogError("TargetRPC Function TargetAddMinion called on connection to server");
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)2);
+            networkWriter.WritePackedUInt32((uint)kTargetRpcTargetAddMinion);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            networkWriter.WritePackedUInt32((uint)minion_body);
+            for (int i = 0; i < targets.Length; i++)
+            {
+                SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetAddMinion");
+            }
+        }
+
+        public void CallTargetResetMinionList(NetworkConnection[] targets)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("TargetRPC Function TargetResetMinionList called on client.");
+                return;
+            }
+            if (targets.Length == 0)
+            {
+                return;
+            }
+            if (targets[0] is ULocalConnectionToServer)
+            {
+                Debug.LogError("TargetRPC Function TargetResetMinionList called on connection to server");
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)2);
+            networkWriter.WritePackedUInt32((uint)kTargetRpcTargetResetMinionList);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            for (int i = 0; i < targets.Length; i++)
+            {
+                SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetResetMinionList");
+            }
+        }
+
+        public override bool OnSerialize(NetworkWriter writer, bool forceAll)
+        {
+            bool result = default;
+            return result;
+        }
+
+        public override void OnDeserialize(NetworkReader reader, bool initialState)
+        {
+        }
+
+        private static int kTargetRpcTargetResetIndex;
+        private static int kTargetRpcTargetDestroyIndex;
+        private static int kTargetRpcTargetAddMinion;
+        private static int kTargetRpcTargetResetMinionList;
+
+        private static int kCmdCmdResetIndex;
+        private static int kCmdCmdDestroyIndex;
+        private static int kCmdCmdResetAllTrackers;
+        private static int kCmdCmdTrimMinions;
+        #endregion
     }
 }

@@ -134,24 +134,6 @@ namespace ItemStatistics.Hooks {
             else log.LogErrorCaller(c, "failed find");
         }
 
-        [Hook(typeof(MPInputModule), nameof(MPInputModule.GetMousePointerEventData))]
-        static RoR2.UI.MPInputModule.MouseState CheckResetKey_On_MPInputModule_GetMousePointerEventData(Func<MPInputModule, int, int, RoR2.UI.MPInputModule.MouseState> orig, MPInputModule self, int playerid, int mouseIndex) {
-            var result = orig(self, playerid, mouseIndex);
-
-            if (result is not null && Utilities.IsKeyDown(Config.resetSpamKey.Value, false)) {
-                ExecuteEvents.GetEventChain(result.GetButtonState(PointerEventData.InputButton.Left).eventData.buttonData.pointerCurrentRaycast.gameObject,
-                    ExecuteEvents.s_InternalTransformList);
-
-                foreach (var item in ExecuteEvents.s_InternalTransformList) {
-                    var icon = item.gameObject.GetComponent<IconBehaviour>();
-
-                    if (icon) icon.ResetItem();
-                }
-            }
-
-            return result;
-        }
-
         [Hook(typeof(StatManager), nameof(StatManager.ProcessDamageEvents))]
         static void DamageAsFloat_IL_StatManager_ProcessDamageEvents(MonoMod.Cil.ILContext il) {
             var c = new MonoMod.Cil.ILCursor(il);
@@ -226,12 +208,6 @@ namespace ItemStatistics.Hooks {
                 else log.LogErrorCaller(c, "Ldarg");
             }
             else log.LogErrorCaller(c, "damageDealt");
-        }
-
-        [Hook(typeof(ItemIcon), nameof(ItemIcon.ItemClicked))]
-        static void BlockDropKey_On_ItemIcon_ItemClicked(Action<ItemIcon> orig, ItemIcon self) {
-            if (!Input.GetKeyDown(KeyCode.Mouse1) && !Utilities.IsKeyDown(Config.resetSpamKey.Value, false))
-                orig(self);
         }
     }
 }

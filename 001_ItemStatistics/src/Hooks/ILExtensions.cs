@@ -32,8 +32,12 @@ namespace ItemStatistics.Hooks
         public static Type DLC2Item => typeof(DLC2Content.Items);
         /// <summary> RoR2.DLC3Content.Items </summary>
         public static Type DLC3Item => typeof(DLC3Content.Items);
+        /// <summary> RoR2.DLC4Content.Items </summary>
+        public static Type DLC4Item => typeof(DLC4Content.Items);
         /// <summary> RoR2.SkillSlot </summary>
         public static Type TypeSkill => typeof(SkillSlot);
+
+        public const BindingFlags BIND_ALL = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         /// <summary> Invalidates (only if attacker has is being tracked) <para/>
         /// Must be called before the item count check for most items </summary>
@@ -171,7 +175,7 @@ namespace ItemStatistics.Hooks
 
         internal static void DoDelayBlastSource(
             this ILCursor c,
-            Type index_type, string index_name, bool inherit_chain)
+            Type index_type, string index_name, bool inherit_chain = false)
         {
             if (c.TryGotoNext(a => a.MatchStfld<DelayBlast>("attacker"))
                 && c.TryGotoNext(MoveType.After, a => a.MatchLdloc(out _) || a.MatchDup()))
@@ -272,11 +276,11 @@ namespace ItemStatistics.Hooks
             c.Emit(OpCodes.Ldc_I4, (int)skillSlot);
             c.Emit(OpCodes.Newobj, typeof(Index).GetConstructor(new[] { typeof(SkillSlot) }));
         }
-        public static void EmitIndex(this ILCursor c, short index, IndexType indexType)
+        public static void EmitIndex(this ILCursor c, IndexType indexType, short index)
         {
-            c.Emit(OpCodes.Ldc_I4, (int)index);
             c.Emit(OpCodes.Ldc_I4, (int)indexType);
-            c.Emit(OpCodes.Newobj, typeof(Index).GetConstructor(new[] { typeof(short), typeof(IndexType) }));
+            c.Emit(OpCodes.Ldc_I4, (int)index);
+            c.Emit(OpCodes.Newobj, typeof(Index).GetConstructor(new[] { typeof(IndexType), typeof(short) }));
         }
         public static void EmitSourceInflictor(this ILCursor c, Type index_type, string index_name, bool inherit_static)
         {
@@ -403,7 +407,7 @@ namespace ItemStatistics.Hooks
         {
             return a.MatchCallOrCallvirt<ProcChainMask>(nameof(ProcChainMask.AddProc));
         }
-        public static bool ILAddTimedBuff(Instruction a)
+        public static bool ILAddTimedBuff(this Instruction a)
         {
             return a.MatchCallOrCallvirt<CharacterBody>(nameof(CharacterBody.AddTimedBuff));
         }
@@ -416,7 +420,7 @@ namespace ItemStatistics.Hooks
             return a.MatchCallOrCallvirt(typeof(Util), nameof(Util.CheckRoll));
         }
 
-        public static bool ILOnHitProcDamage(Instruction a)
+        public static bool ILOnHitProcDamage(this Instruction a)
         {
             return a.MatchCallOrCallvirt(typeof(Util).GetMethod("OnHitProcDamage"));
         }
@@ -426,7 +430,7 @@ namespace ItemStatistics.Hooks
             return a.MatchCallOrCallvirt(typeof(ProjectileManager).FullName, nameof(ProjectileManager.FireProjectile));
         }
 
-        public static bool ILInflictDot(Instruction a)
+        public static bool ILInflictDot(this Instruction a)
         {
             return a.MatchCallOrCallvirt(typeof(DotController).FullName, nameof(DotController.InflictDot));
         }

@@ -1,12 +1,3 @@
-global using On;
-global using Mono.Cecil.Cil;
-global using MonoMod.Cil;
-global using Lanrania;
-global using UnityEngine;
-global using UnityEngine.Networking;
-global using static ItemStatistics.PluginInfo;
-global using static RoR2.DotController;
-
 namespace ItemStatistics.Hooks;
 
 [Hook]

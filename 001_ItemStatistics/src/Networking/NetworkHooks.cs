@@ -64,6 +64,7 @@ internal static class NetworkHooks
     dmd.RemoveOriginalMethod();
     using ILContext il = new(dmd.Definition);
     ILCursor cursor = new(il);
+    //replace the usage of readingMessage.reader with readingReader
     while (cursor.TryGotoNext(a => a.MatchLdfld<NetworkMessage>("reader"))) cursor.Remove();
     cursor.Index = 0;
     var infovar = il.Body.Variables.First(a => a.VariableType.Name == "DamageInfo");
@@ -74,6 +75,7 @@ internal static class NetworkHooks
     }
     // Right after the DamageInfo local is stored, this emits info.source_inflictor = new
     // SourceInflictor(index) from the appended argument.
+    //info.source_inflictor = new SourceInflictor(source_index);
     cursor.Emit(OpCodes.Ldloc, infovar);
     cursor.Emit(OpCodes.Ldarg_1);
     cursor.Emit(OpCodes.Newobj, typeof(SourceInflictor).GetConstructor(new[] { typeof(Index) }));
@@ -91,6 +93,8 @@ internal static class NetworkHooks
     ILLabel branch_end = null;
     // Finds the end of the client-ready branch, used to skip the game's send, then the point right
     // after the bullet message is finished.
+    //after the `ClientScene.ready` branch, after next FinishMessage
+    //if(isModdedServer && attack.source_inflictor != null) TrackModdedUsers.localUser.CallCmdBulletAttack(new BulletMessage(messageWriter, attack))
     if (!cursor.TryGotoNext(MoveType.After,
       a => a.MatchCallOrCallvirt(typeof(ClientScene), "get_" + nameof(ClientScene.ready)),
       a => a.MatchBrfalse(out branch_end)) ||
@@ -137,9 +141,13 @@ internal static class NetworkHooks
     // Steps past ldarg.0 and loads the argument's overlap_attack. The incomingMessage load becomes
     // a store, so that static is set straight from the argument, and the ReadMessage call is
     // removed.
+    //move past load argument 0
     cursor.Index += 1;
+    //use overlap_attack instead
     cursor.Emit<OverlapMessage>(OpCodes.Ldfld, nameof(OverlapMessage.overlap_attack));
+    //since the message is already loaded, we can use a store operation to assign it to the incoming instance data
     cursor.Next.OpCode = OpCodes.Stsfld;
+    //remove the ReadMessage call
     cursor.Index += 1;
     cursor.Remove();
     modified_HandleOverlapAttackHits = dmd.Generate().CreateDelegate<Action<OverlapMessage>>();
@@ -160,6 +168,7 @@ internal static class NetworkHooks
   [Hook(typeof(OverlapAttack), nameof(OverlapAttack.ProcessHits))]
   private static void NetworkSource_IL_OverlapAttack_ProcessHits(ILContext il)
   {
+    //wrap from after the `NetworkServer.active` check up to after PerformDamageServer in a source context
     ILCursor cursor = new(il);
     if (!cursor.TryGotoNext(MoveType.After,
       a => a.MatchCall<OverlapAttack>(nameof(OverlapAttack.PerformDamageServer))))
@@ -221,16 +230,19 @@ internal static class NetworkHooks
   /// <summary>
   /// Host side: when OverlapSourceContext.current holds an index, the new DamageInfo gets a
   /// SourceInflictor built from it; with Index.none it is left as it was.
+  /// Replaces DamageInfo.source_inflictor with a new SourceInflictor built from OverlapSourceContext.current when it has a value
   /// </summary>
   [Hook(typeof(OverlapAttack), nameof(OverlapAttack.PerformDamageServer))]
   private static void PassSource_IL_OverlapAttack_PerformDamage(ILContext il)
   {
     ILCursor cursor = new(il);
+    //stloc.s DamageInfo
     var infovar = il.Body.Variables.First(a => a.VariableType.Name == "DamageInfo");
     if (!cursor.TryGotoNext(MoveType.After, a => a.MatchStloc(infovar.Index)))
     { log.LogErrorCaller(cursor, "overlap networking"); return; }
     var branch_end = cursor.MarkLabelBefore();
     cursor.Emit<OverlapSourceContext>(OpCodes.Ldsflda, nameof(OverlapSourceContext.current));
+    //if(!OverlapSourceContext.has_value) (becomes) goto skipnew
     cursor.Emit<Index>(OpCodes.Call, "get_" + nameof(Index.isNotNone));
     cursor.Emit(OpCodes.Brfalse, branch_end);
     cursor.Emit(OpCodes.Ldloc, infovar);

@@ -9,6 +9,9 @@ using UnityEngine.Networking;
 
 namespace ItemStatistics.Networking;
 
+/// <summary>
+/// Custom network encoding for OverlapAttack's arguments to pass the source index.
+/// </summary>
 public readonly struct OverlapMessage
 {
   internal readonly Index source_index;

@@ -32,9 +32,9 @@ internal static class TrackerUtils
     return (time_min, time_max);
   }
   internal static ref HistoryTuple<uint, uint> as_tuple(this in Tracker tracker) =>
-    ref tracker.recast<Tracker, HistoryTuple<uint, uint>>(); // this is a bit cursed but safe as long as 
+    ref UnsafeUtils.As<Tracker, HistoryTuple<uint, uint>>(in tracker); // this is a bit cursed but safe as long as 
   internal static ref HistoryTuple<float, uint> as_tuple(this in Totals totals) =>
-    ref totals.recast<Totals, HistoryTuple<float, uint>>(); // both structs have the same underlying types
+    ref UnsafeUtils.As<Totals, HistoryTuple<float, uint>>(in totals); // both structs have the same underlying types
   internal static bool add_value_to_history(List<float> time_data, List<float> value_data, float value)
   {
     var count = time_data.Count;
