@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using Lanrania;
-using ItemStatistics.Bases;
 using ItemStatistics.Components;
 using RoR2;
 using RoR2.Skills;
@@ -18,7 +17,8 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
-using static ItemStatistics.Components.SetupDef;
+
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
 
 namespace ItemStatistics
 {
@@ -50,6 +50,8 @@ namespace ItemStatistics
             ItemStatistics.Config.DoConfig(Config);
 
             ModifyAddressablesAsync();
+
+            GuiManager.Setup();
 
             var stopwatch = Stopwatch.StartNew();
 

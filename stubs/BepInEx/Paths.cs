@@ -10,6 +10,7 @@ namespace BepInEx
         public static string BepInExRootPath { get; private set; }
         public static string PatcherPluginPath { get; private set; }
         public static string PluginPath { get; private set; }
+        public static string ConfigPath { get; private set; }
 
         public static void SetGameRoot(string gameRoot)
         {
@@ -18,6 +19,7 @@ namespace BepInEx
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             PatcherPluginPath = Path.Combine(BepInExRootPath, "patchers");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            ConfigPath = Path.Combine(BepInExRootPath, "config");
         }
     }
 }

@@ -130,7 +130,7 @@ namespace ItemStatistics.Components
                     if (tinv.inventory.GetItemCountEffective((RoR2.ItemIndex)SSitem.index) > 0)
                     {
                         tinv.AddDamage(SSitem, new_damage);
-                        tinv.totals.damageDealt += new_damage;
+                        tinv.totals.add_damage(new_damage);
                     }
                 }
             }

@@ -113,6 +113,8 @@ namespace ItemStatistics.Components
             RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetAddMinion, InvokeRpcTargetAddMinion);
             kTargetRpcTargetResetMinionList = 703934564;
             RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetResetMinionList, InvokeRpcTargetResetMinionList);
+            kTargetRpcTargetUpdateAll = -2079331164;
+            RegisterRpcDelegate(typeof(TrackedInventory), kTargetRpcTargetUpdateAll, InvokeRpcTargetUpdateAll);
             NetworkCRC.RegisterBehaviour("TrackedInventory", 0);
         }
 
@@ -335,6 +337,16 @@ namespace ItemStatistics.Components
         /// would fail.
         /// </summary>
         public ref Storage.Tracker TryGetTracker(Index index) => ref index_to_tracker.GetValueRefOrNullRef(index);
+
+        /// <summary>
+        /// Like TryGetTracker, but creates the tracker when it is missing; the ref is null only
+        /// when CreateTracker refuses the index.
+        /// </summary>
+        public ref Storage.Tracker ForceGetTracker(Index index)
+        {
+            ref var tracker = ref TryGetTracker(index);
+            return ref Utils.IsNotNullRef(ref tracker) ? ref tracker : ref CreateTracker(index);
+        }
 
         /// <summary>
         /// Flags come from the registered def; a body without a def gets a damage-only tracker; any
@@ -560,7 +572,7 @@ namespace ItemStatistics.Components
 
                 ref var e_target = ref array[i++];
                 (e_target._data.time_history, e_target._data.value_history) = (p.time_history, p.damageDealt);
-                e_target.index = new(IndexType.Permanent, j);
+                e_target.index = new(IndexType.Permanent, (short)j);
 
                 e_target._portion = total_in_range(p.time_history, p.damageDealt) / total;
             }
@@ -1150,6 +1162,16 @@ namespace ItemStatistics.Components
             ((TrackedInventory)obj).TargetAddMinion(null, (BodyIndex)reader.ReadPackedUInt32());
         }
 
+        protected static void InvokeRpcTargetUpdateAll(NetworkBehaviour obj, NetworkReader reader)
+        {
+            if (!NetworkClient.active)
+            {
+                Debug.LogError("TargetRPC TargetUpdateAll called on server.");
+                return;
+            }
+            ((TrackedInventory)obj).TargetUpdateAll(null, SerializationBuffer.Deserialize(reader));
+        }
+
         protected static void InvokeRpcTargetResetMinionList(NetworkBehaviour obj, NetworkReader reader)
         {
             if (!NetworkClient.active)
@@ -1244,6 +1266,34 @@ namespace ItemStatistics.Components
             }
         }
 
+        public void CallTargetUpdateAll(NetworkConnection[] targets, SerializationBuffer buffer)
+        {
+            if (!NetworkServer.active)
+            {
+                Debug.LogError("TargetRPC Function TargetUpdateAll called on client.");
+                return;
+            }
+            if (targets.Length == 0)
+            {
+                return;
+            }
+            if (targets[0] is ULocalConnectionToServer)
+            {
+                Debug.LogError("TargetRPC Function TargetUpdateAll called on connection to server");
+                return;
+            }
+            NetworkWriter networkWriter = new NetworkWriter();
+            networkWriter.Write((short)0);
+            networkWriter.Write((short)2);
+            networkWriter.WritePackedUInt32((uint)kTargetRpcTargetUpdateAll);
+            networkWriter.Write(GetComponent<NetworkIdentity>().netId);
+            SerializationBuffer.Serialize(networkWriter, buffer);
+            for (int i = 0; i < targets.Length; i++)
+            {
+                SendTargetRPCInternal(targets[i], networkWriter, 0, "TargetUpdateAll");
+            }
+        }
+
         public void CallTargetResetMinionList(NetworkConnection[] targets)
         {
             if (!NetworkServer.active)
@@ -1285,6 +1335,7 @@ namespace ItemStatistics.Components
         private static int kTargetRpcTargetDestroyIndex;
         private static int kTargetRpcTargetAddMinion;
         private static int kTargetRpcTargetResetMinionList;
+        private static int kTargetRpcTargetUpdateAll;
 
         private static int kCmdCmdResetIndex;
         private static int kCmdCmdDestroyIndex;

@@ -197,7 +197,7 @@ namespace ItemStatistics.Hooks
 							c.Emit(OpCodes.Call, ChainContext.constructor1);
 							var start = c.Next;
 
-							if (c.TryGotoNext(ILInflictDot))
+							if (c.TryGotoNext(ILExtensions.ILInflictDot))
 							{
 								// c.Next.Next ends the scope after the InflictDot call, so the dot
 								// is applied while the context is active.

@@ -231,7 +231,7 @@ static class GeneralHooks
             }
             // A null damage type override yields the default value.
             if (info.damageTypeOverride.GetValueOrDefault().IsDamageSourceSkillBased) {
-                Index index = (int)info.damageTypeOverride.GetValueOrDefault().damageSource;
+                Index index = info.damageTypeOverride.GetValueOrDefault().damageSource;
                 if (index.isNotNone) {
                     newProjectile.AddComponent<ProcComponent>().index = index;
                     return;

@@ -15,7 +15,7 @@ using MonoMod.Utils;
 using RoR2;
 using RoR2.Orbs;
 using System;
-using EntityStates.Drone.Command.CommandBombardment;
+using static EntityStates.Drone.Command.CommandBombardment;
 using EntityStates.Drone.DroneCopycat;
 
 namespace ItemStatistics.Hooks;

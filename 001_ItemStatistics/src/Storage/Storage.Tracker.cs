@@ -99,6 +99,19 @@ namespace ItemStatistics.Storage
 			dirty = true;
 		}
 
+		/// <summary>
+		/// Starts the tracker over: every history is emptied, so its sums count again from the
+		/// next Add.
+		/// </summary>
+		internal void Reset() {
+			time_history.Clear();
+			floats1?.Clear();
+			floats2?.Clear();
+			ints1?.Clear();
+			ints2?.Clear();
+			dirty = true;
+		}
+
 
 
 		// CURRENTLY: SLOW

@@ -15,6 +15,10 @@ internal static class TrackerUtils
   /// value.
   /// </summary>
   private const int BAD_RANGE = -128;
+  /// <summary>
+  /// Marks an unused slot of a HistoryTuple.
+  /// </summary>
+  internal readonly struct Unit { }
   internal static (int, int) get_time_range(List<float> time_data)
   {
     if (time_data.Count == 0) return (BAD_RANGE, BAD_RANGE);
@@ -31,9 +35,9 @@ internal static class TrackerUtils
     else time_max += first;
     return (time_min, time_max);
   }
-  internal static ref HistoryTuple<uint, uint> as_tuple(this in Tracker tracker) =>
+  internal static ref HistoryTuple<uint, uint> as_tuple(in Tracker tracker) =>
     ref UnsafeUtils.As<Tracker, HistoryTuple<uint, uint>>(in tracker); // this is a bit cursed but safe as long as 
-  internal static ref HistoryTuple<float, uint> as_tuple(this in Totals totals) =>
+  internal static ref HistoryTuple<float, uint> as_tuple(in Totals totals) =>
     ref UnsafeUtils.As<Totals, HistoryTuple<float, uint>>(in totals); // both structs have the same underlying types
   internal static bool add_value_to_history(List<float> time_data, List<float> value_data, float value)
   {
