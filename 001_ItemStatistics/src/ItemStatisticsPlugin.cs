@@ -19,6 +19,8 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
 
 [assembly: HG.Reflection.SearchableAttribute.OptIn]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Example")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ItemStatistics.Tests")]
 
 namespace ItemStatistics
 {

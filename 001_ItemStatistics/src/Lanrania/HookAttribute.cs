@@ -2,7 +2,7 @@
  * [Hook] marks a class to scan, and on its static methods either a generator to call (bare) or a
  * hook on the named game method: an IL hook when the method takes one ILContext, otherwise an On
  * hook whose first parameter is the orig delegate. ScanAndApply goes class by class, method by
- * method in declaration order, and logs a hook that fails before going on.
+ * method in declaration order, logs a hook that fails before going on, and sums up at the end.
  */
 using System;
 using System.Linq;
@@ -32,6 +32,7 @@ namespace Lanrania
 
         internal static void ScanAndApply()
         {
+            int failed = 0;
             foreach (var hookClass in typeof(HookAttribute).Assembly.GetTypes().Where(a => a.IsDefined(typeof(HookAttribute), false)))
             {
                 var methods = hookClass.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly)
@@ -47,10 +48,12 @@ namespace Lanrania
                         catch (Exception e)
                         {
                             log.error($"Failed to apply hook {hookClass.Name}.{method.Name}\n{e}");
+                            failed++;
                         }
                     }
                 }
             }
+            log.info($"{HookManager.hooks.Count} hooks applied, {failed} failed");
         }
 
         void Apply(MethodInfo hook)

@@ -14,7 +14,7 @@ namespace Lanrania
     {
         const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        static readonly List<IDisposable> hooks = new List<IDisposable>();
+        internal static readonly List<IDisposable> hooks = new List<IDisposable>();
         static DetourConfig config;
 
         internal static MethodInfo GetMethod(Type type, string name, params Type[] parameterTypes)
