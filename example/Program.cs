@@ -1,5 +1,5 @@
 // The example: the host's part of the game's start (the mod loader and the game), then what a player
-// would read. Run from the game's folder the build lays out: mono game/Example.exe [--no-riskofoptions]
+// would read. Run from the game's folder the build lays out: mono game/Example.exe [--no-riskofoptions] [--no-lookingglass]
 using System;
 using System.IO;
 using System.Linq;
@@ -12,7 +12,12 @@ static partial class Program
     {
         game = Path.GetDirectoryName(Path.GetFullPath(typeof(Program).Assembly.Location));
         Preload();
-        Start(!args.Contains("--no-riskofoptions"));
+        Start(!args.Contains("--no-riskofoptions"), !args.Contains("--no-lookingglass"));
+        StartRun();
+        Play();
+        Hover();
+        OtherMod();
+        GameEnd();
     }
 
     static void Section(string title) => Console.WriteLine($"\n=== {title} ===");

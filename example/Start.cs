@@ -33,7 +33,7 @@ static partial class Program
         }
     }
 
-    static void Start(bool riskOfOptions)
+    static void Start(bool riskOfOptions, bool lookingGlass)
     {
         Paths.SetGameRoot(game);
         if (Directory.Exists(Paths.ConfigPath))
@@ -47,7 +47,10 @@ static partial class Program
         {
             Chainloader.LoadPlugin("RiskOfOptions/RiskOfOptions.dll");
         }
-        Chainloader.LoadPlugin("LookingGlass/LookingGlass.dll");
+        if (lookingGlass)
+        {
+            Chainloader.LoadPlugin("LookingGlass/LookingGlass.dll");
+        }
         var plugin = Chainloader.LoadPlugin("ItemStatistics/ItemStatistics.dll").Single();
         GameStartup.Run();
 

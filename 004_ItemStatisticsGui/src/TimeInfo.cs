@@ -1,3 +1,4 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ItemStatistics.Tests")]
 /*
  * Start, end and delta times that StartSetGraph passes to the graph drawing job as its time range.
  */
