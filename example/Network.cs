@@ -1,0 +1,7 @@
+// Network section of the example.
+static partial class Program
+{
+    static void Network()
+    {
+    }
+}

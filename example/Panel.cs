@@ -1,0 +1,7 @@
+// Panel section of the example.
+static partial class Program
+{
+    static void Panel()
+    {
+    }
+}

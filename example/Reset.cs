@@ -1,0 +1,7 @@
+// Reset section of the example.
+static partial class Program
+{
+    static void Reset()
+    {
+    }
+}
