@@ -37,8 +37,7 @@ public class GraphRulesTests
         return image;
     }
 
-    [Fact(Skip = "Bug: 004 binds ReadOnlySpan<T>.get_Item with modreq(InAttribute) from build/Publicizer's mscorlib copy; "
-        + "Mono's mscorlib has no such method, so DrawGraphJob.Execute throws MissingMethodException under Mono")]
+    [Fact]
     public unsafe void LinesShareOneScaleFromTheirWindowBaseline()
     {
         // Whole run 0..10: red climbs 0..10 (9.9 px per second, 4.9 px per unit); blue is held at

@@ -1,7 +1,7 @@
 // Build step: Publicizer.exe <mscorlib.dll> <out.dll> [public] writes the copy of Mono's mscorlib
 // that the parts compile against. Mono marks ReadOnlySpan's indexer read-only on its getter alone,
-// which the compiler refuses, so the copy marks the property and both return types the way the
-// compiler writes a read-only reference. With "public", fields, methods
+// which the compiler refuses; the copy drops that mark, so the getter reads as a plain reference
+// with the very signature Mono has at run time. With "public", fields, methods
 // and nested types are made public as well (002 reads Dictionary and List storage); top-level
 // types keep their visibility.
 using System.IO;
@@ -16,8 +16,7 @@ class Program
         var module = assembly.MainModule;
 
         var indexer = module.GetType("System.ReadOnlySpan`1").Properties.Single(a => a.Name == "Item");
-        indexer.CustomAttributes.Add(new CustomAttribute(module.GetType("System.Runtime.CompilerServices.IsReadOnlyAttribute").Methods.Single(a => a.IsConstructor && !a.IsStatic)));
-        indexer.PropertyType = indexer.GetMethod.ReturnType = new RequiredModifierType(module.GetType("System.Runtime.InteropServices.InAttribute"), indexer.PropertyType);
+        indexer.GetMethod.MethodReturnType.CustomAttributes.Clear();
 
         if (args.Length > 2 && args[2] == "public")
         {
