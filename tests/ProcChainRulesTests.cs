@@ -21,7 +21,7 @@ public class ProcChainRulesTests
         Assert.Equal("Misc.Barrier -> Skill.Secondary -> {t:Tracker, i:2}", cba.ToString());
         Assert.True(cba.Contains(a));
         Assert.False(ab.Contains(c));
-        Assert.False(cba.Contains(new Index(IndexType.Misc, 2)));
+        Assert.False(cba.Contains(new Index(MiscIndex.Shield)));
 
         var empty = ProcChain.empty;
         Assert.True(empty.isEmpty);

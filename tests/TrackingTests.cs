@@ -34,9 +34,11 @@ public class TrackingTests
             "<color=#eba36c>LOADOUT_SKILL_SPECIAL </color>Damage dealt: <style=cIsDamage>70</style> (NaN)",
         };
         Assert.Equal(expected, Example.Section(output, "Scoreboard player"));
+        // The game ends after the resets and the other mod's credits.
         var gameEnd = Example.Section(output, "Game end report");
         Assert.Equal("player: " + expected[0], gameEnd[0]);
-        Assert.Contains("ITEM_DAGGER_NAME: Damage dealt: <style=cIsDamage>150</style> (NaN)", gameEnd);
+        Assert.Contains("<color=#eba36c>LOADOUT_SKILL_PRIMARY </color>Damage dealt: <style=cIsDamage>45</style> (NaN)", gameEnd);
+        Assert.Contains("ITEM_GOLDONHURT_NAME: Gold earned: <style=cIsUtility>12</style>", gameEnd);
     }
 
     [Fact]
@@ -44,8 +46,8 @@ public class TrackingTests
     {
         var summary = Example.Section(output, "Log summary");
         Assert.Equal("[Message:ItemStatistics] ------------- Printing Host's 15 trackers --------------------------", summary[0]);
-        Assert.Contains("- ITEM_DAGGER_NAME: 2\nDamage dealt: 150 (NaN)", string.Join("\n", summary));
-        Assert.Contains("- Skill.Primary: \nDamage dealt: 80 (NaN)", string.Join("\n", summary));
+        Assert.Contains("- ITEM_DAGGER_NAME: 2\nDamage dealt: 0 (NaN)", string.Join("\n", summary));
+        Assert.Contains("- ITEM_GOLDONHURT_NAME: 1\nGold earned: 12", string.Join("\n", summary));
     }
 
     [Fact]

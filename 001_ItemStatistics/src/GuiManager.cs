@@ -135,13 +135,13 @@ namespace ItemStatistics
         bool force_enable;
 
         /// <summary>
-        /// The uint cast turns negative indices into huge ones, so any index outside all_tinvs
-        /// yields null, which callers treat as the global view. For example, -1 becomes 4294967295
-        /// and fails the bound check.
+        /// With more than one player the dropdown starts with Global, so its index is one past the
+        /// player's. The uint cast turns negative indices into huge ones, so Global and any index
+        /// outside all_tinvs yield null, which callers treat as the global view.
         /// </summary>
         Components.TrackedInventory target_tinv {
             get {
-                int index = history_contr.target_dropdown_index;
+                int index = history_contr.target_dropdown_index - (all_tinvs.Count > 1 ? 1 : 0);
                 return (uint)index < (uint)all_tinvs.Count ? all_tinvs[index] : null;
             }
         }
@@ -272,12 +272,13 @@ namespace ItemStatistics
 
             send_target_dropdown_list();
 
-            // On the first panel of the run, targets the local user's master. FindIndex returns -1
-            // when no tracked inventory belongs to it, and Math.Max turns that into 0.
+            // On the first panel of the run, targets the local user's master, one entry further
+            // down when Global heads the list. FindIndex returns -1 when no tracked inventory
+            // belongs to it, and Math.Max turns that into 0.
             if (target_dropdown_index == -1)
             {
                 GameObject local_master = RoR2.LocalUserManager.GetFirstLocalUser().cachedMasterObject;
-                target_dropdown_index = Math.Max(InstanceTracker.GetInstancesList<Components.TrackedInventory>().FindIndex(a => a.gameObject == local_master), 0);
+                target_dropdown_index = Math.Max(InstanceTracker.GetInstancesList<Components.TrackedInventory>().FindIndex(a => a.gameObject == local_master) + (all_tinvs.Count > 1 ? 1 : 0), 0);
             }
             history_contr.target_dropdown_index = target_dropdown_index;
 

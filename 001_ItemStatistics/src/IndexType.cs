@@ -19,14 +19,17 @@ namespace ItemStatistics
         Permanent = 33,
     }
 
+    /// <summary>
+    /// Tracked sources count from 1; the markers at -2 and -1 are never tracked (Utils.HasIndex).
+    /// </summary>
     public enum MiscIndex : short
     {
-        Regen,
+        FreezeCreditMinionBody = -2,
+        Ignore = -1,
+        Regen = 1,
         Barrier,
         MinionDamage,
         Shield,
-        Ignore,
-        FreezeCreditMinionBody,
     }
 
     public enum BaseItemCode : short

@@ -1,5 +1,6 @@
 // Stand-in for the game's attacks and damage over time (RoR2.dll): BlastAttack, BulletAttack, OverlapAttack,
-// DelayBlast and DotController, declared without the fields 003's patcher adds. Only IL-hooked or never run here.
+// DelayBlast and DotController, declared without the fields 003's patcher adds. BlastAttack's ClientReportDamage and
+// PerformDamageServer run through MonoMod's hook chain; the rest is only IL-hooked or never run here.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -80,9 +81,7 @@ namespace RoR2
             }
         }
 
-        public static void PerformDamageServer(in BlastAttackDamageInfo blastAttackDamageInfo)
-        {
-        }
+        public static void PerformDamageServer(in BlastAttackDamageInfo blastAttackDamageInfo) => Hook.Run(MethodBase.GetCurrentMethod(), new Action<BlastAttackDamageInfo>(info => { }), blastAttackDamageInfo);
 
         public void HandleHits(object hitPoints)
         {

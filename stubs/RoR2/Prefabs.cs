@@ -1,4 +1,4 @@
-// Stand-in for the game's prefabs (RoR2.dll's assets): a GameObject for each Addressables key the mod loads, with
+// Stand-in for the game's prefabs (RoR2.dll's assets): a GameObject for each Addressables key the mod or the example loads, with
 // the components the mod looks for, registered with the UnityEngine stand-in's Addressables. Bodies go into the
 // BodyCatalog; every other prefab carries a ProjectileController and goes into the ProjectileCatalog.
 using System;
@@ -166,6 +166,7 @@ namespace RoR2
             var master = Make("PlayerMaster", typeof(NetworkIdentity), typeof(CharacterMaster), typeof(Inventory), typeof(PlayerCharacterMasterController), typeof(MinionOwnership));
             master.GetComponent<CharacterMaster>().bodyPrefab = BodyCatalog.GetBodyPrefab(BodyCatalog.FindBodyIndex("CommandoBody"));
             Add("RoR2/Base/Core/PlayerMaster.prefab", master);
+            Add("RoR2/Base/Core/NetworkUser.prefab", Make("NetworkUser", typeof(NetworkIdentity)));
 
             var itemIcon = Add("RoR2/Base/UI/ItemIcon.prefab", Make("ItemIcon", typeof(ItemIcon), typeof(TooltipProvider)));
             var scoreboardItemIcon = Add("RoR2/Base/UI/ItemIconScoreboard_InGame.prefab", Make("ItemIconScoreboard_InGame", typeof(ItemIcon), typeof(TooltipProvider)));

@@ -479,8 +479,30 @@ namespace RoR2
         }
     }
 
-    public class Inventory : MonoBehaviour
+    public class Inventory : NetworkBehaviour
     {
+        /// <summary>
+        /// The item stacks, as a spawned inventory's initial state.
+        /// </summary>
+        public override bool OnSerialize(NetworkWriter writer, bool initialState)
+        {
+            writer.WritePackedUInt32((uint)itemStacks.Length);
+            foreach (int count in itemStacks)
+            {
+                writer.WritePackedUInt32((uint)count);
+            }
+            return true;
+        }
+
+        public override void OnDeserialize(NetworkReader reader, bool initialState)
+        {
+            itemStacks = new int[reader.ReadPackedUInt32()];
+            for (int i = 0; i < itemStacks.Length; i++)
+            {
+                itemStacks[i] = (int)reader.ReadPackedUInt32();
+            }
+        }
+
         private int[] itemStacks = Array.Empty<int>();
         private EquipmentState[][] equipment = Array.Empty<EquipmentState[]>();
 
@@ -507,6 +529,8 @@ namespace RoR2
         }
 
         public void GiveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef.itemIndex, count);
+
+        public void RemoveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef.itemIndex, -count);
 
         public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's engine services: Debug (to the console), Time and Input (set by
+// Stand-in for UnityEngine's engine services: Debug (to the console), Time, Input and Screen (set by
 // whoever drives the frames: the example or a test), KeyCode, and the attributes the code uses.
 using System;
 using System.Collections.Generic;
@@ -74,6 +74,16 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => held.Contains(key);
+    }
+
+    /// <summary>
+    /// The screen's size in pixels; the driver sets it.
+    /// </summary>
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+
+        public static int height { get; set; } = 1080;
     }
 
     public enum KeyCode

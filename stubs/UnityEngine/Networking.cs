@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine.Networking (UNet): NetworkWriter/NetworkReader over a real byte buffer,
 // NetworkBehaviour/NetworkIdentity with command and RPC delegates, and a local server/client pair in
 // one process: a message written on one side is read and dispatched on the other at once (commands
-// to the server's object of the same netId, RPCs and target RPCs to the client's).
+// to the server's object of the same netId, RPCs and target RPCs to the client's). A remote client
+// (NetworkClient.Connect) in the same process has its own connection and its own copies of spawned
+// objects, made from the prefab registered for the object's assetId and given its initial state.
 using System;
 using System.Collections.Generic;
 
@@ -219,6 +221,8 @@ namespace UnityEngine.Networking
     public class MsgType
     {
         public const short Rpc = 2;
+        public const short ObjectSpawn = 3;
+        public const short Owner = 4;
         public const short Command = 5;
     }
 
@@ -256,6 +260,11 @@ namespace UnityEngine.Networking
         /// </summary>
         internal bool serverSide;
 
+        /// <summary>
+        /// For the client's end of a remote client: the client that owns the copies of spawned objects.
+        /// </summary>
+        internal NetworkClient client;
+
         public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, 0);
 
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId)
@@ -287,13 +296,24 @@ namespace UnityEngine.Networking
             {
                 int hash = (int)reader.ReadPackedUInt32();
                 NetworkInstanceId netId = reader.ReadNetworkId();
-                Dictionary<NetworkInstanceId, NetworkIdentity> objects = serverSide ? NetworkServer.objects : ClientScene.objects;
+                Dictionary<NetworkInstanceId, NetworkIdentity> objects = serverSide ? NetworkServer.objects : client?.objects ?? ClientScene.objects;
                 if (!objects.TryGetValue(netId, out NetworkIdentity identity) || !identity)
                 {
                     Debug.LogWarning($"Did not find target for message {msgType} with netId {netId}");
                     return;
                 }
                 NetworkBehaviour.Invoke(identity, hash, reader);
+                return;
+            }
+            if (!serverSide && client != null && msgType == MsgType.ObjectSpawn)
+            {
+                client.Spawn(reader);
+                return;
+            }
+            if (!serverSide && client != null && msgType == MsgType.Owner)
+            {
+                NetworkIdentity owned = client.objects[reader.ReadNetworkId()];
+                owned.isLocalPlayer = owned.hasAuthority = true;
                 return;
             }
             Dictionary<short, NetworkMessageDelegate> handlers = serverSide ? NetworkServer.handlers : NetworkClient.handlers;
@@ -362,7 +382,8 @@ namespace UnityEngine.Networking
 
         /// <summary>
         /// Gives the object a netId and registers it on the server and, with a local client, on
-        /// the client too (the host shares its objects).
+        /// the client too (the host shares its objects); each remote client gets a spawn message
+        /// with the object's initial state.
         /// </summary>
         public static void Spawn(GameObject obj)
         {
@@ -382,6 +403,27 @@ namespace UnityEngine.Networking
             {
                 ClientScene.objects[identity.netId] = identity;
             }
+            foreach (NetworkConnection conn in connections)
+            {
+                if (conn.peer?.client != null)
+                {
+                    SendSpawn(identity, conn);
+                }
+            }
+        }
+
+        internal static void SendSpawn(NetworkIdentity identity, NetworkConnection conn)
+        {
+            var writer = new NetworkWriter();
+            writer.StartMessage(MsgType.ObjectSpawn);
+            writer.Write(identity.netId);
+            writer.WritePackedUInt32(identity.assetId);
+            foreach (NetworkBehaviour behaviour in identity.GetComponents<NetworkBehaviour>())
+            {
+                behaviour.OnSerialize(writer, true);
+            }
+            writer.FinishMessage();
+            conn.SendWriter(writer, 0);
         }
 
         public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
@@ -395,6 +437,14 @@ namespace UnityEngine.Networking
             identity.connectionToClient = conn;
             identity.hasAuthority = true;
             identity.isLocalPlayer = conn == localConnection;
+            if (conn.peer?.client != null)
+            {
+                var writer = new NetworkWriter();
+                writer.StartMessage(MsgType.Owner);
+                writer.Write(identity.netId);
+                writer.FinishMessage();
+                conn.SendWriter(writer, 0);
+            }
             return true;
         }
     }
@@ -406,6 +456,55 @@ namespace UnityEngine.Networking
         public static bool active { get; internal set; }
 
         public NetworkConnection connection { get; internal set; }
+
+        /// <summary>
+        /// A remote client's copies of the server's spawned objects, by netId.
+        /// </summary>
+        public readonly Dictionary<NetworkInstanceId, NetworkIdentity> objects = new();
+
+        /// <summary>
+        /// Connects this client, as a remote one, to the (listening) server in this process, which
+        /// sends it the objects already spawned.
+        /// </summary>
+        public void Connect(string serverIp, int serverPort)
+        {
+            var toServer = new NetworkConnection { connectionId = NetworkServer.connections.Count, client = this };
+            var toClient = new NetworkConnection { connectionId = toServer.connectionId, serverSide = true, peer = toServer };
+            toServer.peer = toClient;
+            NetworkServer.connections.Add(toClient);
+            connection = toServer;
+            active = true;
+            foreach (NetworkIdentity identity in new List<NetworkIdentity>(NetworkServer.objects.Values))
+            {
+                NetworkServer.SendSpawn(identity, toClient);
+            }
+        }
+
+        /// <summary>
+        /// Makes this client's copy of a spawned object from the prefab of its assetId and reads its initial state.
+        /// </summary>
+        internal void Spawn(NetworkReader reader)
+        {
+            NetworkInstanceId netId = reader.ReadNetworkId();
+            if (!ClientScene.prefabs.TryGetValue(reader.ReadPackedUInt32(), out GameObject prefab))
+            {
+                Debug.LogError($"Failed to spawn server object netId {netId}: no prefab registered for its assetId");
+                return;
+            }
+            GameObject copy = Object.Instantiate(prefab);
+            foreach (NetworkBehaviour behaviour in copy.GetComponents<NetworkBehaviour>())
+            {
+                behaviour.TakeUnserializedFields();
+            }
+            NetworkIdentity identity = copy.GetComponent<NetworkIdentity>();
+            identity.netId = netId;
+            identity.client = this;
+            objects[netId] = identity;
+            foreach (NetworkBehaviour behaviour in copy.GetComponents<NetworkBehaviour>())
+            {
+                behaviour.OnDeserialize(reader, true);
+            }
+        }
 
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
 
@@ -423,6 +522,21 @@ namespace UnityEngine.Networking
     public static class ClientScene
     {
         public static readonly Dictionary<NetworkInstanceId, NetworkIdentity> objects = new();
+
+        internal static readonly Dictionary<uint, GameObject> prefabs = new();
+
+        /// <summary>
+        /// Gives the prefab an assetId (kept by its copies) so clients can make their copies of it.
+        /// </summary>
+        public static void RegisterPrefab(GameObject prefab)
+        {
+            NetworkIdentity identity = prefab.GetComponent<NetworkIdentity>();
+            if (identity.assetId == 0)
+            {
+                identity.assetId = (uint)prefabs.Count + 1;
+            }
+            prefabs[identity.assetId] = prefab;
+        }
 
         public static NetworkConnection readyConnection { get; internal set; }
 
@@ -460,6 +574,16 @@ namespace UnityEngine.Networking
         public NetworkConnection connectionToClient { get; internal set; }
 
         /// <summary>
+        /// Which registered prefab the object was made from; copies keep it.
+        /// </summary>
+        internal uint assetId;
+
+        /// <summary>
+        /// The remote client whose copy this is, or null on the server and the host's client.
+        /// </summary>
+        internal NetworkClient client;
+
+        /// <summary>
         /// A copy made by Instantiate is not spawned until it is spawned itself.
         /// </summary>
         internal void Unspawn()
@@ -467,7 +591,7 @@ namespace UnityEngine.Networking
             netId = default;
             isServer = isLocalPlayer = hasAuthority = false;
             connectionToClient = null;
-
+            client = null;
         }
     }
 
@@ -521,13 +645,14 @@ namespace UnityEngine.Networking
                 Debug.LogWarning($"Trying to send command for object without authority: {cmdName}");
                 return;
             }
-            if (ClientScene.readyConnection == null)
+            NetworkConnection connection = identity.client?.connection ?? ClientScene.readyConnection;
+            if (connection == null)
             {
-                Debug.LogError($"Send command attempted with no client running [client={ClientScene.readyConnection}].");
+                Debug.LogError($"Send command attempted with no client running [client={connection}].");
                 return;
             }
             writer.FinishMessage();
-            ClientScene.readyConnection.SendWriter(writer, channelId);
+            connection.SendWriter(writer, channelId);
         }
 
         protected void SendTargetRPCInternal(NetworkConnection conn, NetworkWriter writer, int channelId, string rpcName)
@@ -539,6 +664,26 @@ namespace UnityEngine.Networking
             }
             writer.FinishMessage();
             conn.SendWriter(writer, channelId);
+        }
+
+        /// <summary>
+        /// Unity's Instantiate copies only serialized fields (public or [SerializeField]); the others come from the
+        /// constructor. The stand-in's Instantiate copies every field, which would leave a client's copy sharing
+        /// collections with the prefab (and so with the host's copies), so a client's copy takes those fields fresh.
+        /// </summary>
+        internal void TakeUnserializedFields()
+        {
+            object fresh = Activator.CreateInstance(GetType(), true);
+            for (Type type = GetType(); type != typeof(NetworkBehaviour); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (!field.IsDefined(typeof(SerializeField), false))
+                    {
+                        field.SetValue(this, field.GetValue(fresh));
+                    }
+                }
+            }
         }
 
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;

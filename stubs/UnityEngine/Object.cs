@@ -2,7 +2,7 @@
 // ScriptableObject. GameObjects hold their components in a list; AddComponent attaches and runs
 // Awake/OnEnable (declared by the component, found by reflection) unless the object is an asset
 // (a registered prefab) or inactive; Instantiate copies an object with its components (shallow
-// field copies, references into the copied hierarchy remapped) and children.
+// field copies, references into the copied hierarchy remapped) and children; FindObjectOfType searches the live objects.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -130,10 +130,26 @@ namespace UnityEngine
         }
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
+
+        /// <summary>
+        /// The first component of type T on a live object of the scene.
+        /// </summary>
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            foreach (GameObject go in GameObject.scene)
+            {
+                if (go.isLive && go.GetComponent(typeof(T)) is T found)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
     }
 
     public sealed class GameObject : Object
     {
+        internal static readonly List<GameObject> scene = new();
         internal readonly List<Component> components = new();
         bool active = true;
 
@@ -152,6 +168,7 @@ namespace UnityEngine
             this.name = name;
             transform = new Transform();
             Attach(transform);
+            scene.Add(this);
         }
 
         public GameObject(string name, params Type[] components) : this(name)
@@ -276,6 +293,7 @@ namespace UnityEngine
             }
             transform.destroyed = true;
             destroyed = true;
+            scene.Remove(this);
         }
 
         /// <summary>

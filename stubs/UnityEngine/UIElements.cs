@@ -2,7 +2,8 @@
 // styles, per-element event callbacks, the controls the graph panel uses (Label, Button, Slider,
 // DropdownField, ListView, Image), UIDocument/PanelSettings, and VisualTreeAsset built from plain
 // UXML-like XML (element names are control types; attributes name, text, low-value, high-value,
-// value). No layout: worldBound is the element's offset plus its fixed style size.
+// value). No layout: worldBound is the element's offset plus its fixed style size; a document's root
+// takes the screen's size.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -603,7 +604,7 @@ namespace UnityEngine.UIElements
 
     /// <summary>
     /// Shows a VisualTreeAsset: rootVisualElement is built from it on first use and is the root of
-    /// its own panel.
+    /// its own panel, as large as the screen.
     /// </summary>
     public class UIDocument : MonoBehaviour
     {
@@ -621,6 +622,8 @@ namespace UnityEngine.UIElements
                 {
                     root = visualTreeAsset != null ? visualTreeAsset.Instantiate() : new TemplateContainer();
                     root.ownPanel = new Panel { visualTree = root };
+                    root.style.width = Screen.width;
+                    root.style.height = Screen.height;
                 }
                 return root;
             }
