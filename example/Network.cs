@@ -1,7 +1,9 @@
 // Network section of the example: the host's run with two remote clients in the same process (the UNet stand-in's
 // NetworkClient.Connect), one modded and one unmodded; the modded-user handshake, the host's half-second tracker
-// sync, what each side reads on the host player's item icons, and a modded client's blast attack report.
+// sync, what each side reads on the host player's item icons, the host's reset-all key as the modded client sees it,
+// and a modded client's blast attack report.
 using System.Linq;
+using BepInEx.Bootstrap;
 using ItemStatistics;
 using ItemStatistics.Components;
 using MonoMod.RuntimeDetour;
@@ -50,17 +52,21 @@ static partial class Program
 
         Section("Host player's items, as each side reads them");
         var netId = player.GetComponent<NetworkIdentity>().netId;
-        foreach (var (side, master) in new[] { ("host", player.gameObject), ("modded client", client.objects[netId].gameObject), ("unmodded client", unmodded.objects[netId].gameObject) })
+        var sides = new[] { ("host", player.gameObject), ("modded client", client.objects[netId].gameObject), ("unmodded client", unmodded.objects[netId].gameObject) };
+        foreach (var (side, master) in sides)
         {
-            var items = Object.Instantiate(Load("RoR2/Base/UI/HUDSimple.prefab")).GetComponentInChildren<ItemInventoryDisplay>();
-            items.inventory = master.GetComponent<Inventory>();
-            foreach (var icon in items.GetComponentsInChildren<TooltipProvider>())
-            {
-                Console.WriteLine($"{side} {icon.titleText}: {icon.bodyText.Trim().Replace("\n", " | ")}");
-            }
+            PrintItems(side, master);
         }
         var clientMinions = client.objects[netId].GetComponent<TrackedInventory>().minions;
-        Console.WriteLine($"modded client's minion list (TargetAddMinion): {string.Join(", ", clientMinions.Select(a => Utils.Name(a)))}");
+
+        Section("Reset all key on the host");
+        Input.SetKey(KeyCode.LeftControl, true);
+        Input.SetKey(KeyCode.F5, true);
+        Message(Chainloader.PluginInfos[ItemStatisticsPlugin.ModGuid].Instance, "Update");
+        Input.SetKey(KeyCode.F5, false);
+        Input.SetKey(KeyCode.LeftControl, false);
+        PrintItems("modded client", sides[1].Item2);
+        Console.WriteLine($"modded client's minions (TargetResetMinionList, TargetAddMinion): {string.Join(", ", clientMinions.Select(a => Utils.Name(a)))}");
 
         Section("Client blast attack");
         // Shows what the host's BlastAttack.PerformDamageServer is handed; the mod's IL hook there is what passes the
@@ -73,6 +79,19 @@ static partial class Program
         {
             Console.WriteLine("modded client reports a blast from its Missile");
             BlastAttack.ClientReportDamage(new BlastAttack.BlastAttackDamageInfo { source_inflictor = new SourceInflictor(RoR2Content.Items.Missile) });
+        }
+    }
+
+    /// <summary>
+    /// The tooltips of the item icons of a HUD showing that side's copy of the host player's inventory.
+    /// </summary>
+    static void PrintItems(string side, GameObject master)
+    {
+        var items = Object.Instantiate(Load("RoR2/Base/UI/HUDSimple.prefab")).GetComponentInChildren<ItemInventoryDisplay>();
+        items.inventory = master.GetComponent<Inventory>();
+        foreach (var icon in items.GetComponentsInChildren<TooltipProvider>())
+        {
+            Console.WriteLine($"{side} {icon.titleText}: {icon.bodyText.Trim().Replace("\n", " | ")}");
         }
     }
 
