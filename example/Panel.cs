@@ -28,7 +28,7 @@ static partial class Program
         // A Unity message, as the engine sends it.
         void Send(Component component, string message) => component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
         // The game's fixed steps for the given seconds, then two frames of the panel.
-        void Play(float seconds)
+        void Advance(float seconds)
         {
             for (int i = Mathf.RoundToInt(seconds / Time.fixedDeltaTime); i > 0; i--)
             {
@@ -42,13 +42,15 @@ static partial class Program
             }
         }
         string Hex(Color32 c) => $"{c.r:x2}{c.g:x2}{c.b:x2}";
-        // What the player reads: the list's rows ([x] = highlighted), the legend and what each line coloured.
+        // A list row: [x] when highlighted, then its portion and name.
+        string Row(VisualElement row) => $"row {(row.Q<VisualElement>("selected_background").style.display.value == DisplayStyle.Flex ? "[x]" : "[ ]")} {row.Q<Label>("list_entry_label").text}";
+        // What the player reads: the sliders' labels, the list's rows, the legend and what each line coloured.
         void Show(string when)
         {
             Console.WriteLine($"-- {when}: {ui.Q<Label>("period_label").text}, {ui.Q<Label>("timestamp_label").text}");
             foreach (var row in ui.Q<ListView>("list_view").Children())
             {
-                Console.WriteLine($"row {(row.Q<VisualElement>("selected_background").style.display.value == DisplayStyle.Flex ? "[x]" : "[ ]")} {row.Q<Label>("list_entry_label").text}");
+                Console.WriteLine(Row(row));
             }
             var legendBlock = graph.Q<VisualElement>("legend_block");
             if (legendBlock.style.display.value == DisplayStyle.None)
@@ -57,7 +59,7 @@ static partial class Program
                 return;
             }
             var legend = legendBlock.Children().ToDictionary(a => Hex(a.Q<VisualElement>("dash").style.backgroundColor.value), a => a.Q<Label>("label").text);
-            Console.WriteLine($"legend: {string.Join(", ", legend.Select(a => $"{a.Value} {a.Key}"))}");
+            Console.WriteLine($"legend: {string.Join(", ", legend.Select(a => $"{a.Value} {a.Key}").DefaultIfEmpty("none"))}");
             var texture = (Texture2D)graph.Q<Image>("graph_image").image;
             var lines = texture.GetPixels32().Where(a => a.a > 0).GroupBy(Hex).OrderBy(a => a.Key)
                 .Select(a => $"{(legend.TryGetValue(a.Key, out var label) ? label : a.Key == "404040" ? "total" : a.Key)} {a.Count()}px");
@@ -67,39 +69,40 @@ static partial class Program
 
         Section("Panel");
         Console.WriteLine($"panels: {managers.Count} for 1 HUD, shown with the scoreboard open: {panel.gameObject.activeInHierarchy}");
-        Play(30);
+        Advance(30);
         Show("30 s into the run");
 
         Section("Panel row click");
         var daggerRow = ui.Q<ListView>("list_view").Children().First(a => a.Q<Label>("list_entry_label").text.Contains("ITEM_DAGGER_NAME"));
         daggerRow.Q<Button>("button").Click();
-        Play(0);
+        Console.WriteLine($"right after the click: {Row(daggerRow)}");
+        Advance(0);
         Show("dagger row clicked");
 
         Section("Panel sliders");
-        Play(90);
+        Advance(90);
         string Dagger() => Tooltip(hud.GetComponentInChildren<ItemIcon>().gameObject).Trim();
         ui.Q<Slider>("period_slider").value = 5;
-        Play(0);
+        Advance(0);
         Show("period slider at 5");
         Console.WriteLine($"dagger tooltip: {Dagger()}");
         ui.Q<Slider>("timestamp_slider").value = 0.25f;
-        Play(0);
+        Advance(0);
         Show("timestamp slider at 0.25");
         Console.WriteLine($"dagger tooltip: {Dagger()}");
         ui.Q<Slider>("period_slider").value = 0;
         ui.Q<Slider>("timestamp_slider").value = 1;
-        Play(0);
+        Advance(0);
         Show("sliders back");
 
         Section("Panel toggles");
         ui.Q<Button>("graph_button").Click();
-        Play(0);
+        Advance(0);
         Show("graph button clicked");
         Config("Visible");
         ui.Q<Button>("graph_button").Click();
         ui.Q<Button>("total_button").Click();
-        Play(0);
+        Advance(0);
         Show("graph button and total button clicked");
         Config("Visible", "Include total");
 
@@ -108,14 +111,14 @@ static partial class Program
         handle.SendEvent(new PointerDownEvent { position = new Vector2(100, 300) });
         handle.SendEvent(new PointerMoveEvent { position = new Vector2(250, 400) });
         handle.SendEvent(new PointerUpEvent { position = new Vector2(250, 400) });
-        Play(0);
+        Advance(0);
         Console.WriteLine($"panel at {ui.Q<VisualElement>("main_container").transform.position}, graph at {graph.Q<VisualElement>("graph_container").transform.position}");
         Config("Position x", "Position y");
 
         Section("Panel config reload");
         File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Position x = 150", "Position x = 400"));
         RoR2.Console.SubmitCmd("itemstatistics_reloadconfig");
-        Play(0);
+        Advance(0);
         Console.WriteLine($"panel at {ui.Q<VisualElement>("main_container").transform.position}, graph at {graph.Q<VisualElement>("graph_container").transform.position}");
 
         Section("Panel target");
@@ -127,7 +130,7 @@ static partial class Program
         foreach (int i in new[] { 1, 2, 0 })
         {
             dropdown.index = i;
-            Play(0);
+            Advance(0);
             Show($"{dropdown.value} chosen");
         }
 
@@ -138,7 +141,7 @@ static partial class Program
         var ids = Convert.FromBase64String(ItemStatistics.Config.configFile.Bind("Graph", "Selected entries ids", "", "").Value);
         Console.WriteLine($"saved ids: {string.Join(", ", Enumerable.Range(0, ids.Length / 4).Select(a => BitConverter.ToInt32(ids, a * 4)))}; the dagger's: {(int)(ItemStatistics.Index)RoR2Content.Items.Dagger}");
         Object.Destroy(guest.gameObject);
-        var hud2 = Object.Instantiate(Load("RoR2/Base/UI/HUDSimple.prefab"));
+        Object.Instantiate(Load("RoR2/Base/UI/HUDSimple.prefab"));
         Console.WriteLine($"panels: {managers.Count} for 2 HUDs, shown: {string.Join(", ", managers.Select(a => a.gameObject.activeInHierarchy))}");
         var gameOver = new GameObject("GameOverController").AddComponent<GameOverController>();
         gameOver.shouldDisplayGameEndReportPanels = true;

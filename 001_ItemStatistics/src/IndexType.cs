@@ -1,7 +1,7 @@
 /*
  * The kinds of source an Index names, and the numbers of the misc and base-item sources. An Index
  * hashes as its kind in the low 16 bits and its number in the high 16, so GuiManager's default
- * ids 3 and 33 are the first skill slot and the first permanent entry.
+ * ids 3 and 33 are the first skill slot and the first player of the global view.
  */
 namespace ItemStatistics
 {
@@ -13,10 +13,13 @@ namespace ItemStatistics
         SkillSlot = 3,
         Misc = 4,
         Body = 5,
-        Player = 6,
-        Tracker = 7,
-        BaseItemOrEquipment = 8,
-        Permanent = 33,
+        Tracker = 6,
+        BaseItemOrEquipment = 7,
+        /// <summary>
+        /// A player, numbered by its place in the list of tracked inventories (the global view).
+        /// </summary>
+        Player = 33,
+        Permanent = Player,
     }
 
     /// <summary>

@@ -50,6 +50,6 @@ internal sealed class HistoryEntryController<T> where T: struct, IEntry, System.
   }
 
   void on_clicked() {
-    set_button_state(parent_controller.toggle_id(current_id));
+    set_button_state(!parent_controller.toggle_id(current_id));
   }
 }

@@ -2,7 +2,8 @@
 // ScriptableObject. GameObjects hold their components in a list; AddComponent attaches and runs
 // Awake/OnEnable (declared by the component, found by reflection) unless the object is an asset
 // (a registered prefab) or inactive; Instantiate copies an object with its components (shallow
-// field copies, references into the copied hierarchy remapped) and children; FindObjectOfType searches the live objects.
+// field copies, a mod component's unserialized fields new, references into the copied hierarchy
+// remapped) and children; FindObjectOfType searches the live objects.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -361,6 +362,7 @@ namespace UnityEngine
             foreach (Component component in components)
             {
                 var clone = (Component)component.ShallowCopy();
+                Renew(clone);
                 clone.gameObject = copy;
                 (clone as Networking.NetworkIdentity)?.Unspawn();
                 map[component] = clone;
@@ -379,6 +381,33 @@ namespace UnityEngine
                 copy.transform.children.Add(childCopy.transform);
             }
             return copy;
+        }
+
+        static bool IsStandIn(Type type) => type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "RoR2";
+
+        /// <summary>
+        /// A copied mod component keeps what Unity serializes (public or [SerializeField] fields, not
+        /// readonly or [NonSerialized]); its other fields take a new instance's values. The stand-ins'
+        /// own components hold their prefab data in plain fields and properties, so they are copied whole.
+        /// </summary>
+        static void Renew(Component clone)
+        {
+            Type type = clone.GetType();
+            if (IsStandIn(type))
+            {
+                return;
+            }
+            object fresh = Activator.CreateInstance(type, true);
+            for (; !IsStandIn(type); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsInitOnly || field.IsNotSerialized || !(field.IsPublic || field.IsDefined(typeof(SerializeField))))
+                    {
+                        field.SetValue(clone, field.GetValue(fresh));
+                    }
+                }
+            }
         }
 
         /// <summary>
