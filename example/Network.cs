@@ -35,7 +35,8 @@ static partial class Program
         Join(NetworkServer.localConnection, userPrefab, ClientScene.objects);
         var client = new NetworkClient();
         client.Connect("host", 7777);
-        Join(NetworkServer.connections.Last(), userPrefab, client.objects);
+        var clientConnection = NetworkServer.connections.Last();
+        Join(clientConnection, userPrefab, client.objects);
         var unmodded = new NetworkClient();
         unmodded.Connect("host", 7777);
         Join(NetworkServer.connections.Last(), unmoddedUserPrefab, unmodded.objects);
@@ -67,6 +68,20 @@ static partial class Program
         Input.SetKey(KeyCode.LeftControl, false);
         PrintItems("modded client", sides[1].Item2);
         Console.WriteLine($"modded client's minions (TargetResetMinionList, TargetAddMinion): {string.Join(", ", clientMinions.Select(a => Utils.Name(a)))}");
+
+        Section("Reset asked by the client");
+        // The modded client's own player; its right click takes ResetIndex's client branch, the command. In one
+        // process the server is active on the client's side too, so the example sends that command itself.
+        var guest = Object.Instantiate(Load("RoR2/Base/Core/PlayerMaster.prefab")).GetComponent<CharacterMaster>();
+        NetworkServer.AddPlayerForConnection(clientConnection, guest.gameObject, 1);
+        guest.SpawnBody(default, Quaternion.identity);
+        guest.inventory.GiveItem(RoR2Content.Items.Dagger);
+        Hit(guest.GetBody().gameObject, 20, Object.Instantiate(Load("RoR2/Base/Dagger/DaggerProjectile.prefab")));
+        Message(guest.trackedInventory, "Update");
+        var guestCopy = client.objects[guest.GetComponent<NetworkIdentity>().netId].GetComponent<TrackedInventory>();
+        Console.WriteLine($"before: host {guest.trackedInventory.GetTrackerTooltip(RoR2Content.Items.Dagger)}, client {guestCopy.GetTrackerTooltip(RoR2Content.Items.Dagger)}");
+        guestCopy.CallCmdResetIndex(RoR2Content.Items.Dagger);
+        Console.WriteLine($"after: host {guest.trackedInventory.GetTrackerTooltip(RoR2Content.Items.Dagger)}, client {guestCopy.GetTrackerTooltip(RoR2Content.Items.Dagger)}");
 
         Section("Client blast attack");
         // Shows what the host's BlastAttack.PerformDamageServer is handed; the mod's IL hook there is what passes the

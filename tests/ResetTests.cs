@@ -50,4 +50,14 @@ public class ResetTests
             "medkit given again: Healing: <style=cIsHealing>0</style>",
         }, Example.Section(output, "Reset on stack change"));
     }
+
+    [Fact]
+    public void ResetAskedByAClientReachesTheHostAndComesBack()
+    {
+        Assert.Equal(new[]
+        {
+            "before: host Damage dealt: <style=cIsDamage>20</style> (NaN), client Damage dealt: <style=cIsDamage>20</style> (NaN)",
+            "after: host Damage dealt: <style=cIsDamage>0</style> (NaN), client Damage dealt: <style=cIsDamage>0</style> (NaN)",
+        }, Example.Section(Example.Run("--client"), "Reset asked by the client"));
+    }
 }
