@@ -32,7 +32,6 @@ namespace Lanrania
         }
 
         internal static void Hook(Type type, string method, ILContext.Manipulator manipulator) => Hook(GetMethod(type, method), manipulator);
-        internal static void Hook(Type type, string method, Delegate hook) => Hook(GetMethod(type, method), hook);
         internal static void Hook(Delegate target, ILContext.Manipulator manipulator) => Hook(target.Method, manipulator);
 
         internal static void Hook(MethodBase method, ILContext.Manipulator manipulator)
