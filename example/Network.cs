@@ -3,7 +3,6 @@
 // sync, what each side reads on the host player's item icons, the host's reset-all key as the modded client sees it,
 // and a modded client's blast attack report.
 using System.Linq;
-using BepInEx.Bootstrap;
 using ItemStatistics;
 using ItemStatistics.Components;
 using MonoMod.RuntimeDetour;
@@ -61,11 +60,7 @@ static partial class Program
         var clientMinions = client.objects[netId].GetComponent<TrackedInventory>().minions;
 
         Section("Reset all key on the host");
-        Input.SetKey(KeyCode.LeftControl, true);
-        Input.SetKey(KeyCode.F5, true);
-        Message(Chainloader.PluginInfos[ItemStatisticsPlugin.ModGuid].Instance, "Update");
-        Input.SetKey(KeyCode.F5, false);
-        Input.SetKey(KeyCode.LeftControl, false);
+        PressResetAllKey();
         PrintItems("modded client", sides[1].Item2);
         Console.WriteLine($"modded client's minions (TargetResetMinionList, TargetAddMinion): {string.Join(", ", clientMinions.Select(a => Utils.Name(a)))}");
 

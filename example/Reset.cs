@@ -46,11 +46,7 @@ static partial class Program
 
         Section("Reset all key");
         Console.WriteLine($"equipment before: {Tooltip(hud.GetComponentInChildren<EquipmentIcon>().gameObject).Trim()}");
-        Input.SetKey(KeyCode.LeftControl, true);
-        Input.SetKey(KeyCode.F5, true);
-        Message(Chainloader.PluginInfos[ItemStatisticsPlugin.ModGuid].Instance, "Update");
-        Input.SetKey(KeyCode.F5, false);
-        Input.SetKey(KeyCode.LeftControl, false);
+        PressResetAllKey();
         Console.WriteLine($"equipment after: {Tooltip(hud.GetComponentInChildren<EquipmentIcon>().gameObject).Trim()}");
         Console.WriteLine($"dagger after: {Tooltip(dagger).Trim()}");
         Hit(body, 45, source: DamageSource.Primary);
@@ -66,6 +62,18 @@ static partial class Program
         player.inventory.GiveItem(RoR2Content.Items.Medkit);
         Console.WriteLine($"medkit given again: {player.trackedInventory.GetTrackerTooltip(RoR2Content.Items.Medkit)}");
         ItemStatistics.Config.resetOnStackChanged.Value = ItemStatistics.Config.ResetMode.Never;
+    }
+
+    /// <summary>
+    /// Ctrl+F5 held for one frame of the plugin.
+    /// </summary>
+    static void PressResetAllKey()
+    {
+        Input.SetKey(KeyCode.LeftControl, true);
+        Input.SetKey(KeyCode.F5, true);
+        Message(Chainloader.PluginInfos[ItemStatisticsPlugin.ModGuid].Instance, "Update");
+        Input.SetKey(KeyCode.F5, false);
+        Input.SetKey(KeyCode.LeftControl, false);
     }
 
     /// <summary>
