@@ -143,6 +143,7 @@ static partial class Program
         Object.Destroy(guest.gameObject);
         Object.Instantiate(Load("RoR2/Base/UI/HUDSimple.prefab"));
         Console.WriteLine($"panels: {managers.Count} for 2 HUDs, shown: {string.Join(", ", managers.Select(a => a.gameObject.activeInHierarchy))}");
+        Console.WriteLine($"player tooltips on the scoreboard row prefab: {Load("RoR2/Base/UI/ScoreboardStrip.prefab").GetComponentsInChildren<ItemStatistics.Components.PlayerTooltip>().Length}");
         var gameOver = new GameObject("GameOverController").AddComponent<GameOverController>();
         gameOver.shouldDisplayGameEndReportPanels = true;
         gameOver.UpdateReportScreens();

@@ -13,6 +13,7 @@ public class PanelTests
         var closed = Section("Panel closed");
         Assert.Contains("shown after the scoreboard closed: False", closed);
         Assert.Contains("panels: 2 for 2 HUDs, shown: False, False", closed);
+        Assert.Contains("player tooltips on the scoreboard row prefab: 1", closed);
         Assert.Contains("game over, scoreboard opened and closed again, shown: True, True", closed);
     }
 

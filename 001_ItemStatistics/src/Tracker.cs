@@ -157,7 +157,7 @@ public struct Tracker {
     if ((flags & Damage) != 0) {
       v1.total_when_set = totals.damageDealt;
     } else if ((flags & Gold) != 0) {
-      v1.total_when_set = totals.goldEarned;
+      v1.total_when_set = (float)totals.goldEarned;
     } else if ((flags & (Block | Damage)) == Block) {
       v1.total_when_set = totals.damageTaken;
     } else if ((flags & (Damage | Heal)) == Heal) {
@@ -183,7 +183,7 @@ public struct Tracker {
     if ((flags & (Attempt | Success)) != 0) {
       data.Add(v2.value.i);
       data.Add(v2.total_when_set.i);
-    } else if ((flags & (Attempt | Damage | Gold)) > Damage) {
+    } else if ((flags & Damage) != 0 && (flags & (Block | Heal)) != 0) {
       data.Add(v2.value.i);
     }
   }
@@ -194,7 +194,7 @@ public struct Tracker {
     if ((flags & (Attempt | Success)) != 0) {
       v2.value = data.nextInt;
       v2.total_when_set = data.nextInt;
-    } else if ((flags & (Attempt | Damage | Gold)) > Damage) {
+    } else if ((flags & Damage) != 0 && (flags & (Block | Heal)) != 0) {
       v2.value = data.nextInt;
     }
   }

@@ -30,7 +30,7 @@ namespace ItemStatistics
                 return;
             }
 
-            var iscstats = AssemblyDefinition.ReadAssembly(plugin_dlls[0]);
+            using var iscstats = AssemblyDefinition.ReadAssembly(plugin_dlls[0]);
 
             var tracked_inventory = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.Components.TrackedInventory"));
             var proc_chain = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.ProcChain"));

@@ -63,7 +63,8 @@ namespace ItemStatistics.Components
 		static void AddComponents_On_ScoreboardController_Awake(Action<ScoreboardController> orig, ScoreboardController self)
 		{
 			orig(self);
-			if (self.stripPrefab)
+			// The prefab is shared by every scoreboard, so it gets its tooltip only once.
+			if (self.stripPrefab && !self.stripPrefab.GetComponentInChildren<PlayerTooltip>())
 			{
 				PlayerTooltip.CreateTooltipPrefab(self.stripPrefab);
 			}

@@ -100,7 +100,7 @@ namespace ItemStatistics.Components
             if (c.TryGotoNext(a => a.MatchCallOrCallvirt<RoR2.SharedSufferingManager>("get_damagePools"))
                 && c.TryGotoNext(a => a.MatchLdloc(out ivar)))
             {
-                if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchNewobj<RoR2.DamageInfo>()))
+                if (c.TryGotoNext(MoveType.After, a => a.MatchNewobj<RoR2.DamageInfo>()))
                 {
                     c.Emit(Mono.Cecil.Cil.OpCodes.Dup);
                     c.Emit(Mono.Cecil.Cil.OpCodes.Ldloc, ivar); // int[ref] num

@@ -166,7 +166,7 @@ namespace ItemStatistics.Hooks
 		/// </summary>
 		static void DoBleed(ILCursor c)
 		{
-			if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchCallOrCallvirt<CharacterBody>("get_bleedChance")))
+			if (c.TryGotoNext(MoveType.After, a => a.MatchCallOrCallvirt<CharacterBody>("get_bleedChance")))
 			{
 				c.Emit(OpCodes.Dup);
 				// The duplicated chance is consumed by add_bleed_attempt, so get_bleedChance still
@@ -182,7 +182,7 @@ namespace ItemStatistics.Hooks
 					// that reaches the matched crit load, whose value is copied into it.
 					c.Emit(OpCodes.Ldc_I4, 0);
 					c.Emit(OpCodes.Stloc, bool_var);
-					if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchLdfld(typeof(DamageInfo), nameof(DamageInfo.crit))))
+					if (c.TryGotoNext(MoveType.After, a => a.MatchLdfld(typeof(DamageInfo), nameof(DamageInfo.crit))))
 					{
 						c.Emit(OpCodes.Dup);
 						c.Emit(OpCodes.Stloc, bool_var);
@@ -353,7 +353,7 @@ namespace ItemStatistics.Hooks
 
 			c.Emit(OpCodes.Stloc, var);
 
-			if (!c.TryGotoNext(MoveType.AfterLabel, a => a.MatchNewobj<TAttack>()))
+			if (!c.TryGotoNext(MoveType.After, a => a.MatchNewobj<TAttack>()))
 			{
 				log.LogErrorCaller(c, "Newobj<" + typeof(TAttack).Name + ">, " + item_name);
 				return;
@@ -422,14 +422,14 @@ namespace ItemStatistics.Hooks
 		}
 
 		/// <summary>
-		/// First throws when the method has no DelayBlast local. Before the store into
+		/// First throws when the method has no DelayBlast local. After the store into
 		/// DelayBlast.attacker, the blast and the damage report (argument 1) are pushed and
-		/// consumed by func, so the original store keeps its stack.
+		/// consumed by func, so the attacker func sets is not overwritten.
 		/// </summary>
 		static void DoGlacialExplosion(ILCursor c)
 		{
 			var delayblast_var = c.Body.Variables.First(a => a.VariableType.Name == nameof(DelayBlast));
-			if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchStfld<DelayBlast>(nameof(DelayBlast.attacker))))
+			if (c.TryGotoNext(MoveType.After, a => a.MatchStfld<DelayBlast>(nameof(DelayBlast.attacker))))
 			{
 				c.Emit(OpCodes.Ldloc, delayblast_var);
 				c.Emit(OpCodes.Ldarg_1);
@@ -525,9 +525,9 @@ namespace ItemStatistics.Hooks
 				return;
 			}
 
-			// Stops before the first load of a MoneyPickup local after GoldenGoose. The pickup is
+			// Stops after the first load of a MoneyPickup local after GoldenGoose. The pickup is
 			// duplicated for func.
-			if (!c.TryGotoNext(MoveType.AfterLabel, a => a.MatchLdloc(out var i) && c.Body.Variables[i].VariableType.Name == "MoneyPickup"))
+			if (!c.TryGotoNext(MoveType.After, a => a.MatchLdloc(out var i) && c.Body.Variables[i].VariableType.Name == "MoneyPickup"))
             {
 				c.LogWarningCaller("Totem of Avarice");
 				return;

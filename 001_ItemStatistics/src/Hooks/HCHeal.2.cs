@@ -23,9 +23,10 @@ namespace ItemStatistics.Hooks {
         static float GetDeltaHeal_On_HealthComponent_Heal(Func<HealthComponent, float, ProcChainMask, bool, float> orig,
             HealthComponent self, float amount, ProcChainMask procChainMask, bool nonRegen) {
 
+            var index = healIndex;
             var totalHealed = orig(self, amount, procChainMask, nonRegen);
-            if (totalHealed != 0 && healIndex != ignoreHealIndex && self.body.master.TryGetTrackedInventory(out var inventory)) {
-                if (healIndex.isNotNone) inventory.AddHealing(healIndex, totalHealed);
+            if (totalHealed != 0 && index != ignoreHealIndex && self.body.master.TryGetTrackedInventory(out var inventory)) {
+                if (index.isNotNone) inventory.AddHealing(index, totalHealed);
                 inventory.totals.healed += totalHealed;
             }
             healIndex = default;

@@ -33,17 +33,19 @@ public static class HCHeal
     [Hook(typeof(HealthComponent), "Heal")]
     static float GetDeltaHeal_On_HealthComponent_Heal(Func<HealthComponent, float, ProcChainMask, bool, float> orig, HealthComponent self, float amount, ProcChainMask procChainMask, bool nonRegen)
     {
+        // The tag is read before orig, whose overheal barrier retags and clears it.
+        Index index = healIndex;
         // r is the amount orig actually healed, and a zero gain records nothing.
         float r = orig(self, amount, procChainMask, nonRegen);
         if(r != 0)
         {
-            if (healIndex != ignoreHealIndex)
+            if (index != ignoreHealIndex)
             {
                 if (Utils.TryGetTrackedInventory(self.body.master, false, out TrackedInventory inv))
                 {
                     // An untagged heal still counts toward the totals but is credited to no
                     // source.
-                    if (healIndex.isNotNone) inv.AddHealing(healIndex, r);
+                    if (index.isNotNone) inv.AddHealing(index, r);
                     inv.totals.add_healing(r);
                 }
             }

@@ -196,12 +196,15 @@ namespace ItemStatistics.Hooks
 
             //end
             c.Goto(end, MoveType.Before, false);
+            //leave the try block
+            c.Emit(OpCodes.Leave, end);
             //add finally
             c.Emit(OpCodes.Ldloca, context_var);
             //before dispose called
             var before_end = c.Prev;
             //call dispose
             c.Emit<T>(OpCodes.Call, nameof(ChainContext.Dispose));
+            c.Emit(OpCodes.Endfinally);
 
             c.Body.ExceptionHandlers.Add(new ExceptionHandler(ExceptionHandlerType.Finally)
             {

@@ -179,7 +179,7 @@ static class ItemHooks
 		if(c.TryGotoNext(a => a.MatchCallOrCallvirt<Xoroshiro128Plus>("get_nextNormalizedFloat")))
 		{
 			c.EmitDelegate(AddEulogyAttempt);
-			if(c.TryGotoNext(MoveType.AfterLabel, a => a.MatchBgeUn(out _) || a.MatchBge(out _)))
+			if(c.TryGotoNext(MoveType.After, a => a.MatchBgeUn(out _) || a.MatchBge(out _)))
 			{
 				c.EmitDelegate(AddEulogySuccess);
 				return;
@@ -251,7 +251,7 @@ static class ItemHooks
 	static void RunicLens_IL_MeteorAttackOnHighDamageBodyBehavior_DetonateRunicLensMeteor(ILContext il)
 	{
 		ILCursor c = new(il);
-		if(c.TryGotoNext(MoveType.AfterLabel, a => a.MatchNewobj<BlastAttack>()))
+		if(c.TryGotoNext(MoveType.After, a => a.MatchNewobj<BlastAttack>()))
 		{
 			c.Emit(OpCodes.Dup);
 			c.Emit(OpCodes.Ldarg_0);

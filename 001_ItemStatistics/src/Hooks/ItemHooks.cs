@@ -257,11 +257,10 @@ namespace ItemStatistics.Hooks {
             // the RNG instance stays in place for the call.
             if (c.TryGotoNext(a => a.MatchCallOrCallvirt<global::Xoroshiro128Plus>("get_nextNormalizedFloat"))) {
                 c.EmitDelegate<Action>(ILOnTestEulogy);
-                // The second delegate is placed ahead of the first bge or bge.un after the roll.
-                // MoveType.AfterLabel makes jumps aimed at that branch pass through the delegate
-                // as well. If this second search fails, the attempt delegate is already inserted
-                // when the error is logged.
-                if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchBgeUn(out _) || a.MatchBge(out _))) {
+                // The second delegate is placed right after the first bge or bge.un after the roll,
+                // so it runs only on the fall-through path where the roll passed. If this second
+                // search fails, the attempt delegate is already inserted when the error is logged.
+                if (c.TryGotoNext(MoveType.After, a => a.MatchBgeUn(out _) || a.MatchBge(out _))) {
                     c.EmitDelegate<Action>(ILOnEulogy);
                 } else {
                     log.error($"Failed IL hook Eulogy\n{c}");
@@ -635,7 +634,7 @@ namespace ItemStatistics.Hooks {
         static void RunicLens_IL_MeteorAttackOnHighDamageBodyBehavior_DetonateRunicLensMeteor(ILContext il) {
             ILCursor c = new ILCursor(il);
 
-            if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchNewobj<BlastAttack>())) {
+            if (c.TryGotoNext(MoveType.After, a => a.MatchNewobj<BlastAttack>())) {
                 // The emitted code loads this.body.runicLensDamageInfo.source_inflictor and stores
                 // it into the BlastAttack's source_inflictor; the return skips the error log
                 // below.

@@ -49,7 +49,7 @@ namespace ItemStatistics.Hooks
                 using var il = new ILContext(dmd.Definition);
                 var c = new ILCursor(il);
 
-                _ = c.GotoNext(MoveType.After,
+                _ = c.GotoNext(MoveType.AfterLabel,
                     a => a.MatchCallOrCallvirt<TooltipProvider>(nameof(TooltipProvider.SetContent)));
 
                 c.Emit(OpCodes.Ldarg, dmd.Definition.Parameters.First(a => a.ParameterType.Name == "PickupDef"));
@@ -68,7 +68,7 @@ namespace ItemStatistics.Hooks
 
             var inventoryIndex = il.Body.Variables.First(a => a.VariableType.Name == "Inventory").Index;
 
-            if (c.TryGotoNext(MoveType.AfterLabel,
+            if (c.TryGotoNext(MoveType.After,
                 a => a.MatchStloc(inventoryIndex)))
             {
                 var numToken = c.AddNewVariable<TrackedInventory>();
@@ -76,7 +76,7 @@ namespace ItemStatistics.Hooks
                 c.Emit(OpCodes.Call, ILExtensions.MakeGenericGetComponentC<TrackedInventory>());
                 c.Emit(OpCodes.Stloc, numToken);
 
-                if (c.TryGotoNext(MoveType.After,
+                if (c.TryGotoNext(MoveType.AfterLabel,
                     a => a.MatchCallOrCallvirt("LookingGlass.CommandItemCount.CommandItemCountClass", "CreateToolTip")))
                 {
                     c.Emit(OpCodes.Ldloc, numToken);

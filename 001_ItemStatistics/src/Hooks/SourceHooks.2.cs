@@ -76,7 +76,7 @@ namespace ItemStatistics.Hooks
         {
             var c = new ILCursor(il);
 
-            if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchNewobj<TNewAttack>()))
+            if (c.TryGotoNext(MoveType.After, a => a.MatchNewobj<TNewAttack>()))
             {
                 c.Emit(OpCodes.Dup);
                 c.Emit(OpCodes.Ldarg_0);
