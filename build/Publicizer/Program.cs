@@ -2,7 +2,7 @@
 // that the parts compile against. Mono marks ReadOnlySpan's indexer read-only on its getter alone,
 // which the compiler refuses; the copy drops that mark, so the getter reads as a plain reference
 // with the very signature Mono has at run time. With "public", fields, methods
-// and nested types are made public as well (002 reads Dictionary and List storage); top-level
+// and nested types are made public as well (ItemStatistics.Unsafe reads Dictionary and List storage); top-level
 // types keep their visibility.
 using System.IO;
 using System.Linq;

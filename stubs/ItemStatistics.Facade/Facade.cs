@@ -1,4 +1,4 @@
-// Facade of ItemStatistics.dll: the declarations 003's patcher imports into RoR2.dll, so the game
+// Facade of ItemStatistics.dll: the declarations the patcher imports into RoR2.dll, so the game
 // can be patched before the plugin itself is built against it.
 namespace ItemStatistics
 {

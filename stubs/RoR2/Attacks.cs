@@ -1,5 +1,5 @@
 // Stand-in for the game's attacks and damage over time (RoR2.dll): BlastAttack, BulletAttack, OverlapAttack,
-// DelayBlast and DotController, declared without the fields 003's patcher adds. BlastAttack's ClientReportDamage and
+// DelayBlast and DotController, declared without the fields the patcher adds. BlastAttack's ClientReportDamage and
 // PerformDamageServer run through MonoMod's hook chain; the rest is only IL-hooked or never run here.
 using System;
 using System.Collections.Generic;

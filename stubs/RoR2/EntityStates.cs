@@ -1,5 +1,5 @@
 // Stand-in for the game's entity states (EntityStates in RoR2.dll): the states the mod hooks or reads, declared
-// without the fields 003's patcher adds. Hooked methods have empty bodies: the stand-in game has no state logic.
+// without the fields the patcher adds. Hooked methods have empty bodies: the stand-in game has no state logic.
 using System;
 using System.Reflection;
 using MonoMod.RuntimeDetour;

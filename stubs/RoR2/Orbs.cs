@@ -1,4 +1,4 @@
-// Stand-in for the game's orbs (RoR2.Orbs in RoR2.dll), declared without the fields 003's patcher adds.
+// Stand-in for the game's orbs (RoR2.Orbs in RoR2.dll), declared without the fields the patcher adds.
 // Their arrival methods are only IL-hooked: the stand-in game has none of the game's IL.
 namespace RoR2.Orbs
 {

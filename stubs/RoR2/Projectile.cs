@@ -1,6 +1,6 @@
 // Stand-in for the game's projectiles (RoR2.Projectile in RoR2.dll). ProjectileManager.FireProjectileServer
 // runs through MonoMod's hook chain and spawns a copy of the projectile prefab; FireProjectileInfo is declared
-// without the field 003's patcher adds.
+// without the field the patcher adds.
 using System;
 using System.Reflection;
 using MonoMod.RuntimeDetour;
