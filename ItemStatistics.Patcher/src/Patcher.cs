@@ -30,14 +30,14 @@ namespace ItemStatistics
                 return;
             }
 
-            using var iscstats = AssemblyDefinition.ReadAssembly(plugin_dlls[0]);
+            using var plugin_assembly = AssemblyDefinition.ReadAssembly(plugin_dlls[0]);
 
-            var tracked_inventory = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.Components.TrackedInventory"));
-            var proc_chain = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.ProcChain"));
+            var tracked_inventory = main.ImportReference(plugin_assembly.MainModule.GetType("ItemStatistics.Components.TrackedInventory"));
+            var proc_chain = main.ImportReference(plugin_assembly.MainModule.GetType("ItemStatistics.ProcChain"));
             var proc_chain_list = new GenericInstanceType(main.ImportReference(typeof(List<>)));
             proc_chain_list.GenericArguments.Add(proc_chain);
-            var index = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.Index"));
-            var source_inflictor = main.ImportReference(iscstats.MainModule.GetType("ItemStatistics.SourceInflictor"));
+            var index = main.ImportReference(plugin_assembly.MainModule.GetType("ItemStatistics.Index"));
+            var source_inflictor = main.ImportReference(plugin_assembly.MainModule.GetType("ItemStatistics.SourceInflictor"));
 
             AddField(main.GetType("RoR2.CharacterMaster"), tracked_inventory, "trackedInventory")
                 ?.CustomAttributes.Add(new CustomAttribute(main.ImportReference(typeof(NonSerializedAttribute).GetConstructor(Array.Empty<Type>()))));
