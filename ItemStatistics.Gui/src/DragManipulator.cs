@@ -56,8 +56,8 @@ namespace ItemStatistics.Gui {
             // Clamping keeps the top-left corner at or below and right of the origin, and keeps
             // the right and bottom edges inside the panel's width and height.
             history_contr.position = new Vector2(
-                Mathf.Clamp((float)(target_start_position.x + offset.x), 0, parent_size.width - card_size.x),
-                Mathf.Clamp((float)(target_start_position.y + offset.y), 0, parent_size.height - card_size.y)
+                Mathf.Clamp(target_start_position.x + offset.x, 0, parent_size.width - card_size.x),
+                Mathf.Clamp(target_start_position.y + offset.y, 0, parent_size.height - card_size.y)
             );
         }
         void PointerUpHandler(PointerUpEvent evt) {

@@ -6,7 +6,6 @@
  * passed back in the next Params. The job first derives one vertical scale shared by all lines,
  * then walks each line in short segments and blends every pixel near each segment.
  */
-using ItemStatistics.Gui;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -59,7 +58,7 @@ namespace ItemStatistics.Gui {
                 // window.
                 float end_time_increment = bit_increment(time_info.end_time);
                 var start_pos = new float2(start_time, 0);
-                float max_value = -float.PositiveInfinity;
+                float max_value = float.NegativeInfinity;
 
                 // The vertical extent of each line is the value at the last index of the window
                 // minus the value at the first; for example, 10 and 40 give 30, and the largest
@@ -91,7 +90,7 @@ namespace ItemStatistics.Gui {
                     // Only the RGB bits are kept; mix_pixel supplies the alpha from the computed
                     // coverage.
                     uint color = As<Color32, uint>(ref item_color) & 0xffffff;
-                    float line_opacity = (float)item.color.a;
+                    float line_opacity = item.color.a;
                     // Each line's baseline is its own value at the first index of the window, so
                     // lines are drawn relative to their starting value and segments at or below it
                     // are skipped.

@@ -1,4 +1,3 @@
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ItemStatistics.Tests")]
 /*
  * Start, end and delta times that StartSetGraph passes to the graph drawing job as its time range.
  */
