@@ -30,7 +30,7 @@ public static class DotTracking {
 	static void DoNoxious() {
 		try {
 			// All binding flags (-1) find the method whatever its visibility.
-			using var method = new MonoMod.Utils.DynamicMethodDefinition(typeof(DotController).GetMethod(nameof(DotController.GetDotStackTotalDurationForIndex), unchecked((System.Reflection.BindingFlags)(-1))));
+			using var method = new MonoMod.Utils.DynamicMethodDefinition(typeof(DotController).GetMethod(nameof(DotController.GetDotStackTotalDurationForIndex), (BindingFlags)(-1)));
 			// The appended out parameter becomes argument 3, after the three existing ones.
 			method.Definition.Parameters.Add(new("procChain", Mono.Cecil.ParameterAttributes.Out, new Mono.Cecil.ByReferenceType(method.Module.ImportReference(typeof(ProcChain)))));
 			method.RemoveOriginalMethod();
@@ -43,18 +43,18 @@ public static class DotTracking {
 			c.Emit<ProcChain>(OpCodes.Ldsfld, nameof(ProcChain.empty));
 			c.Emit(OpCodes.Stobj, typeof(ProcChain));
 
-			var clonedStack = c.AddNewVariable<DotController.DotStack>();
+			var dotStack = c.AddNewVariable<DotController.DotStack>();
 
 			// Stashes the stack about to be read, copies its source_chain to the out parameter,
 			// and reloads it so the original totalDuration read still runs. Each run of this site
 			// overwrites the previous chain.
 			c.GotoNext(a => a.MatchLdfld<DotController.DotStack>(nameof(DotController.DotStack.totalDuration)));
-			c.Emit(OpCodes.Stloc, clonedStack);
+			c.Emit(OpCodes.Stloc, dotStack);
 			c.Emit(OpCodes.Ldarg_3);
-			c.Emit(OpCodes.Ldloc, clonedStack);
+			c.Emit(OpCodes.Ldloc, dotStack);
 			c.Emit<DotController.DotStack>(OpCodes.Ldfld, nameof(DotController.DotStack.source_chain));
 			c.Emit(OpCodes.Stobj, typeof(ProcChain));
-			c.Emit(OpCodes.Ldloc, clonedStack);
+			c.Emit(OpCodes.Ldloc, dotStack);
 
 			modifiedGetDotStackTotalDurationForIndex = method.Generate();
 		} catch (Exception e) {
@@ -104,27 +104,27 @@ public static class DotTracking {
 				c.Emit(OpCodes.Stsfld, typeof(DotTracking).GetField(nameof(dotChainParameter), BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static));
 
 				if (c.TryGotoNext(a => a.MatchLdfld<DotController.PendingDamage>(nameof(DotController.PendingDamage.damageType)))) {
-					var pendingDotStack = c.AddNewVariable<DotController.PendingDamage>();
+					var pendingDamage = c.AddNewVariable<DotController.PendingDamage>();
 
-					// pendingDamage => pendingDotStack
+					// the PendingDamage entry => pendingDamage
 					c.Emit(OpCodes.Dup);
-					c.Emit(OpCodes.Stloc, pendingDotStack);
+					c.Emit(OpCodes.Stloc, pendingDamage);
 
 					if (c.TryGotoNext(a => a.MatchCallOrCallvirt<HealthComponent>(nameof(HealthComponent.TakeDamage)))) {
 						// The instruction after TakeDamage marks where the scope ends.
-						var call_TakeDamage = c.Next.Next;
+						var afterTakeDamage = c.Next.Next;
 						// AfterLabel makes jumps to that ldarg.0 land on the emitted construction,
 						// so no path reaches TakeDamage without the scope.
 						if (c.TryGotoPrev(MoveType.AfterLabel, a => a.MatchLdarg(0))) {
 							var newContext = c.AddNewVariable<DotListContext>();
 
-							// pendingDotStack.pendingDotChainList => newContext
+							// pendingDamage.pendingDotChainList => newContext
 							c.Emit(OpCodes.Ldloca, newContext);
-							c.Emit(OpCodes.Ldloc, pendingDotStack);
+							c.Emit(OpCodes.Ldloc, pendingDamage);
 							c.Emit(OpCodes.Ldfld, typeof(DotController.PendingDamage).GetField(nameof(DotController.PendingDamage.pendingDotChainList)));
 							c.Emit(OpCodes.Call, typeof(DotListContext).GetConstructor([typeof(List<ProcChain>)]));
 
-							c.DoUsingContext<DotListContext>(c.Next, call_TakeDamage, newContext);
+							c.DoUsingContext<DotListContext>(c.Next, afterTakeDamage, newContext);
 							return;
 						}
 					}
@@ -141,10 +141,9 @@ public static class DotTracking {
 
 		// ret.totalDamage += this.currentStage.damagePerSecond * dotInfo.damageMultiplier * interval;
 		int localIndex = 1;
-		ILCursor[] cursors = default;
 		// Captures the local that indexes the pending list, taken from the first ldloc followed by
 		// ldc.i4.1.
-		c.FindNext(out cursors,
+		c.FindNext(out _,
 			a => a.MatchLdloc(out localIndex),
 			a => a.MatchLdcI4(1)
 		);
@@ -223,17 +222,17 @@ public static class DotTracking {
 		var c = new ILCursor(il);
 
 		// DotController.GetDotStackTotalDurationForIndex(self, buffDef.dotIndex, ref num2)
-		var empty = c.AddNewVariable<ProcChain>();
+		var dotChain = c.AddNewVariable<ProcChain>();
 		// The local starts empty at the isDOT check, so a chain is defined even if the duration
 		// call is skipped.
 		if (c.TryGotoNext(a => a.MatchLdfld<BuffDef>(nameof(BuffDef.isDOT)))) {
 			c.Emit<ProcChain>(OpCodes.Ldsfld, nameof(ProcChain.empty));
-			c.Emit(OpCodes.Stloc, empty);
+			c.Emit(OpCodes.Stloc, dotChain);
 
 			if (c.TryGotoNext(a => a.MatchCallOrCallvirt<DotController>(nameof(DotController.GetDotStackTotalDurationForIndex)))) {
 				// Passes the local as the new out argument and retargets the call to the generated
 				// static copy.
-				c.Emit(OpCodes.Ldloca, empty);
+				c.Emit(OpCodes.Ldloca, dotChain);
 				c.Next.OpCode = OpCodes.Call;
 				c.Next.Operand = modifiedGetDotStackTotalDurationForIndex;
 
@@ -243,7 +242,7 @@ public static class DotTracking {
 				// source_chain.
 				if (c.TryGotoNext(a => a.MatchStfld<VineOrb.SplitDebuffInformation>(nameof(VineOrb.SplitDebuffInformation.attacker))) && c.TryGotoPrev(a => a.MatchLdloca(out infoIndex))) {
 					c.Emit(OpCodes.Ldloca, infoIndex);
-					c.Emit(OpCodes.Ldloc, empty);
+					c.Emit(OpCodes.Ldloc, dotChain);
 					c.Emit<VineOrb.SplitDebuffInformation>(OpCodes.Stfld, nameof(VineOrb.SplitDebuffInformation.source_chain));
 
 					return;
@@ -264,7 +263,7 @@ public static class DotTracking {
 			c.Emit(OpCodes.Ldloca, context);
 
 			c.EmitIndex(ILExtensions.DLC2Item, "TriggerEnemyDebuffs");
-			c.Emit(OpCodes.Ldloc, il.Body.Variables.First(a => (a.VariableType as MemberReference).Name == typeof(VineOrb.SplitDebuffInformation).Name));
+			c.Emit(OpCodes.Ldloc, il.Body.Variables.First(a => a.VariableType.Name == typeof(VineOrb.SplitDebuffInformation).Name));
 			c.Emit<VineOrb.SplitDebuffInformation>(OpCodes.Ldfld, nameof(VineOrb.SplitDebuffInformation.source_chain));
 			// func prepends the Index from EmitIndex to the orb's chain unless it is already
 			// present. A debuff spread again therefore does not repeat the index.

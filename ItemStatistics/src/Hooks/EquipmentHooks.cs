@@ -20,10 +20,10 @@ using System.Linq;
 
 namespace ItemStatistics.Hooks;
 
-[global::Lanrania.Hook]
+[Hook]
 static class EquipmentHooks
 {
-    [global::Lanrania.Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireMissile))]
+    [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireMissile))]
     static void MissileLauncher_IL_EquipmentSlot_FireMissile(ILContext il)
     {
         var c = new ILCursor(il);
@@ -59,7 +59,7 @@ static class EquipmentHooks
         Lanrania.log.error($"Failed IL hook Missile Launcher\n{c}");
     }
 
-    [global::Lanrania.Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireFruit))]
+    [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireFruit))]
     static void ForeignFruit_IL_EquipmentSlot_FireFruit(ILContext il)
     {
         // The shared heal helper finds and credits the heal amount, tagged with
@@ -67,7 +67,7 @@ static class EquipmentHooks
         HCHeal.IL_FindHealFractionAndTrack(il, ILExtensions.RoR2Equip, nameof(RoR2Content.Equipment.Fruit));
     }
 
-    [global::Lanrania.Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireLightning))]
+    [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireLightning))]
     static void RoyalCapacitor_IL_EquipmentSlot_FireLightning(ILContext il)
     {
         il.IL_AddSourceToAttack<LightningStrikeOrb>(ILExtensions.RoR2Equip, nameof(RoR2Content.Equipment.Lightning));
@@ -77,20 +77,20 @@ static class EquipmentHooks
     /// The initial passive-healing fire and every heal from the follower controller run the same
     /// rewrite, so all of them credit PassiveHealing.
     /// </summary>
-    [global::Lanrania.Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FirePassiveHealing))]
-    [global::Lanrania.Hook(typeof(HealingFollowerController), nameof(HealingFollowerController.DoHeal))]
+    [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FirePassiveHealing))]
+    [Hook(typeof(HealingFollowerController), nameof(HealingFollowerController.DoHeal))]
     static void Woodsprite_IL(ILContext il)
     {
         HCHeal.IL_FindHealFractionAndTrack(il, ILExtensions.RoR2Equip, nameof(RoR2Content.Equipment.PassiveHealing));
     }
 
-    [global::Lanrania.Hook(typeof(VendingMachineOrb), nameof(VendingMachineOrb.OnArrival))]
+    [Hook(typeof(VendingMachineOrb), nameof(VendingMachineOrb.OnArrival))]
     static void RemoteCaffeinator_IL_VendingMachineOrb_OnArrival(ILContext il)
     {
         HCHeal.IL_FindHealFractionAndTrack(il, ILExtensions.DLC1Equip, nameof(DLC1Content.Equipment.VendingMachine));
     }
 
-    [global::Lanrania.Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireRecycle))]
+    [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireRecycle))]
     static bool Recycler_On_EquipmentSlot_FireRecycle(Func<EquipmentSlot, bool> orig, EquipmentSlot self)
     {
         // The original runs first and its result is returned unchanged, so only a recycle that the
@@ -105,7 +105,7 @@ static class EquipmentHooks
         return returnedTrue;
     }
 
-    [global::Lanrania.Hook(typeof(EntityStates.GummyClone.GummyCloneSpawnState), nameof(EntityStates.GummyClone.GummyCloneSpawnState.OnEnter))]
+    [Hook(typeof(EntityStates.GummyClone.GummyCloneSpawnState), nameof(EntityStates.GummyClone.GummyCloneSpawnState.OnEnter))]
     static void GooboJr_On_GummyCloneSpawnState_OnEnter(Action<EntityStates.GummyClone.GummyCloneSpawnState> orig, EntityStates.GummyClone.GummyCloneSpawnState self)
     {
         orig(self);
@@ -118,7 +118,7 @@ static class EquipmentHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(MultiShopCardUtils), nameof(MultiShopCardUtils.OnPurchase))]
+    [Hook(typeof(MultiShopCardUtils), nameof(MultiShopCardUtils.OnPurchase))]
     static void ExecutiveCard_IL_MultiShopCardUtils_OnPurchase(ILContext il)
     {
         var c = new ILCursor(il);
@@ -149,7 +149,7 @@ static class EquipmentHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(HelfireController), nameof(HelfireController.ServerFixedUpdate))]
+    [Hook(typeof(HelfireController), nameof(HelfireController.ServerFixedUpdate))]
     static void Helfire_On_HelfireController_ServerFixedUpdate(Action<HelfireController> orig, HelfireController self)
     {
         // The context is disposed when this method returns, even on an exception, so only damage
@@ -159,7 +159,7 @@ static class EquipmentHooks
         orig(self);
     }
 
-    [global::Lanrania.Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireParry))]
+    [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireParry))]
     static bool DeusExMachina_On_EquipmentSlot_FireParry(Func<EquipmentSlot, bool> orig, EquipmentSlot self)
     {
         // A successful activation counts as an attempt here, while ProcParry below counts a
@@ -174,7 +174,7 @@ static class EquipmentHooks
         return returnedTrue;
     }
 
-    [global::Lanrania.Hook(typeof(HealthComponent), nameof(HealthComponent.ProcParry))]
+    [Hook(typeof(HealthComponent), nameof(HealthComponent.ProcParry))]
     static void DeusExMachina_On_HealthComponent_ProcParry(Action<HealthComponent, DamageInfo> orig, HealthComponent self, DamageInfo info)
     {
         orig(self, info);
@@ -187,7 +187,7 @@ static class EquipmentHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(CharacterBody), nameof(CharacterBody.UpdateFireTrail))]
+    [Hook(typeof(CharacterBody), nameof(CharacterBody.UpdateFireTrail))]
     static void FireTrail_IL_CharacterBody_UpdateFireTrail(ILContext il)
     {
         var c = new ILCursor(il);
@@ -219,7 +219,7 @@ static class EquipmentHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(AffixAurelioniteBehavior), nameof(AffixAurelioniteBehavior.FireAurelioniteAttack))]
+    [Hook(typeof(AffixAurelioniteBehavior), nameof(AffixAurelioniteBehavior.FireAurelioniteAttack))]
     static void GoldEliteAttack_IL_AffixAurelioniteBehavior_FireAurelioniteAttack(ILContext il)
     {
         var c = new ILCursor(il);
@@ -257,7 +257,7 @@ static class EquipmentHooks
 
     internal static GameObject GetInnerPrefab(GameObject prefab, CharacterBody attackBody) => !attackBody.inventory || attackBody.inventory.currentEquipmentIndex == DLC2Content.Equipment.EliteAurelioniteEquipment.equipmentIndex ? prefab : ItemStatisticsPlugin.hhGoldInner;
 
-    [global::Lanrania.Hook(typeof(AffixBeadAttachment), nameof(AffixBeadAttachment.FireProjectile))]
+    [Hook(typeof(AffixBeadAttachment), nameof(AffixBeadAttachment.FireProjectile))]
     static void BeadEliteAttack_IL_AffixBeadAttachment_FireProjectile(ILContext il)
     {
         var c = new ILCursor(il);

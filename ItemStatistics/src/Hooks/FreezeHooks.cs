@@ -12,18 +12,17 @@ using MonoMod.Cil;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using FSS = EntityStates.FrozenState;
 
 namespace ItemStatistics.Hooks;
 
-[global::Lanrania.Hook]
+[Hook]
 static class FreezeHooks
 {
     /// <summary>
     /// Holds every frozen state between its OnEnter and OnExit. A missing entry on exit is logged,
     /// not thrown.
     /// </summary>
-    internal static readonly List<FSS> freezeList = [];
+    internal static readonly List<FrozenState> freezeList = [];
 
     public static void SetFreezeParams(SetStateOnHurt self, CharacterMaster inflictorMaster)
     {
@@ -45,7 +44,7 @@ static class FreezeHooks
         frozen.freeze_master = inflictorMaster;
     }
 
-    [global::Lanrania.Hook(typeof(SetStateOnHurt), nameof(SetStateOnHurt.OnTakeDamageServer))]
+    [Hook(typeof(SetStateOnHurt), nameof(SetStateOnHurt.OnTakeDamageServer))]
     static void AddSource_IL_SetStateOnHurt_OnTakeDamageServer(ILContext il)
     {
         var c = new ILCursor(il);
@@ -65,7 +64,7 @@ static class FreezeHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(FrozenState), nameof(FrozenState.OnEnter))]
+    [Hook(typeof(FrozenState), nameof(FrozenState.OnEnter))]
     static void Add_On_FrozenState_OnEnter(Action<FrozenState> orig, FrozenState self)
     {
         orig(self);
@@ -73,7 +72,7 @@ static class FreezeHooks
         freezeList.Add(self);
     }
 
-    [global::Lanrania.Hook(typeof(FrozenState), nameof(FrozenState.OnExit))]
+    [Hook(typeof(FrozenState), nameof(FrozenState.OnExit))]
     static void Remove_On_FrozenState_OnExit(Action<FrozenState> orig, FrozenState self)
     {
         orig(self);
@@ -84,8 +83,8 @@ static class FreezeHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(CharacterBody), nameof(CharacterBody.HandleCascadingBuffs))]
-    [global::Lanrania.Hook(typeof(EntityStates.Chef.Sear), nameof(EntityStates.Chef.Sear.AddIceDebuffs))]
+    [Hook(typeof(CharacterBody), nameof(CharacterBody.HandleCascadingBuffs))]
+    [Hook(typeof(EntityStates.Chef.Sear), nameof(EntityStates.Chef.Sear.AddIceDebuffs))]
     static void DoChefFreeze_IL__(ILContext il)
     {
         var c = new ILCursor(il);
@@ -109,7 +108,7 @@ static class FreezeHooks
         }
     }
 
-    [global::Lanrania.Hook(typeof(EntityStates.Drone.DroneCopycat.FireLaserDisc), nameof(EntityStates.Drone.DroneCopycat.FireLaserDisc.Fire))]
+    [Hook(typeof(EntityStates.Drone.DroneCopycat.FireLaserDisc), nameof(EntityStates.Drone.DroneCopycat.FireLaserDisc.Fire))]
     static void FreezeDrone_IL_FireLaserDisc_Fire(ILContext il)
     {
         il.IL_AddSourceToAttack<EntityStates.Drone.DroneCopycat.LaserDiscOrb>(typeof(MiscIndex), nameof(MiscIndex.FreezeCreditMinionBody));

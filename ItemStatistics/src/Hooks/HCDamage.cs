@@ -279,8 +279,8 @@ namespace ItemStatistics.Hooks
             // The attacker body lives in a field of the method's closure object, held in a local
             // whose type name starts with "<>c__DisplayClass"; both the local and its attackerBody
             // field must exist, or nothing is patched.
-            var localIndex = c.Body.Variables.FirstOrDefault(a => a.VariableType.Name.StartsWith("<>c__DisplayClass"));
-            var field = localIndex?.VariableType.Resolve().FindField("attackerBody");
+            var closureLocal = c.Body.Variables.FirstOrDefault(a => a.VariableType.Name.StartsWith("<>c__DisplayClass"));
+            var field = closureLocal?.VariableType.Resolve().FindField("attackerBody");
             if(field is null)
             {
                 c.LogWarningCaller("local variable type");
@@ -296,7 +296,7 @@ namespace ItemStatistics.Hooks
                 c.Emit(OpCodes.Dup);
                 // The closure local and field are pushed after the duplicated multiplier, matching
                 // the delegate's (float, CharacterBody) parameter order.
-                c.Emit(OpCodes.Ldloc, localIndex);
+                c.Emit(OpCodes.Ldloc, closureLocal);
                 c.Emit(OpCodes.Ldfld, field);
                 c.EmitDelegate((Action<float, CharacterBody>)delegate(float mult, CharacterBody attackerBody)
                 {
@@ -396,9 +396,9 @@ namespace ItemStatistics.Hooks
         /// floored at 1. For damage 20 and reduction 5 it is 5; for damage 4 and reduction 5 the
         /// remainder is raised to 1, so it is 3.
         /// </summary>
-        private static void DoFlatArmor(float flatReductiom, float damage, ItemIndex itemIndex)
+        private static void DoFlatArmor(float flatReduction, float damage, ItemIndex itemIndex)
         {
-            var reduced = damage - Mathf.Max(1f, damage - flatReductiom);
+            var reduced = damage - Mathf.Max(1f, damage - flatReduction);
             // Minions are skipped, matching the rule stated in ApplyEstimatedArmor.
             if(CurrentContext.victim.is_not_minion)
                 CurrentContext.victim.tracked_inventory.AddBlocked(itemIndex, reduced);
@@ -935,13 +935,13 @@ namespace ItemStatistics.Hooks
                 if(hc_data.Count > 0 && damageNoOverkill > 0)
                 {
                     // Overkill is the part of damageDealt that went past the remaining health.
-                    var missing = damageReport.damageDealt - damageNoOverkill;
+                    var overkill = damageReport.damageDealt - damageNoOverkill;
 
                     var factor = 1f;
                     var explainable = true;
                     // With no overkill, factor stays 1 and each multiplier gets damage * (1 -
                     // 1/mult): for damage 150 and a 1.5 multiplier, 50.
-                    if(missing > 0)
+                    if(overkill > 0)
                     {
                         var mult = 1f;
                         //This is the total damage that can be explained by the damage tickets
@@ -956,7 +956,7 @@ namespace ItemStatistics.Hooks
                         var unknown = damageReport.damageDealt - explained;
 
                         //We don't have any "invisible" damage, everything works as expected
-                        if(missing < unknown)
+                        if(overkill < unknown)
                         {
                             var cushion = 0f;
                             foreach(var pair in hc_data)
@@ -986,9 +986,9 @@ namespace ItemStatistics.Hooks
                 {
                     dots.Clear();
                     float multiplier = 0;
-                    foreach(var T in DotTracking.DotListContext.current)
+                    foreach(var chain in DotTracking.DotListContext.current)
                     {
-                        foreach(var item in T)
+                        foreach(var item in chain)
                         {
                             var found = false;
                             for(var i = 0; i < dots.Count; i++)
@@ -1019,7 +1019,7 @@ namespace ItemStatistics.Hooks
                     //Adjust Sear
                     var count = CurrentContext.attacker.inventory.GetItemCountEffective(DLC1Content.Items.StrengthenBurn);
                     //Remove Sear from Oiled targets
-                    if((bool) damageReport.victimBody && damageReport.victimBody.HasBuff(DLC2Content.Buffs.Oiled))
+                    if(damageReport.victimBody && damageReport.victimBody.HasBuff(DLC2Content.Buffs.Oiled))
                         count -= 1;
 
                     //+300% damage on Sear, credit a sear count of 3 to sear when count == 1

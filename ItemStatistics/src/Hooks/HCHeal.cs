@@ -35,9 +35,9 @@ public static class HCHeal
     {
         // The tag is read before orig, whose overheal barrier retags and clears it.
         Index index = healIndex;
-        // r is the amount orig actually healed, and a zero gain records nothing.
-        float r = orig(self, amount, procChainMask, nonRegen);
-        if(r != 0)
+        // A zero gain records nothing.
+        float healed = orig(self, amount, procChainMask, nonRegen);
+        if(healed != 0)
         {
             if (index != ignoreHealIndex)
             {
@@ -45,15 +45,15 @@ public static class HCHeal
                 {
                     // An untagged heal still counts toward the totals but is credited to no
                     // source.
-                    if (index.isNotNone) inv.AddHealing(index, r);
-                    inv.totals.add_healing(r);
+                    if (index.isNotNone) inv.AddHealing(index, healed);
+                    inv.totals.add_healing(healed);
                 }
             }
         }
         // Reset even when nothing was healed, so the tag never carries over to an unrelated later
         // heal.
         healIndex = default;
-        return r;
+        return healed;
     }
 
     [Hook(typeof(HealthComponent), "AddBarrier")]

@@ -285,10 +285,10 @@ namespace ItemStatistics.Hooks
             c.Emit(OpCodes.Ldc_I4, (int)index);
             c.Emit(OpCodes.Newobj, typeof(Index).GetConstructor(new[] { typeof(IndexType), typeof(short) }));
         }
-        public static void EmitSourceInflictor(this ILCursor c, Type index_type, string index_name, bool inherit_static)
+        public static void EmitSourceInflictor(this ILCursor c, Type index_type, string index_name, bool inherit_chain)
         {
             EmitIndex(c, index_type, index_name);
-            if (inherit_static)
+            if (inherit_chain)
             {
                 c.Emit(OpCodes.Ldsfld, typeof(CurrentContext).GetField("proc_chain"));
                 c.Emit(OpCodes.Newobj, typeof(SourceInflictor).GetConstructor(new[] { typeof(Index), typeof(ProcChain) }));
@@ -359,20 +359,20 @@ namespace ItemStatistics.Hooks
         {
             try
             {
-                return IsField(c);
+                return LabelNextInstruction(c);
             }
             catch
             {
-                return IsProperty(c);
+                return MarkLabelAndMoveBefore(c);
             }
 
-            ILLabel IsField(ILCursor cm)
+            ILLabel LabelNextInstruction(ILCursor cm)
             {
                 var label = cm.DefineLabel();
                 label.Target = cm.Next;
                 return label;
             }
-            ILLabel IsProperty(ILCursor cm)
+            ILLabel MarkLabelAndMoveBefore(ILCursor cm)
             {
                 var label = cm.MarkLabel();
                 cm.MoveBeforeLabels();
