@@ -56,7 +56,7 @@ static class EquipmentHooks
             }
         }
 
-        Lanrania.log.error($"Failed IL hook Missile Launcher\n{c}");
+        log.error($"Failed IL hook Missile Launcher\n{c}");
     }
 
     [Hook(typeof(EquipmentSlot), nameof(EquipmentSlot.FireFruit))]
@@ -125,7 +125,7 @@ static class EquipmentHooks
 
         // First throws if the method has no CharacterMaster local, which fails the whole hook. The
         // first such local is the one passed to the delegate.
-        var cmv = il.Body.Variables.First(a => a.VariableType.Name == nameof(CharacterMaster));
+        var master_var = il.Body.Variables.First(a => a.VariableType.Name == nameof(CharacterMaster));
 
         if (c.TryGotoNext(a => a.MatchStfld<GoldOrb>(nameof(GoldOrb.goldAmount))))
         {
@@ -133,7 +133,7 @@ static class EquipmentHooks
             // so the delegate consumes the copy plus the master and leaves orb and value for the
             // original store. For example, an orb set to 25 gold credits 25 to MultiShopCard.
             c.Emit(OpCodes.Dup);
-            c.Emit(OpCodes.Ldloc, cmv);
+            c.Emit(OpCodes.Ldloc, master_var);
 
             c.EmitDelegate((uint incomingGold, CharacterMaster master) =>
             {
@@ -145,7 +145,7 @@ static class EquipmentHooks
         }
         else
         {
-            Lanrania.log.error($"IL error for Executive Card\n{c}");
+            log.error($"IL error for Executive Card\n{c}");
         }
     }
 
@@ -215,7 +215,7 @@ static class EquipmentHooks
         }
         else
         {
-            Lanrania.log.LogErrorCaller(c, "FireTrail prefab");
+            log.LogErrorCaller(c, "FireTrail prefab");
         }
     }
 
@@ -233,7 +233,7 @@ static class EquipmentHooks
         }
         else
         {
-            Lanrania.log.LogErrorCaller(c, "outer");
+            log.LogErrorCaller(c, "outer");
         }
 
         // The search continues from where the outer match left the cursor, or from the start if
@@ -245,7 +245,7 @@ static class EquipmentHooks
         }
         else
         {
-            Lanrania.log.LogErrorCaller(c, "inner");
+            log.LogErrorCaller(c, "inner");
         }
     }
 
@@ -275,7 +275,7 @@ static class EquipmentHooks
         }
         else
         {
-            Lanrania.log.LogErrorCaller(c, "proj");
+            log.LogErrorCaller(c, "proj");
         }
     }
 }

@@ -62,8 +62,8 @@ namespace ItemStatistics.Hooks
 				var start = c.Next;
 				if (c.TryGotoPrev(MoveType.AfterLabel, a => a.MatchCall<ProcChainMask>(nameof(ProcChainMask.AddProc))))
 				{
-					var tinv = c.EmitChainContext(DLC1Item, "BleedOnHitVoid", true);
-					c.DoUsingContext<ChainContext>(c.Next, start, tinv);
+					var context_var = c.EmitChainContext(DLC1Item, "BleedOnHitVoid", true);
+					c.DoUsingContext<ChainContext>(c.Next, start, context_var);
                 }
                 else
                 {
@@ -172,7 +172,7 @@ namespace ItemStatistics.Hooks
 				// The duplicated chance is consumed by add_bleed_attempt, so get_bleedChance still
 				// leaves its value for the game's own comparison.
 				c.EmitDelegate(add_bleed_attempt);
-				var bool_var = c.AddNewVariable<bool>();
+				var is_crit_var = c.AddNewVariable<bool>();
 
 				if (c.TryGotoPrev(MoveType.AfterLabel, 
 					a => a.MatchCallOrCallvirt(typeof(ProcChainMask), nameof(ProcChainMask.HasProc)),
@@ -181,18 +181,18 @@ namespace ItemStatistics.Hooks
 					// The flag starts false at the HasProc test. It becomes true only on the path
 					// that reaches the matched crit load, whose value is copied into it.
 					c.Emit(OpCodes.Ldc_I4, 0);
-					c.Emit(OpCodes.Stloc, bool_var);
+					c.Emit(OpCodes.Stloc, is_crit_var);
 					if (c.TryGotoNext(MoveType.After, a => a.MatchLdfld(typeof(DamageInfo), nameof(DamageInfo.crit))))
 					{
 						c.Emit(OpCodes.Dup);
-						c.Emit(OpCodes.Stloc, bool_var);
+						c.Emit(OpCodes.Stloc, is_crit_var);
 						if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchCall<ProcChainMask>(nameof(ProcChainMask.AddProc))))
 						{
-							var tinv = c.AddNewVariable<ChainContext>();
+							var context_var = c.AddNewVariable<ChainContext>();
 							// The ChainContext local is built just before AddProc, from the chain
 							// that get_chain returns for the flag.
-							c.Emit(OpCodes.Ldloca, tinv);
-							c.Emit(OpCodes.Ldloc, bool_var);
+							c.Emit(OpCodes.Ldloca, context_var);
+							c.Emit(OpCodes.Ldloc, is_crit_var);
 							c.EmitDelegate(get_chain);
 							c.Emit(OpCodes.Call, ChainContext.constructor1);
 							var start = c.Next;
@@ -201,7 +201,7 @@ namespace ItemStatistics.Hooks
 							{
 								// c.Next.Next ends the scope after the InflictDot call, so the dot
 								// is applied while the context is active.
-								c.DoUsingContext<ChainContext>(start, c.Next.Next, tinv);
+								c.DoUsingContext<ChainContext>(start, c.Next.Next, context_var);
 								return;
 							}
 						}
@@ -248,28 +248,28 @@ namespace ItemStatistics.Hooks
 			if (c.TryGotoNext(a => a.MatchLdfld<DamageInfo>(nameof(DamageInfo.damageType)),
 				a => a.MatchLdcI4((int)DamageType.IgniteOnHit)))
 			{
-				var bool_var = c.AddNewVariable<bool>();
+				var elite_ignite_var = c.AddNewVariable<bool>();
 				c.Emit(OpCodes.Ldc_I4_0);
-				c.Emit(OpCodes.Stloc, bool_var);
+				c.Emit(OpCodes.Stloc, elite_ignite_var);
 
 				if (c.TryGotoNext(a => a.MatchLdsfld(typeof(RoR2Content.Buffs), nameof(RoR2Content.Buffs.AffixRed))))
 				{
 					if (c.TryGotoNext(MoveType.AfterLabel, a => a.MatchBrfalse(out _)))
 					{
 						c.Emit(OpCodes.Ldc_I4_1);
-						c.Emit(OpCodes.Stloc, bool_var);
+						c.Emit(OpCodes.Stloc, elite_ignite_var);
 						if (c.TryGotoNext(c => c.ILInflictDot()))
 						{
 							var start = c.Next.Next;
 
 							if (c.TryGotoPrev(MoveType.After, a => a.Operand is VariableReference v && v.VariableType.Name == "InflictDotInfo"))
 							{
-								var tinv = c.AddNewVariable<ChainContext>();
-								c.Emit(OpCodes.Ldloca, tinv);
-								c.Emit(OpCodes.Ldloc, bool_var);
+								var context_var = c.AddNewVariable<ChainContext>();
+								c.Emit(OpCodes.Ldloca, context_var);
+								c.Emit(OpCodes.Ldloc, elite_ignite_var);
 								c.EmitDelegate(func);
 								c.Emit(OpCodes.Call, ChainContext.constructor1);
-								c.DoUsingContext<ChainContext>(c.Next, start, tinv);
+								c.DoUsingContext<ChainContext>(c.Next, start, context_var);
 								return;
 							}
 						}
@@ -347,11 +347,11 @@ namespace ItemStatistics.Hooks
 				return;
 			}
 
-			var var = c.AddNewVariable<SourceInflictor>();
+			var inflictor_var = c.AddNewVariable<SourceInflictor>();
 
 			c.EmitSourceInflictor(item_type, item_name, true);
 
-			c.Emit(OpCodes.Stloc, var);
+			c.Emit(OpCodes.Stloc, inflictor_var);
 
 			if (!c.TryGotoNext(MoveType.After, a => a.MatchNewobj<TAttack>()))
 			{
@@ -360,7 +360,7 @@ namespace ItemStatistics.Hooks
 			}
 
 			c.Emit(OpCodes.Dup);
-			c.Emit(OpCodes.Ldloc, var);
+			c.Emit(OpCodes.Ldloc, inflictor_var);
 			c.Emit(OpCodes.Stfld, typeof(TAttack).GetField(nameof(BlastAttack.source_inflictor)));
 		}
 
@@ -443,7 +443,7 @@ namespace ItemStatistics.Hooks
 			// HeadHunter.
 			void func(DelayBlast attack, DamageReport damageReport)
 			{
-				if ((bool)damageReport.victimBody.inventory)
+				if (damageReport.victimBody.inventory)
 				{
 					if (damageReport.victimMaster.TryGetTrackedInventory(true, out var tinv))
 					{

@@ -115,8 +115,8 @@ static class GeneralHooks
             )) {
             // Dup gives the callback its own copy to consume, leaving the original for
             // GetComponent. Argument 1 is then pushed by address to match the in parameter.
-            c.Emit(Mono.Cecil.Cil.OpCodes.Dup);
-            c.Emit(Mono.Cecil.Cil.OpCodes.Ldarga, 1);
+            c.Emit(OpCodes.Dup);
+            c.Emit(OpCodes.Ldarga, 1);
             c.EmitDelegate<ProjectileCallback>(OnProjectileFired);
         } else log.LogErrorCaller(c, "failed find");
     }
@@ -132,7 +132,7 @@ static class GeneralHooks
             a => a.MatchCallOrCallvirt(typeof(Queue<RoR2.Stats.StatManager.DamageEvent>).GetMethod(nameof(Queue<RoR2.Stats.StatManager.DamageEvent>.Dequeue))),
             a => a.MatchStloc(out damageEventIndex)
             )) {
-            c.Emit(Mono.Cecil.Cil.OpCodes.Ldloca, damageEventIndex);
+            c.Emit(OpCodes.Ldloca, damageEventIndex);
             c.EmitDelegate<DamageEventCallback>(AddGlobalDamage);
         } else log.LogErrorCaller(c, "failed to find damageEventIndex");
 
@@ -142,21 +142,21 @@ static class GeneralHooks
         if (c.TryGotoNext(
             a => a.MatchLdsfld(typeof(RoR2.Stats.StatDef), nameof(RoR2.Stats.StatDef.totalDamageTaken))
             )) {
-            c.Emit(Mono.Cecil.Cil.OpCodes.Ldloca, damageEventIndex);
+            c.Emit(OpCodes.Ldloca, damageEventIndex);
             c.EmitDelegate<DamageEventCallback>(AddDamageBlocked);
         } else log.LogErrorCaller(c, "Failed to find totalDamageTaken");
 
         if (c.TryGotoNext(
             a => a.MatchLdsfld(typeof(RoR2.Stats.StatDef), nameof(RoR2.Stats.StatDef.totalDamageDealt))
             )) {
-            c.Emit(Mono.Cecil.Cil.OpCodes.Ldloca, damageEventIndex);
+            c.Emit(OpCodes.Ldloca, damageEventIndex);
             c.EmitDelegate<DamageEventCallback>(AddDamageDealt);
         } else log.LogErrorCaller(c, "Failed to find totalDamageDealt");
 
         if (c.TryGotoNext(
             a => a.MatchLdsfld(typeof(RoR2.Stats.StatDef), nameof(RoR2.Stats.StatDef.totalMinionDamageDealt))
             )) {
-            c.Emit(Mono.Cecil.Cil.OpCodes.Ldloca, damageEventIndex);
+            c.Emit(OpCodes.Ldloca, damageEventIndex);
             c.EmitDelegate<DamageEventCallback>(AddMinionDamage);
         } else log.LogErrorCaller(c, "Failed to find totalMinionDamageDealt");
     }
@@ -172,20 +172,20 @@ static class GeneralHooks
         if (c.TryGotoNext(MoveType.After,
             a => a.MatchLdfld(typeof(DamageReport), nameof(DamageReport.damageDealt))
             )) {
-            c.Emit(Mono.Cecil.Cil.OpCodes.Pop);
+            c.Emit(OpCodes.Pop);
             var next = c.Next;
             if (c.TryGotoPrev(
                 a => a.MatchLdarg(0)
                 )) {
-                c.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0);
+                c.Emit(OpCodes.Ldarg_0);
                 c.EmitDelegate<Func<DamageReport, float>>(Utils.GetDamageNoOverkill);
-                c.Emit(Mono.Cecil.Cil.OpCodes.Br, next);
+                c.Emit(OpCodes.Br, next);
             } else log.LogErrorCaller(c, "Ldarg");
         } else log.LogErrorCaller(c, "damageDealt");
     }
 
     [Hook(typeof(MPInputModule), nameof(MPInputModule.GetMousePointerEventData))]
-    static RoR2.UI.MPInputModule.MouseState CheckResetKey_On_MPInputModule_GetMousePointerEventData(Func<MPInputModule, int, int, RoR2.UI.MPInputModule.MouseState> orig, MPInputModule self, int playerid, int mouseIndex)
+    static MPInputModule.MouseState CheckResetKey_On_MPInputModule_GetMousePointerEventData(Func<MPInputModule, int, int, MPInputModule.MouseState> orig, MPInputModule self, int playerid, int mouseIndex)
     {
         var result = orig(self, playerid, mouseIndex);
 

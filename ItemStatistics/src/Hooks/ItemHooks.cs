@@ -32,20 +32,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.Networking;
-using Orb = RoR2.Orbs;
-using Inventory = RoR2.Inventory;
-using BaseItemBodyBehavior = RoR2.Items.BaseItemBodyBehavior;
-using BlastAttack = RoR2.BlastAttack;
-using OverlapAttack = RoR2.OverlapAttack;
-using DotController = RoR2.DotController;
-using SkillLocator = RoR2.SkillLocator;
-using CharacterBody = RoR2.CharacterBody;
-using DamageInfo = RoR2.DamageInfo;
-using BlightZoneController = RoR2.BlightZoneController;
-using MoneyPickup = RoR2.MoneyPickup;
-using ChestBehavior = RoR2.ChestBehavior;
-using RouletteChestController = RoR2.RouletteChestController;
-using AmmoPickup = RoR2.AmmoPickup;
 using Mono.Cecil.Cil;
 using OpCodes = Mono.Cecil.Cil.OpCodes;
 
@@ -137,7 +123,7 @@ namespace ItemStatistics.Hooks {
 
         [Hook(typeof(ShockNearbyBodyBehavior), nameof(ShockNearbyBodyBehavior.FixedUpdate))]
         static void TeslaCoil_IL_ShockNearbyBodyBehavior_FixedUpdate(ILContext il) {
-            ILExtensions.IL_AddSourceToAttack<Orb.LightningOrb>(il, ILExtensions.RoR2Item, "ShockNearby");
+            ILExtensions.IL_AddSourceToAttack<LightningOrb>(il, ILExtensions.RoR2Item, "ShockNearby");
         }
 
         /// <summary>
@@ -181,9 +167,9 @@ namespace ItemStatistics.Hooks {
                     // A success is counted only when the collector's master has a tracked
                     // inventory with an effective Bandolier count above zero, so picking up ammo
                     // without the item counts nothing.
-                    if (Utils.TryGetTrackedInventory(skillLocator.GetComponent<CharacterBody>().master, false, out TrackedInventory self_proc)) {
-                        if (self_proc.inventory.GetItemCountEffective(RoR2Content.Items.Bandolier.itemIndex) > 0) {
-                            self_proc.AddSuccess(RoR2Content.Items.Bandolier);
+                    if (Utils.TryGetTrackedInventory(skillLocator.GetComponent<CharacterBody>().master, false, out TrackedInventory trackedInventory)) {
+                        if (trackedInventory.inventory.GetItemCountEffective(RoR2Content.Items.Bandolier.itemIndex) > 0) {
+                            trackedInventory.AddSuccess(RoR2Content.Items.Bandolier);
                         }
                     }
                 });
@@ -245,17 +231,17 @@ namespace ItemStatistics.Hooks {
         static void GenericEulogy() {
             // Applies the same IL manipulator to the overload that takes a list of UniquePickup,
             // so rolls made through either overload are counted.
-            HookManager.Hook(new Action<List<UniquePickup>, global::Xoroshiro128Plus>(RoR2.Items.RandomlyLunarUtils.CheckForLunarReplacementUniqueArray), Eulogy_IL_RandomlyLunarUtils_CheckForLunarReplacement);
+            HookManager.Hook(new Action<List<UniquePickup>, Xoroshiro128Plus>(RoR2.Items.RandomlyLunarUtils.CheckForLunarReplacementUniqueArray), Eulogy_IL_RandomlyLunarUtils_CheckForLunarReplacement);
         }
 
-        [Hook(typeof(RoR2.Items.RandomlyLunarUtils), nameof(RoR2.Items.RandomlyLunarUtils.CheckForLunarReplacement), new Type[] { typeof(RoR2.UniquePickup), typeof(global::Xoroshiro128Plus) })]
+        [Hook(typeof(RoR2.Items.RandomlyLunarUtils), nameof(RoR2.Items.RandomlyLunarUtils.CheckForLunarReplacement), new Type[] { typeof(RoR2.UniquePickup), typeof(Xoroshiro128Plus) })]
         static void Eulogy_IL_RandomlyLunarUtils_CheckForLunarReplacement(ILContext il) {
             ILCursor c = new ILCursor(il);
 
             // The attempt delegate goes right before the random float is drawn, so every roll
             // counts as an attempt. It takes nothing from the stack and leaves nothing on it, so
             // the RNG instance stays in place for the call.
-            if (c.TryGotoNext(a => a.MatchCallOrCallvirt<global::Xoroshiro128Plus>("get_nextNormalizedFloat"))) {
+            if (c.TryGotoNext(a => a.MatchCallOrCallvirt<Xoroshiro128Plus>("get_nextNormalizedFloat"))) {
                 c.EmitDelegate<Action>(ILOnTestEulogy);
                 // The second delegate is placed right after the first bge or bge.un after the roll,
                 // so it runs only on the fall-through path where the roll passed. If this second
@@ -342,17 +328,17 @@ namespace ItemStatistics.Hooks {
                 // follows.
                 c.Emit(OpCodes.Dup);
                 c.Emit(OpCodes.Ldloc, body);
-                c.EmitDelegate<Action<int, CharacterBody>>(AddSaleStartProc);
+                c.EmitDelegate<Action<int, CharacterBody>>(AddSaleStarProc);
                 if (c.TryGotoNext(a => a.MatchStfld<RouletteChestController>(nameof(RouletteChestController.dropCount)))) {
                     c.Emit(OpCodes.Dup);
                     c.Emit(OpCodes.Ldloc, body);
-                    c.EmitDelegate<Action<int, CharacterBody>>(AddSaleStartProc);
+                    c.EmitDelegate<Action<int, CharacterBody>>(AddSaleStarProc);
                 }
 
                 // Counts the drops beyond the first as successes for both LowerPricedChests and
                 // LowerPricedChestsConsumed, creating the trackers if needed. For example, a
                 // dropCount of 3 adds 2 to each tracker.
-                void AddSaleStartProc(int bonusItems, CharacterBody body) {
+                void AddSaleStarProc(int bonusItems, CharacterBody body) {
                     if (Utils.TryGetTrackedInventory(body.master, false, out TrackedInventory targetInventory)) {
                         targetInventory.ForceGetTracker(DLC2Content.Items.LowerPricedChests).AddSuccess((uint)(bonusItems - 1));
                         targetInventory.ForceGetTracker(DLC2Content.Items.LowerPricedChestsConsumed).AddSuccess((uint)(bonusItems - 1));
@@ -382,8 +368,8 @@ namespace ItemStatistics.Hooks {
             orig(self);
 
             if (NetworkServer.active) {
-                if (Utils.TryGetTrackedInventory(self.characterBody.master, true, out TrackedInventory duplicator) && Utils.HasItem(duplicator.inventory, DLC3Content.Items.PhysicsProjectile.itemIndex)) {
-                    duplicator.AddSuccess(DLC3Content.Items.PhysicsProjectile);
+                if (Utils.TryGetTrackedInventory(self.characterBody.master, true, out TrackedInventory trackedInventory) && Utils.HasItem(trackedInventory.inventory, DLC3Content.Items.PhysicsProjectile.itemIndex)) {
+                    trackedInventory.AddSuccess(DLC3Content.Items.PhysicsProjectile);
                 }
             }
         }
@@ -464,7 +450,7 @@ namespace ItemStatistics.Hooks {
         }
 
         [Hook(typeof(VileCenserBehavior), nameof(VileCenserBehavior.OnDamageDealtServer))]
-        static void VileCenser_IL_VileCenserBehavior_EvaluateDotStacksForType(ILContext il) {
+        static void VileCenser_IL_VileCenserBehavior_OnDamageDealtServer(ILContext il) {
             ILExtensions.AddSourceToAttack<VileCenserTendrilOrb>(new ILCursor(il), ILExtensions.DLC4Item, "VileCenser", true);
         }
 

@@ -29,9 +29,9 @@ static class ModHooks
     /// Set once the copy of CreateToolTip is generated; the PickupPickerPanel hook uses it as the
     /// new call target, so that hook is only registered after this is filled.
     /// </summary>
-    static MethodInfo modifiedLGCreateToolip;
+    static MethodInfo modifiedLGCreateTooltip;
 
-    [Lanrania.Hook]
+    [Hook]
     static void LookingGlass_CreateModified()
     {
         BepInEx.PluginInfo info;
@@ -44,8 +44,8 @@ static class ModHooks
         }
         catch { return; } // this should never happen, but just in case
 
-        var cmditemcount = info.Instance.GetType().Assembly.GetType("LookingGlass.CommandItemCount.CommandItemCountClass");
-        using (var dmd = new DynamicMethodDefinition(HookManager.GetMethod(cmditemcount, "CreateToolTip")))
+        var commandItemCountType = info.Instance.GetType().Assembly.GetType("LookingGlass.CommandItemCount.CommandItemCountClass");
+        using (var dmd = new DynamicMethodDefinition(HookManager.GetMethod(commandItemCountType, "CreateToolTip")))
         {
             // append TrackedInventory to the original methods
             var inventoryParam = new ParameterDefinition("trackedInventory", default, dmd.Module.ImportReference(typeof(TrackedInventory)));
@@ -68,11 +68,11 @@ static class ModHooks
                 c.Emit(OpCodes.Ldarg, inventoryParam); // pass TrackedInventory to delegate
                 c.EmitDelegate<Func<TooltipContent, PickupDef, TrackedInventory, TooltipContent>>(AppendStatistics); // call the delegate
 
-                modifiedLGCreateToolip = dmd.Generate();
+                modifiedLGCreateTooltip = dmd.Generate();
             }
         }
 
-        HookManager.Hook(cmditemcount, "PickupPickerPanel", InsertInventory_IL_CommandItemCountClass_PickupPickerPanel);
+        HookManager.Hook(commandItemCountType, "PickupPickerPanel", InsertInventory_IL_CommandItemCountClass_PickupPickerPanel);
     }
     static void InsertInventory_IL_CommandItemCountClass_PickupPickerPanel(ILContext il)
     {
@@ -106,7 +106,7 @@ static class ModHooks
         c.Emit(OpCodes.Ldloc, trackedInv);
         // The trackedInventory push sits just before the call, matching the extra last parameter,
         // and the call itself is redirected to the generated copy.
-        c.Next.Operand = modifiedLGCreateToolip;
+        c.Next.Operand = modifiedLGCreateTooltip;
     }
 
     static TooltipContent AppendStatistics(TooltipContent content, PickupDef pickupDef, TrackedInventory trackedInventory)
@@ -126,15 +126,15 @@ static class ModHooks
         {
             return content;
         }
-        var t = trackedInventory?.GetTrackerTooltip(indexValue);
-        if(!string.IsNullOrEmpty(t))
+        var tooltip = trackedInventory?.GetTrackerTooltip(indexValue);
+        if(!string.IsNullOrEmpty(tooltip))
         {
             // When no override text is set, the localized body is copied in first, so appending
             // keeps the normal description instead of showing only the statistics.
             if (string.IsNullOrEmpty(content.overrideBodyText) && content.bodyToken != null)
                 content.overrideBodyText = Language.GetString(content.bodyToken);
 
-            content.overrideBodyText += "\n\n" + t;
+            content.overrideBodyText += "\n\n" + tooltip;
         }
 
         return content;
