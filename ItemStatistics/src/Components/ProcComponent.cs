@@ -63,10 +63,10 @@ namespace ItemStatistics.Components
 			if (!hasHit)
 			{
 				hasHit = true;
-				if (Utils.TryGetTrackedInventory(damageReport.attackerMaster, index.type != IndexType.SkillSlot, out TrackedInventory tracker))
+				if (Utils.TryGetTrackedInventory(damageReport.attackerMaster, index.type != IndexType.SkillSlot, out TrackedInventory trackedInventory))
 				{
 					// success stat may not be tracked to minions for some reason on vanilla
-					tracker.TryAddSuccess(index);
+					trackedInventory.TryAddSuccess(index);
 				}
 			}
 		}

@@ -56,11 +56,10 @@ namespace ItemStatistics.Components
 			if (projectile == Projectile.ZoeaDeathChilder && NetworkServer.active)
 			{
 				var position = transform.position;
-				var colliderBuffer = new Collider[16];
 				// Searches a sphere of radius 1 on the projectile layer, triggers included, and
 				// fills in only projectiles that have no owner yet.
-				var num = HGPhysics.OverlapSphere(out colliderBuffer, position, 1f, LayerIndex.projectile.mask, QueryTriggerInteraction.Collide);
-				for (int i = 0; i < num; i++)
+				var hitCount = HGPhysics.OverlapSphere(out var colliderBuffer, position, 1f, LayerIndex.projectile.mask, QueryTriggerInteraction.Collide);
+				for (int i = 0; i < hitCount; i++)
 				{
 					if (colliderBuffer[i].TryGetComponent(out ProjectileBehaviour pb) && pb.projectile == Projectile.ZoeaDeath && !pb.minionOwner)
 					{

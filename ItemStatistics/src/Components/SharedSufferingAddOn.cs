@@ -21,7 +21,7 @@ namespace ItemStatistics.Components
 
         private void Awake()
         {
-            this.manager = base.GetComponent<RoR2.SharedSufferingManager>();
+            manager = GetComponent<RoR2.SharedSufferingManager>();
         }
         private void OnEnable()
         {
@@ -78,11 +78,11 @@ namespace ItemStatistics.Components
             if (victim_team >= instance.tinvs_pool.Length || instance.tinvs_pool[victim_team] == null)
                 return null;
             var go = new GameObject("SharedSufferingInflictor", typeof(HitData));
-            var temp_component = go.GetComponent<HitData>();
+            var hit_data = go.GetComponent<HitData>();
 
-            temp_component.inventories = instance.tinvs_pool[victim_team].ToArray();
+            hit_data.inventories = instance.tinvs_pool[victim_team].ToArray();
 
-            temp_component.total_damage = instance.manager.damagePools[victim_team];
+            hit_data.total_damage = instance.manager.damagePools[victim_team];
 
             instance.tinvs_pool[victim_team].Clear();
 

@@ -52,12 +52,12 @@ namespace ItemStatistics.Components
                 -1 => RoR2.DamageSource.NoneSpecified,
                 0 => RoR2.DamageSource.NoneSpecified,
                 1 => RoR2.DamageSource.Special,
-                { } a => LogReturn(a),
+                { } hand => LogReturn(hand),
             };
 
-            RoR2.DamageSource LogReturn(int a)
+            RoR2.DamageSource LogReturn(int hand)
             {
-                log.warning("Unknown special skill hand state for ToolBot: " + a);
+                log.warning("Unknown special skill hand state for ToolBot: " + hand);
                 return RoR2.DamageSource.NoneSpecified;
             }
         }

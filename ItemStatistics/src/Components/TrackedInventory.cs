@@ -739,9 +739,9 @@ namespace ItemStatistics.Components
                 if ((tracker.flags & TrackerFlags.Attempt) == TrackerFlags.Attempt)
                 {
                     tracker.AddAttempt();
-                    int len = ((int)buffIndex > -1) ? buffedBody.GetBuffCount(buffIndex) : (buffIndex == BuffIndex.None) ? 0 : 1;
-                    if (len > 0)
-                        tracker.AddSuccess((uint)len);
+                    int buff_count = ((int)buffIndex > -1) ? buffedBody.GetBuffCount(buffIndex) : (buffIndex == BuffIndex.None) ? 0 : 1;
+                    if (buff_count > 0)
+                        tracker.AddSuccess((uint)buff_count);
                 }
                 else
                     LogInvalid(index, tracker, TrackerFlags.Attempt);
@@ -1323,8 +1323,7 @@ namespace ItemStatistics.Components
 
         public override bool OnSerialize(NetworkWriter writer, bool forceAll)
         {
-            bool result = default;
-            return result;
+            return false;
         }
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)

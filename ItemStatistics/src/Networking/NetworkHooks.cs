@@ -178,21 +178,21 @@ internal static class NetworkHooks
       a => a.MatchCall<NetworkServer>("get_" + nameof(NetworkServer.active)),
       a => a.MatchBrfalse(out _)))
     { log.LogErrorCaller(cursor, "overlap source before"); return; }
-    var branch = cursor.DefineLabel();
-    var end = cursor.DefineLabel();
+    var index_pushed = cursor.DefineLabel();
+    var has_source = cursor.DefineLabel();
     cursor.Emit(OpCodes.Ldarg_0);
     cursor.Emit<OverlapAttack>(OpCodes.Ldfld, nameof(OverlapAttack.source_inflictor));
     // Pushes source_inflictor.source_chain.source_index when the attack has a source and
-    // Index.none otherwise; both paths leave one Index on the stack at branch.
-    cursor.Emit(OpCodes.Brtrue, end);
+    // Index.none otherwise; both paths leave one Index on the stack at index_pushed.
+    cursor.Emit(OpCodes.Brtrue, has_source);
     cursor.Emit(OpCodes.Ldsfld, typeof(Index).GetField("none"));
-    cursor.Emit(OpCodes.Br, branch);
-    cursor.MarkLabel(end);
+    cursor.Emit(OpCodes.Br, index_pushed);
+    cursor.MarkLabel(has_source);
     cursor.Emit(OpCodes.Ldarg_0);
     cursor.Emit<OverlapAttack>(OpCodes.Ldfld, nameof(OverlapAttack.source_inflictor));
     cursor.Emit<SourceInflictor>(OpCodes.Ldflda, nameof(SourceInflictor.source_chain));
     cursor.Emit<ProcChain>(OpCodes.Call, "get_" + nameof(ProcChain.source_index));
-    cursor.MarkLabel(branch);
+    cursor.MarkLabel(index_pushed);
     var local = cursor.AddNewVariable<OverlapSourceContext>();
     cursor.Emit(OpCodes.Newobj, typeof(OverlapSourceContext).GetConstructor(new[] { typeof(Index) }));
     cursor.Emit(OpCodes.Stloc, local);
