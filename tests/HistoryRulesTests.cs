@@ -81,12 +81,12 @@ public class HistoryRulesTests
     public void PaddingRepeatsTheLastValueSoSumsStayAligned()
     {
         var list = new List<float> { 3f, 5f };
-        HistoryTuple<float, uint>.dy(list, 4);
+        HistoryTuple<float, uint>.pad_to_count(list, 4);
         Assert.Equal(new[] { 3f, 5f, 5f, 5f }, list);
-        HistoryTuple<float, uint>.dy(list, 2);
+        HistoryTuple<float, uint>.pad_to_count(list, 2);
         Assert.Equal(4, list.Count);
         var empty = new List<uint>();
-        HistoryTuple<float, uint>.dy(empty, 2);
+        HistoryTuple<float, uint>.pad_to_count(empty, 2);
         Assert.Equal(new[] { 0u, 0u }, empty);
 
         // An attempt in row 0, then damage opening row 1: the attempt count is carried into row 1,

@@ -423,7 +423,6 @@ namespace ItemStatistics
                 tinv != null ? new HistoryData(tinv.totals.time_history, tinv.totals.damageDealt) : new HistoryData(Storage.Totals.global_totals.time_history, Storage.Totals.global_totals.damageDealt),
                 new TimeInfo(Storage.TimeState.time_range.x, Storage.TimeState.time_range.y, Storage.TimeState.delta_time),
                 config.line_radius);
-            return;
         }
 
         /// <summary>
@@ -494,18 +493,18 @@ namespace ItemStatistics
         void send_target_dropdown_list()
         {
             var tinvs = all_tinvs;
-            var buff = new List<string>(tinvs.Count + 1);
+            var names = new List<string>(tinvs.Count + 1);
             if (tinvs.Count > 1)
             {
-                buff.Add("Global");
+                names.Add("Global");
             }
             for (int i = 0; i < tinvs.Count; i++)
             {
-                Components.TrackedInventory item = tinvs[i];
-                string name = item.GetPlayerName();
-                buff.Add(string.IsNullOrEmpty(name) ? " " : name);
+                Components.TrackedInventory tinv = tinvs[i];
+                string name = tinv.GetPlayerName();
+                names.Add(string.IsNullOrEmpty(name) ? " " : name);
             }
-            history_contr.SetDropdownList(buff);
+            history_contr.SetDropdownList(names);
         }
 
         /// <summary>

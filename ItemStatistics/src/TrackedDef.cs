@@ -20,7 +20,7 @@ namespace ItemStatistics
 			// Tracker. It must be Undefined or exactly one of them, so Block | Heal throws while
 			// Damage | Gold passes.
 			TrackerFlags kind = flags & (TrackerFlags.Block | TrackerFlags.Gold | TrackerFlags.Heal);
-			if (flags == 0) {
+			if (flags == TrackerFlags.Undefined) {
 				throw new ArgumentException("flags must be non-zero");
 			} else if (kind != TrackerFlags.Undefined && kind != TrackerFlags.Block && kind != TrackerFlags.Gold && kind != TrackerFlags.Heal) {
 				throw new ArgumentException($"overlapping tracker flags: {flags & (TrackerFlags.Block | TrackerFlags.Gold | TrackerFlags.Heal)}");

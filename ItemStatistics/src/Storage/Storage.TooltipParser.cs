@@ -14,11 +14,11 @@ namespace ItemStatistics.Storage
 		{
 			private static unsafe string Evaluator(Match match) {
 				(num32 value, num32 total) = match.Groups[2].Value switch {
-					"DAMAGE" => (tracker_sum(tracker->floats1), totals_sum(totals->damageDealt)),
-					"BLOCK" => (tracker_sum(tracker->floats2), totals_sum(totals->damageTaken)),
-					"HEAL" => (tracker_sum(tracker->floats2), totals_sum(totals->healed)),
-					"GOLD" => (tracker_sum(tracker->floats2), (float)totals_sum(totals->goldEarned)),
-					_ => ((num32, num32))(tracker_sum(tracker->ints2), tracker_sum(tracker->ints1)),
+					"DAMAGE" => (tracker_sum(tracker->damage_history), totals_sum(totals->damageDealt)),
+					"BLOCK" => (tracker_sum(tracker->amount_history), totals_sum(totals->damageTaken)),
+					"HEAL" => (tracker_sum(tracker->amount_history), totals_sum(totals->healed)),
+					"GOLD" => (tracker_sum(tracker->amount_history), (float)totals_sum(totals->goldEarned)),
+					_ => ((num32, num32))(tracker_sum(tracker->success_history), tracker_sum(tracker->attempt_history)),
 				};
 
 				if (match.Groups[3].Success && value.i == 0) {

@@ -24,18 +24,18 @@ namespace ItemStatistics.Storage
 		private readonly List<float> time_history;
 
 		// primary data packets
-		private readonly List<float> floats1;
+		private readonly List<float> damage_history;
 		/// <summary>
 		/// Block, gold and heal all share this one list. TrackedDef rejects flags that combine more
 		/// than one of those kinds, so the list only ever holds a single kind of value.
 		/// </summary>
-		private readonly List<float> floats2;
+		private readonly List<float> amount_history;
 		/// <summary>
-		/// ints1 counts attempts and ints2 counts successes. Setting the Attempt flag allocates
-		/// both lists, so an Attempt tracker also records successes.
+		/// Setting the Attempt flag allocates both attempt_history and success_history, so an
+		/// Attempt tracker also records successes.
 		/// </summary>
-		private readonly List<uint> ints1;
-		private readonly List<uint> ints2;
+		private readonly List<uint> attempt_history;
+		private readonly List<uint> success_history;
 
 		public readonly TrackerFlags flags;
 		/// <summary>
@@ -47,14 +47,14 @@ namespace ItemStatistics.Storage
 
 		/// <summary>
 		/// Allocates a list only when the flags need it. For example, Damage | Attempt gets
-		/// floats1, ints1 and ints2, while floats2 stays null.
+		/// damage_history, attempt_history and success_history, while amount_history stays null.
 		/// </summary>
 		public Tracker(TrackerFlags flags) {
 			time_history = new List<float>(16);
-			floats1 = (flags & TrackerFlags.Damage) == 0 ? null : new List<float>(16);
-			floats2 = (flags & (TrackerFlags.Block | TrackerFlags.Gold | TrackerFlags.Heal)) == 0 ? null : new List<float>(16);
-			ints1 = (flags & TrackerFlags.Attempt) == 0 ? null : new List<uint>(16);
-			ints2 = (flags & (TrackerFlags.Attempt | TrackerFlags.Success)) == 0 ? null : new List<uint>(16);
+			damage_history = (flags & TrackerFlags.Damage) == 0 ? null : new List<float>(16);
+			amount_history = (flags & (TrackerFlags.Block | TrackerFlags.Gold | TrackerFlags.Heal)) == 0 ? null : new List<float>(16);
+			attempt_history = (flags & TrackerFlags.Attempt) == 0 ? null : new List<uint>(16);
+			success_history = (flags & (TrackerFlags.Attempt | TrackerFlags.Success)) == 0 ? null : new List<uint>(16);
 
 			this.flags = flags;
 			this.dirty = false;
@@ -62,32 +62,32 @@ namespace ItemStatistics.Storage
 
 
 		public void AddDamage(float damage) {
-			add_value_to_histories(floats1, damage);
+			add_value_to_histories(damage_history, damage);
 			dirty = true;
 		}
 
 		public void AddHealing(float heal) {
-			add_value_to_histories(floats2, heal);
+			add_value_to_histories(amount_history, heal);
 			dirty = true;
 		}
 
 		public void AddBlocked(float blocked) {
-			add_value_to_histories(floats2, blocked);
+			add_value_to_histories(amount_history, blocked);
 			dirty = true;
 		}
 
 		public void AddGold(float gold) {
-			add_value_to_histories(floats2, gold);
+			add_value_to_histories(amount_history, gold);
 			dirty = true;
 		}
 
 		public void AddAttempt() {
-			add_value_to_histories(ints1, 1);
+			add_value_to_histories(attempt_history, 1);
 			dirty = true;
 		}
 
 		public void AddSuccess() {
-			add_value_to_histories(ints2, 1);
+			add_value_to_histories(success_history, 1);
 			dirty = true;
 		}
 
@@ -95,7 +95,7 @@ namespace ItemStatistics.Storage
 		/// Adds count successes in one row instead of adding 1 per call.
 		/// </summary>
 		public void AddSuccess(uint count) {
-			add_value_to_histories(ints2, count);
+			add_value_to_histories(success_history, count);
 			dirty = true;
 		}
 
@@ -105,10 +105,10 @@ namespace ItemStatistics.Storage
 		/// </summary>
 		internal void Reset() {
 			time_history.Clear();
-			floats1?.Clear();
-			floats2?.Clear();
-			ints1?.Clear();
-			ints2?.Clear();
+			damage_history?.Clear();
+			amount_history?.Clear();
+			attempt_history?.Clear();
+			success_history?.Clear();
 			dirty = true;
 		}
 
@@ -126,11 +126,11 @@ namespace ItemStatistics.Storage
 			// The entry shares this tracker's lists by reference, so damage added later also
 			// appears in the entry.
 			entry._data.time_history = this.time_history;
-			entry._data.value_history = this.floats1;
+			entry._data.value_history = this.damage_history;
 			entry.index = index;
 			// Portion is this tracker's summed damage over total_damage; for example, 250 out of
 			// 1000 gives 0.25.
-			entry._portion = total_in_range(time_history, floats1) / total_damage;
+			entry._portion = total_in_range(time_history, damage_history) / total_damage;
 		}
 
 		internal readonly void Serialize(Networking.SerializationBuffer data, float start_time) {
@@ -144,16 +144,16 @@ namespace ItemStatistics.Storage
 		// HELPER
 		internal static int CompareDamage(in Tracker a, in Tracker b) {
 			// Orders trackers by ascending total damage over their whole history.
-			float a_dmg = total_in_range(a.time_history, a.floats1);
-			float b_dmg = total_in_range(b.time_history, b.floats1);
+			float a_dmg = total_in_range(a.time_history, a.damage_history);
+			float b_dmg = total_in_range(b.time_history, b.damage_history);
 			return a_dmg.CompareTo(b_dmg);
 		}
 
 		/// <summary>
-		/// The flag is checked first because floats1 is only allocated when the Damage flag is set.
+		/// The flag is checked first because damage_history is only allocated when the Damage flag is set.
 		/// </summary>
 		internal readonly bool HasDamage()
-			=> (flags & TrackerFlags.Damage) != 0 && floats1.Count > 0;
+			=> (flags & TrackerFlags.Damage) != 0 && damage_history.Count > 0;
 
 		private readonly void add_value_to_histories(List<float> history, float value) {
 			// When the helper reports true, the other value lists are padded to the new row count
@@ -412,10 +412,10 @@ namespace ItemStatistics.Storage
 		/// Pads every present list to end_count rows.
 		/// </summary>
 		internal void ensure_value_ranges(int end_count) {
-			dy(values1, end_count);
-			dy(values2, end_count);
-			dy(values3, end_count);
-			dy(values4, end_count);
+			pad_to_count(values1, end_count);
+			pad_to_count(values2, end_count);
+			pad_to_count(values3, end_count);
+			pad_to_count(values4, end_count);
 		}
 
 
@@ -537,7 +537,7 @@ namespace ItemStatistics.Storage
 		/// example, [3, 5] padded to 4 becomes [3, 5, 5, 5]. Unit lists, null lists and lists
 		/// already long enough are left untouched.
 		/// </summary>
-		internal static void dy<T>(List<T> list, int end_count) where T : struct {
+		internal static void pad_to_count<T>(List<T> list, int end_count) where T : struct {
 			if (typeof(T) == typeof(Unit) || list == null || list.Count >= end_count) {
 				return;
 			}

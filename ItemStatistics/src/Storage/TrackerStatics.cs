@@ -33,16 +33,16 @@ internal static class TrackerStatics
     var portion = 100.0f * value / total;
     return portion.ToString(portion < 3.0f ? "f1" : "f0") + "%";
   }
-  internal static string ChanceToString(uint succedded, uint attempted)
+  internal static string ChanceToString(uint succeeded, uint attempted)
   {
     if (attempted == 0u) return "NaN";
-    var chance = 100.0f * succedded / attempted;
+    var chance = 100.0f * succeeded / attempted;
     return chance.ToString(chance < 10.0f ? "f1" : "f0") + "%";
   }
-  internal static string RateToString(uint succedded, uint attempted)
+  internal static string RateToString(uint succeeded, uint attempted)
   {
     if (attempted == 0u) return "NaN";
-    var chance = succedded / (float)attempted;
-    return chance.ToString(chance <= 1f ? "f2" : chance < 10f ? "f1" : "f0");
+    var rate = succeeded / (float)attempted;
+    return rate.ToString(rate <= 1f ? "f2" : rate < 10f ? "f1" : "f0");
   }
 }
