@@ -856,10 +856,9 @@ namespace ItemStatistics.Components
             }
 
             stringBuilder.AppendLine();
-            // Casts 0 to 3 to SkillSlot and builds the localization key from the upper-cased name.
-            for (sbyte i = 0; i <= 3; i++)
+            // Builds the localization key from the upper-cased name of each slot, Primary to Special.
+            for (var slot = SkillSlot.Primary; slot <= SkillSlot.Special; slot++)
             {
-                SkillSlot slot = (SkillSlot)i;
                 string tooltip = GetTrackerTooltip(slot);
                 if (!string.IsNullOrEmpty(tooltip))
                 {
