@@ -141,12 +141,17 @@ namespace ItemStatistics
         /// </summary>
         Components.TrackedInventory target_tinv {
             get {
-                int index = history_contr.target_dropdown_index - (all_tinvs.Count > 1 ? 1 : 0);
+                int index = history_contr.target_dropdown_index - global_entries;
                 return (uint)index < (uint)all_tinvs.Count ? all_tinvs[index] : null;
             }
         }
 
         static List<Components.TrackedInventory> all_tinvs => InstanceTracker.GetInstancesList<Components.TrackedInventory>();
+
+        /// <summary>
+        /// The dropdown's entries before the first player: Global heads it when there is more than one.
+        /// </summary>
+        static int global_entries => all_tinvs.Count > 1 ? 1 : 0;
 
         /// <summary>
         /// Must run once before the game loads: it hooks the four watched config entries, the
@@ -278,7 +283,7 @@ namespace ItemStatistics
             if (target_dropdown_index == -1)
             {
                 GameObject local_master = RoR2.LocalUserManager.GetFirstLocalUser().cachedMasterObject;
-                target_dropdown_index = Math.Max(InstanceTracker.GetInstancesList<Components.TrackedInventory>().FindIndex(a => a.gameObject == local_master) + (all_tinvs.Count > 1 ? 1 : 0), 0);
+                target_dropdown_index = Math.Max(InstanceTracker.GetInstancesList<Components.TrackedInventory>().FindIndex(a => a.gameObject == local_master) + global_entries, 0);
             }
             history_contr.target_dropdown_index = target_dropdown_index;
 
