@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using ItemStatistics;
 using RoR2;
 using RoR2.UI;
@@ -25,20 +24,18 @@ static partial class Program
         var dropdown = ui.Q<DropdownField>("target_dropdown");
         string cfg = ItemStatistics.Config.configFile.ConfigFilePath;
 
-        // A Unity message, as the engine sends it.
-        void Send(Component component, string message) => component.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
         // The game's fixed steps for the given seconds, then two frames of the panel.
         void Advance(float seconds)
         {
             for (int i = Mathf.RoundToInt(seconds / Time.fixedDeltaTime); i > 0; i--)
             {
-                Send(Run.instance, "FixedUpdate");
-                Send(app, "FixedUpdate");
+                Message(Run.instance, "FixedUpdate");
+                Message(app, "FixedUpdate");
             }
             for (int i = 0; i < 2; i++)
             {
-                Array.ForEach(panel.GetComponents<MonoBehaviour>(), a => Send(a, "Update"));
-                Array.ForEach(panel.GetComponents<MonoBehaviour>(), a => Send(a, "LateUpdate"));
+                Array.ForEach(panel.GetComponents<MonoBehaviour>(), a => Message(a, "Update"));
+                Array.ForEach(panel.GetComponents<MonoBehaviour>(), a => Message(a, "LateUpdate"));
             }
         }
         string Hex(Color32 c) => $"{c.r:x2}{c.g:x2}{c.b:x2}";

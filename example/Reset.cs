@@ -77,7 +77,7 @@ static partial class Program
     }
 
     /// <summary>
-    /// A Unity message, as the engine sends it each frame.
+    /// A Unity message, as the engine sends it: only to a component that has the method.
     /// </summary>
-    static void Message(Component component, string name) => component.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(component, null);
+    static void Message(Component component, string name) => component.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
 }
